@@ -1,0 +1,311 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace RollSmith;
+
+internal sealed partial class MainForm : Form
+{
+    /// <summary>
+    /// This recurses into nested dropdowns such as the Tabs submenu, so every level gets the same
+    /// icon size.
+    /// </summary>
+    private static void SetDropDownIconSize(ToolStripItem item, int px)
+    {
+        if (item is ToolStripDropDownItem d)
+        {
+            d.DropDown.ImageScalingSize = new Size(px, px);
+            foreach (ToolStripItem child in d.DropDownItems)
+                SetDropDownIconSize(child, px);
+        }
+    }
+
+    // localized UI binding + language switching
+
+    private void Bind(Control c, string key) => _relabel.Add(() => c.Text = Loc.T(key));
+
+    /// <summary>
+    /// Bind only registers a relabel action and sets no text itself, so items stay blank until
+    /// ApplyLanguage runs. The key is captured, so every language switch re-reads it.
+    /// </summary>
+    private void Bind(ToolStripItem item, string key, string? tipKey = null) =>
+        _relabel.Add(() =>
+        {
+            item.Text = Loc.T(key);
+            if (tipKey != null) item.ToolTipText = Loc.T(tipKey);
+        });
+
+    /// <summary>
+    /// Language changes are queued onto the UI thread with BeginInvokeSafe instead of relabelling
+    /// inline, so the controls are only touched from the thread that owns them.
+    /// </summary>
+    private void OnLanguageChanged() => BeginInvokeSafe(ApplyLanguage);
+
+    private void ApplyLanguage()
+    {
+        foreach (var a in _relabel) a();
+        // Refreshing these types drops TypeDescriptor's cached metadata, so localized property
+        // names and descriptions are read again when the grid next asks for them.
+        foreach (var t in new[] { typeof(LabelDocument), typeof(TextElement), typeof(BarcodeElement),
+            typeof(ImageElement), typeof(ShapeElement), typeof(ProtocolSettings) })
+            TypeDescriptor.Refresh(t);
+        var selected = LocWrapper.Unwrap(_grid.SelectedObject);
+        // Clearing the grid first forces a full rebuild even when the same object is selected
+        // again; assigning the same reference alone would keep the old labels.
+        _grid.SelectedObject = null;
+        // The selection is unwrapped and wrapped again so the grid gets a new wrapper built
+        // against the current language.
+        _grid.SelectedObject = LocWrapper.Wrap(selected);
+        UpdateContentPanel();
+        UpdateTitle();
+        UpdateUi();
+        _layers.Invalidate();
+        _canvas.Invalidate();
+    }
+
+    // menu / toolbar construction
+
+    private static string ShortcutText(Keys k)
+    {
+        var parts = new List<string>();
+        if (k.HasFlag(Keys.Control)) parts.Add("Ctrl");
+        if (k.HasFlag(Keys.Shift)) parts.Add("Shift");
+        if (k.HasFlag(Keys.Alt)) parts.Add("Alt");
+        // Masking with Keys.KeyCode strips the modifier bits and leaves the bare key. For example,
+        // Control|Shift|S gives "Ctrl+Shift+S".
+        var code = k & Keys.KeyCode;
+        // Keys that ToString would render as "Oemplus", "D0" and so on are mapped to printable
+        // text. Control|Oemplus therefore shows as "Ctrl++".
+        parts.Add(code switch { Keys.Oemplus => "+", Keys.OemMinus => "-", Keys.D0 => "0", Keys.Delete => "Del", Keys.Oemcomma => ",", _ => code.ToString() });
+        return string.Join("+", parts);
+    }
+
+    /// <summary>
+    /// Icons are kept as factories rather than images, so they can be rendered again at whatever
+    /// pixel size is needed. The logical size (16 for menus, 20 for toolbar buttons) is stored with
+    /// each one by SetIcon.
+    /// </summary>
+    private static Func<int, Image?> G(string glyph, int rotate = 0, bool mirror = false, string? overlay = null) =>
+        px => Icons.Glyph(glyph, px, rotate, mirror, overlay);
+    private static Func<int, Image?> GBarcode() => px => Icons.Barcode(px);
+
+    private void SetIcon(ToolStripItem item, Func<int, Image?> make, int logical) => _icons.Add((item, make, logical));
+
+    private ToolStripMenuItem TopMenu(string key)
+    {
+        var m = new ToolStripMenuItem();
+        Bind(m, key);
+        _menu.Items.Add(m);
+        return m;
+    }
+
+    private ToolStripMenuItem Item(ToolStripMenuItem parent, string key, Action onClick,
+        Keys shortcut = Keys.None, Func<int, Image?>? icon = null, string? shortcutText = null)
+    {
+        var item = new ToolStripMenuItem();
+        Bind(item, key);
+        if (shortcut != Keys.None)
+        {
+            item.ShortcutKeys = shortcut;
+            item.ShortcutKeyDisplayString = ShortcutText(shortcut);   // explicit, locale-independent
+        }
+        else if (shortcutText != null)
+        {
+            item.ShortcutKeyDisplayString = shortcutText;
+        }
+        if (icon != null) SetIcon(item, icon, 16);
+        item.Click += (_, _) => onClick();
+        parent.DropDownItems.Add(item);
+        return item;
+    }
+
+    private static void Sep(ToolStripMenuItem parent) => parent.DropDownItems.Add(new ToolStripSeparator());
+
+    private void BuildMenu()
+    {
+        var windowMenu = TopMenu("menu.file");
+        Item(windowMenu, "menu.new", NewDocument, Keys.Control | Keys.N, G("\uE7C3"));
+        Item(windowMenu, "menu.open", OpenDocument, Keys.Control | Keys.O, G("\uE8E5"));
+        _miRecent = new ToolStripMenuItem();
+        Bind(_miRecent, "menu.recent");
+        _miRecent.DropDownOpening += (_, _) => BuildRecentMenu();
+        _miRecent.DropDownItems.Add(new ToolStripMenuItem("-"));   // empty dropdown would not open
+        windowMenu.DropDownItems.Add(_miRecent);
+        Item(windowMenu, "menu.save", () => Save(), Keys.Control | Keys.S, G("\uE74E"));
+        Item(windowMenu, "menu.saveAs", () => SaveAs(), Keys.Control | Keys.Shift | Keys.S, G("\uE792"));
+        Sep(windowMenu);
+        _miPrint = Item(windowMenu, "btn.print", () => PrintLabel(), Keys.Control | Keys.P, G("\uE749"));
+        Item(windowMenu, "menu.preview", ShowPreview, icon: G("\uE8FF"));
+        Sep(windowMenu);
+        Item(windowMenu, "menu.settings", () => ShowSettings(), Keys.Control | Keys.Oemcomma, G("\uE713"));
+        _miLang = new ToolStripMenuItem();
+        Bind(_miLang, "menu.language");
+        SetIcon(_miLang, G("\uE774"), 16);
+        // BuildLanguageMenu replaces this placeholder each time the dropdown opens, so the
+        // language list is always current.
+        _miLang.DropDownItems.Add(new ToolStripMenuItem("-"));   // fill before dropdown opens
+        _miLang.DropDownOpening += (_, _) => BuildLanguageMenu();
+        windowMenu.DropDownItems.Add(_miLang);
+        Sep(windowMenu);
+        // "Alt+F4" is only display text; closing on that key is left to the window system.
+        Item(windowMenu, "menu.exit", Close, shortcutText: "Alt+F4", icon: G("\uE7E8"));
+
+        var app = TopMenu("menu.edit");
+        _miUndo = Item(app, "menu.undo", Undo, Keys.Control | Keys.Z, G("\uE7A7"));
+        _miRedo = Item(app, "menu.redo", Redo, Keys.Control | Keys.Y, G("\uE7A6"));
+        Sep(app);
+        Item(app, "menu.addText", AddText, icon: G("\uE8D2"));
+        Item(app, "menu.addBarcode", AddBarcode, icon: GBarcode());
+        Item(app, "menu.addImage", AddImage, icon: G("\uE91B"));
+        Item(app, "menu.addRectangle", () => AddShape(ShapeKind.Rectangle), icon: G("\uE739"));
+        Item(app, "menu.addEllipse", () => AddShape(ShapeKind.Ellipse), icon: px => Icons.Ellipse(px));
+        Item(app, "menu.addLine", () => AddShape(ShapeKind.Line), icon: G("\uE738"));
+        Sep(app);
+        _needsSelection.Add(Item(app, "menu.editText", () => EditSelectedText(), Keys.F2, G("\uE70F")));
+        _needsSelection.Add(Item(app, "menu.duplicate", DuplicateSelected, Keys.Control | Keys.D, G("\uE8C8")));
+        // ShortcutKeys is not set here, so the menu only displays "Del" and does not claim the
+        // Delete key from other controls.
+        _needsSelection.Add(Item(app, "menu.delete", () => _canvas.DeleteSelected(), Keys.None, G("\uE74D"), "Del"));
+        Sep(app);
+        _needsSelection.Add(Item(app, "menu.toFront", () => ReorderSelected(true), icon: px => Icons.Order(px, true)));
+        _needsSelection.Add(Item(app, "menu.toBack", () => ReorderSelected(false), icon: px => Icons.Order(px, false)));
+        Sep(app);
+        _needsSelection.Add(Item(app, "menu.centerH", CenterH, Keys.Control | Keys.Shift | Keys.H, px => Icons.Center(px, true)));
+        _needsSelection.Add(Item(app, "menu.centerV", CenterV, Keys.Control | Keys.Shift | Keys.V, px => Icons.Center(px, false)));
+        Sep(app);
+        _needsSelection.Add(Item(app, "menu.rotateCw", () => RotateSelected(90), Keys.Control | Keys.R, G("\uE7AD")));
+        _needsSelection.Add(Item(app, "menu.rotateCcw", () => RotateSelected(-90), Keys.Control | Keys.Shift | Keys.R, G("\uE7AD", mirror: true)));
+        _needsSelection.Add(Item(app, "menu.rotate180", () => RotateSelected(180), Keys.Control | Keys.Shift | Keys.T, G("\uE7AD", overlay: "180")));
+        Sep(app);
+        _needsSelection.Add(Item(app, "menu.flipH", () => FlipSelected(true), Keys.Control | Keys.M, G("\uE8AB")));
+        _needsSelection.Add(Item(app, "menu.flipV", () => FlipSelected(false), Keys.Control | Keys.Shift | Keys.M, G("\uE8AB", 90)));
+
+        var menu = TopMenu("menu.view");
+        _miGuides = Item(menu, "menu.guides", () => _canvas.ShowGuides = _miGuides.Checked, icon: G("\uE7B3"));
+        _miCenterH = Item(menu, "menu.guideH", () => _canvas.ShowHGuide = _miCenterH.Checked);
+        _miCenterV = Item(menu, "menu.guideV", () => _canvas.ShowVGuide = _miCenterV.Checked);
+        _miSnap = Item(menu, "menu.snap", () => _canvas.Snap = _miSnap.Checked);
+        Sep(menu);
+        Item(menu, "menu.zoomIn", () => _canvas.ZoomBy(1.25), Keys.Control | Keys.Oemplus, G("\uE8A3"));
+        // 0.8 is the reciprocal of 1.25, so one zoom out exactly undoes one zoom in.
+        Item(menu, "menu.zoomOut", () => _canvas.ZoomBy(0.8), Keys.Control | Keys.OemMinus, G("\uE71F"));
+        Item(menu, "menu.zoomFit", () => _canvas.FitToWindow(), Keys.Control | Keys.D0, G("\uE740"));
+        Sep(menu);
+        var miTabs = new ToolStripMenuItem();
+        Bind(miTabs, "menu.tabs");
+        SetIcon(miTabs, G("\uE81E"), 16);
+        menu.DropDownItems.Add(miTabs);
+        _miTabProps = Item(miTabs, "tab.properties", () => BringTabToFront(_tabProps), icon: G("\uE70F"));
+        _miTabLayers = Item(miTabs, "tab.layers", () => BringTabToFront(_tabLayers), icon: G("\uE81E"));
+        _miTabPrinter = Item(miTabs, "tab.printer", () => BringTabToFront(_tabPrinter), icon: G("\uE749"));
+        _miTabTemplates = Item(miTabs, "tab.templates", () => BringTabToFront(_tabTemplates), icon: G("\uE8E5"));
+        _miLog = Item(miTabs, "tab.log", () => BringTabToFront(_tabLog), icon: G("\uE756"));
+        Sep(miTabs);
+        Item(miTabs, "menu.tabsReset", ResetTabs);
+
+        var printer = TopMenu("menu.printer");
+        _miConnect = Item(printer, "btn.connect", () => ConnectToggle(), icon: G("\uE702"));
+        _miSearch = Item(printer, "btn.search", () => SearchNow(), icon: G("\uE721"));
+        Sep(printer);
+        // The returned task is discarded on purpose, so the click handler returns at once while
+        // the printer operation runs.
+        _miRollRead = Item(printer, "menu.rollRead", () => _ = ReadRollCore(), icon: G("\uE72C"));
+        _miRollSize = Item(printer, "menu.rollSize", ChangeRollSize);
+        Item(printer, "menu.rollManage", ManageRolls);
+        Sep(printer);
+        _miInfo = Item(printer, "menu.info", () => _ = QueryInfo(), icon: G("\uE946"));
+        _advancedSep = new ToolStripSeparator();
+        // The separator is kept in a field so ApplyAdvancedMenu can show or hide it together with
+        // the advanced entries below it.
+        printer.DropDownItems.Add(_advancedSep);   // advanced entries below follow the setting
+        _miDry = Item(printer, "menu.dryPrint", () => _ = DryPrint());
+        _miHeartbeat = Item(printer, "menu.heartbeat", () => _ = SendHeartbeat());
+        _miRaw = Item(printer, "menu.raw", () => _ = RawCommand());
+        ApplyAdvancedMenu();
+
+        var help = TopMenu("menu.help");
+        Item(help, "menu.docs", () => Docs.Open(), icon: G("\uE897"));
+        var miWebsite = new ToolStripMenuItem();
+        // The website label is a format string filled with the host. It is rebuilt on every
+        // relabel because the surrounding text is localized.
+        _relabel.Add(() => miWebsite.Text = string.Format(Loc.T("menu.website"), Docs.WebsiteHost));
+        SetIcon(miWebsite, G("\uE71B"), 16);
+        miWebsite.Click += (_, _) => Docs.OpenWebsite();
+        help.DropDownItems.Add(miWebsite);
+        Sep(help);
+        Item(help, "menu.updates", () => ShowUpdater(), icon: G("\uE72C"));
+        Sep(help);
+        var miAbout = new ToolStripMenuItem();
+        // The About text embeds the localized app title, so both strings are looked up again on
+        // each language switch.
+        _relabel.Add(() => miAbout.Text = string.Format(Loc.T("help.about"), Loc.T("app.title")));
+        SetIcon(miAbout, G("\uE946"), 16);
+        miAbout.Click += (_, _) => ShowAbout();
+        help.DropDownItems.Add(miAbout);
+
+        // This makes _menu the form's main menu, which is what keyboard activation of the menu bar
+        // uses.
+        MainMenuStrip = _menu;
+    }
+
+    private ToolStripButton MakeButton(ToolStrip strip, Func<int, Image?> icon, string tipKey, Action onClick,
+        Keys shortcut = Keys.None, string? shortcutText = null)
+    {
+        var b = new ToolStripButton { DisplayStyle = ToolStripItemDisplayStyle.Image };
+        // Shortcut text is computed once outside the relabel action because it does not depend on
+        // the language; only the tip text is looked up again.
+        var sc = shortcut != Keys.None ? ShortcutText(shortcut) : shortcutText;   // explicit, locale-independent
+        _relabel.Add(() =>
+        {
+            var tip = Loc.T(tipKey);
+            b.ToolTipText = sc != null ? $"{tip} ({sc})" : tip;
+            // Text is set even though only the image is displayed, so the button still carries its
+            // name.
+            b.Text = tip;                  // accessible name
+            b.AccessibleName = tip;
+        });
+        SetIcon(b, icon, 20);
+        b.Click += (_, _) => onClick();
+        strip.Items.Add(b);
+        return b;
+    }
+
+    private void BuildToolbar()
+    {
+        MakeButton(_tool, G("\uE7C3"), "tip.new", NewDocument, Keys.Control | Keys.N);
+        MakeButton(_tool, G("\uE8E5"), "tip.open", OpenDocument, Keys.Control | Keys.O);
+        MakeButton(_tool, G("\uE74E"), "tip.save", () => Save(), Keys.Control | Keys.S);
+        _tool.Items.Add(new ToolStripSeparator());
+        MakeButton(_tool, G("\uE8D2"), "tip.addText", AddText);
+        MakeButton(_tool, GBarcode(), "tip.addBarcode", AddBarcode);
+        MakeButton(_tool, G("\uE91B"), "tip.addImage", AddImage);
+        MakeButton(_tool, G("\uE739"), "tip.addRectangle", () => AddShape(ShapeKind.Rectangle));
+        MakeButton(_tool, px => Icons.Ellipse(px), "tip.addEllipse", () => AddShape(ShapeKind.Ellipse));
+        MakeButton(_tool, G("\uE738"), "tip.addLine", () => AddShape(ShapeKind.Line));
+        _tool.Items.Add(new ToolStripSeparator());
+        _tbUndo = MakeButton(_tool, G("\uE7A7"), "tip.undo", Undo, Keys.Control | Keys.Z);
+        _tbRedo = MakeButton(_tool, G("\uE7A6"), "tip.redo", Redo, Keys.Control | Keys.Y);
+        _tool.Items.Add(new ToolStripSeparator());
+        MakeButton(_tool, G("\uE71F"), "tip.zoomOut", () => _canvas.ZoomBy(0.8), Keys.Control | Keys.OemMinus);
+        MakeButton(_tool, G("\uE8A3"), "tip.zoomIn", () => _canvas.ZoomBy(1.25), Keys.Control | Keys.Oemplus);
+        MakeButton(_tool, G("\uE740"), "tip.fit", () => _canvas.FitToWindow(), Keys.Control | Keys.D0);
+        // Layer/transform tools live in a second strip under the main toolbar.
+        MakeButton(_layerTool, px => Icons.Order(px, true), "tip.layerTop", () => ReorderSelected(true));
+        MakeButton(_layerTool, G("\uE70E"), "tip.layerUp", () => ReorderStep(1));
+        MakeButton(_layerTool, G("\uE70D"), "tip.layerDown", () => ReorderStep(-1));
+        MakeButton(_layerTool, px => Icons.Order(px, false), "tip.layerBottom", () => ReorderSelected(false));
+        _layerTool.Items.Add(new ToolStripSeparator());
+        MakeButton(_layerTool, px => Icons.Center(px, true), "tip.centerH", CenterH, Keys.Control | Keys.Shift | Keys.H);
+        MakeButton(_layerTool, px => Icons.Center(px, false), "tip.centerV", CenterV, Keys.Control | Keys.Shift | Keys.V);
+        _layerTool.Items.Add(new ToolStripSeparator());
+        MakeButton(_layerTool, G("\uE7AD", mirror: true), "tip.rotateCcw", () => RotateSelected(-90), Keys.Control | Keys.Shift | Keys.R);
+        MakeButton(_layerTool, G("\uE7AD"), "tip.rotateCw", () => RotateSelected(90), Keys.Control | Keys.R);
+        MakeButton(_layerTool, G("\uE7AD", overlay: "180"), "tip.rotate180", () => RotateSelected(180), Keys.Control | Keys.Shift | Keys.T);
+        _layerTool.Items.Add(new ToolStripSeparator());
+        MakeButton(_layerTool, G("\uE8AB"), "tip.flipH", () => FlipSelected(true), Keys.Control | Keys.M);
+        MakeButton(_layerTool, G("\uE8AB", 90), "tip.flipV", () => FlipSelected(false), Keys.Control | Keys.Shift | Keys.M);
+        _layerTool.Items.Add(new ToolStripSeparator());
+        MakeButton(_layerTool, G("\uE8C8"), "tip.duplicate", DuplicateSelected, Keys.Control | Keys.D);
+        MakeButton(_layerTool, G("\uE74D"), "tip.delete", () => _canvas.DeleteSelected(), Keys.None, "Del");
+    }
+}

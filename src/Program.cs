@@ -1,0 +1,6 @@
+namespace RollSmith;
+
+/// <summary>
+/// Code identifies the language; Name is its display text in lists.
+/// </summary>
+internal sealed record LanguageInfo(string Code, string Name);
