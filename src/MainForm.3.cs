@@ -1,79 +1,9 @@
-using RollSmith.Labels;
-using RollSmith.Printing;
 using System.Drawing.Drawing2D;
 
 namespace RollSmith;
 
 internal sealed partial class MainForm : Form
 {
-    private readonly List<Action> _relabel = new();
-    private readonly MenuStrip _menu;
-    private readonly ToolStrip _tool;
-    private readonly LabelCanvas _canvas;
-    private readonly PropertyGrid _grid;
-    private readonly Panel _contentPanel;
-    private readonly Label _lblContent;
-    private readonly TextBox _txtContent;
-    private readonly Button _btnPickImage;
-    private readonly Panel _pnlMulti;
-    private readonly Label _lblMulti;
-    private readonly Label _lblWarn;
-    private readonly Label _lblVars;
-    private readonly Panel _rightPanel;
-    private readonly Splitter _splitRight;
-    private readonly Splitter _splitLog;
-    private readonly Panel _leftPanel;
-    private readonly Splitter _splitLeft;
-    private readonly TemplatePanel _templates;
-    private readonly TabControl _tabsLeft;
-    private readonly TabPage _tpTemplates;
-    private readonly FlashFrame _flash;
-    private readonly TabControl _tabs;
-    private readonly TabPage _tpProps;
-    private readonly TabPage _tpLayers;
-    private readonly TabPage _tpPrinter;
-    private readonly LayerList _layers;
-    private readonly ToolStrip _layerTool;
-    private readonly ComboBox _cbDevices;
-    private readonly Button _btnScan;
-    private readonly Button _btnConnect;
-    private readonly Label _lblStateTab;
-    private readonly CheckBox _chkAuto;
-    private readonly CheckBox _chkUnnamed;
-    private readonly Label _lblRollDetail;
-    private readonly Button _btnRollRefresh;
-    private readonly Button _btnRollSize;
-    private readonly Button _btnRollManage;
-    private readonly ComboBox _cbShutdown;
-    private readonly CheckBox _chkSndPower;
-    private readonly CheckBox _chkSndConnect;
-    private readonly TableLayoutPanel _pnlStatus;
-    private readonly Label _lblConn;
-    private readonly Label _lblRoll;
-    private readonly BatteryIcon _battery;
-    private readonly LabelBar _bar;
-    private readonly NumericUpDown _numCopies;
-    private readonly Button _btnPrint;
-    private readonly Button _btnPrintMore;
-    private readonly FlowLayoutPanel _pnlPrintBtns;
-    private readonly ContextMenuStrip _ctxPrintMore;
-    private readonly Button _btnLabelProps;
-    private readonly ToolTip _tip;
-    private readonly StatusStrip _statusStrip;
-    private readonly ToolStripStatusLabel _stStatus, _stPercent, _stErrors;
-    private readonly ToolStripProgressBar _stBar;
-    private readonly Panel _logPanel;
-    private readonly TabControl _logTabs;
-    private readonly TabPage _tpLog;
-    private readonly TextBox _txtLog;
-    private readonly Dictionary<string, Label> _devValues = new();
-    private readonly RollTextCell _rollNameCell;
-    private readonly RollTextCell _rollNoteCell;
-    private readonly List<(Label Label, string Key)> _devNames = new();
-    private TableLayoutPanel? _rollTable;
-    private TableLayoutPanel? _devTable;
-    private const int MaxRecent = 10;
-
     private void BuildLayout()
     {
         // The width cap of 310 makes the variables hint wrap onto several lines instead of

@@ -1,9 +1,4 @@
 using System.Drawing.Drawing2D;
-using RollSmith.Canvas;
-using RollSmith.Document;
-using RollSmith.Preview;
-using RollSmith.Printing;
-using RollSmith.Support;
 
 namespace RollSmith;
 
