@@ -421,7 +421,7 @@ internal sealed class NiimbotPrinter : IDisposable
             await Step("labeltype instellen", 0x23, new[] { (byte)job.LabelType }, 0x33, 0x24);
 
             // Start print: korte (1 byte) of lange variant
-            var startData = _p.StartVariant == ProtocolVariant.Simple
+            var startData = _p.StartVariant == StartPrintVariant.Simple
                 ? new byte[] { 0x01 }
                 : new byte[] { 0x00, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00 };
             await Step("start print", 0x01, startData, 0x02);

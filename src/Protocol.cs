@@ -66,3 +66,6 @@ internal sealed class PrinterErrorException : IOException {
         return reason;
     }
 }
+
+/// <summary>Print progress: percent, a text key and its format arguments.</summary>
+internal sealed record PrintProgress(int Percent, string Key, object[]? Args);

@@ -316,3 +316,13 @@ internal static class UpdateClient
         return name;
     }
 }
+
+/// <summary>One parsed reply of the update script; Url is the absolute download link.</summary>
+internal sealed record UpdateReply(UpdateReplyKind Kind, UpdateIcon Icon, string Text, string? Url);
+
+/// <summary>An update failure whose message is already in the user's language.</summary>
+internal sealed class UpdateException : Exception
+{
+    public UpdateException(string message) : base(message) { }
+    public UpdateException(string message, Exception inner) : base(message, inner) { }
+}
