@@ -46,6 +46,31 @@ internal sealed partial class LabelCanvas : Control
 
     public bool IsMulti => _extra.Count > 0;
 
+    public LabelCanvas()
+    {
+        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint
+                 | ControlStyles.ResizeRedraw | ControlStyles.Selectable, true);
+        TabStop = true;
+        _blink = new System.Windows.Forms.Timer { Interval = 530 };
+        _blink.Tick += (_, _) => { _caretOn = !_caretOn; Invalidate(); };
+        _hs.Scroll += (_, _) => OnScrollBar();
+        _vs.Scroll += (_, _) => OnScrollBar();
+        Controls.Add(_hs);
+        Controls.Add(_vs);
+    }
+
+    /// <summary>Selects the given elements; the last becomes the primary.</summary>
+    public void SetSelection(IEnumerable<LabelElement> elements)
+    {
+        var list = elements.Distinct().ToList();
+        EndEdit(commit: true);
+        _extra.Clear();
+        _selected = list.Count > 0 ? list[^1] : null;
+        _extra.AddRange(list.Take(Math.Max(0, list.Count - 1)));
+        Invalidate();
+        SelectionChanged?.Invoke();
+    }
+
     /// <summary>Ctrl+click: add the element to, or remove it from, the selection.</summary>
     private void ToggleInSelection(LabelElement hit)
     {
@@ -116,7 +141,7 @@ internal sealed partial class LabelCanvas : Control
     public event Action<List<string>>? ErrorsChanged;
 
     public bool SnapToGrid { get; set; }
-    public double GridMm { get; set; }
+    public double GridMm { get; set; } = 0.5;
     public bool ShowGuides { get; set; } = true;
     public bool ShowCenterH { get; set; }
     public bool ShowCenterV { get; set; }

@@ -148,6 +148,9 @@ internal sealed class LayerList : Control
         Invalidate();
     }
 
+    /// <summary>The system DPI: Mono's Control has no DeviceDpi.</summary>
+    private new int DeviceDpi { get { using var g = CreateGraphics(); return (int)Math.Round(g.DpiX); } }
+
     // Height of the drop-position bar, scaled with the control's DPI.
     private int BarHeight => Math.Max(5, (int)Math.Round(6 * DeviceDpi / 96f));
 

@@ -121,6 +121,47 @@ internal sealed partial class MainForm : Form
 
     private static void Sep(ToolStripMenuItem parent) => parent.DropDownItems.Add(new ToolStripSeparator());
 
+    /// <summary>A context-menu command: like Item, without a parent or shortcut.</summary>
+    private ToolStripMenuItem Cmd(string key, Action onClick, Func<int, Image?>? icon)
+    {
+        var item = new ToolStripMenuItem();
+        Bind(item, key);
+        if (icon != null) SetIcon(item, icon, 16);
+        item.Click += (_, _) => onClick();
+        return item;
+    }
+
+    private ToolStripMenuItem Submenu(string key, Func<int, Image?>? icon, params ToolStripMenuItem[] items)
+    {
+        var m = Cmd(key, () => { }, icon);
+        m.DropDownItems.AddRange(items);
+        return m;
+    }
+
+    /// <summary>View > Tabs: shows the tab where it lives and selects it.</summary>
+    private void BringTabToFront(TabPage page)
+    {
+        switch (KeyOf(page))
+        {
+            case "props": _s.ShowTabProperties = true; break;
+            case "layers": _s.ShowTabLayers = true; break;
+            case "printer": _s.ShowTabPrinter = true; break;
+            case "templates": _s.ShowTabTemplates = true; break;
+            default: _s.ShowLog = true; break;
+        }
+        ApplyTabs();
+        UpdateUi();
+        SelectAndHighlightTab(page);
+    }
+
+    private void EditSelectedText() => _canvas.BeginEditSelected();
+
+    private Task SendHeartbeat() => Guard(() => RequirePrinter().HeartbeatAsync(), "act.connect");
+
+    private void ShowAbout() =>
+        MessageBox.Show(this, $"{Loc.T("app.title")} {AppInfo.VersionNumber}\n{Docs.WebsiteHost}",
+            string.Format(Loc.T("help.about"), Loc.T("app.title")), MessageBoxButtons.OK, MessageBoxIcon.Information);
+
     private void BuildMenu()
     {
         var windowMenu = TopMenu("menu.file");
@@ -134,7 +175,7 @@ internal sealed partial class MainForm : Form
         Item(windowMenu, "menu.save", () => Save(), Keys.Control | Keys.S, G("\uE74E"));
         Item(windowMenu, "menu.saveAs", () => SaveAs(), Keys.Control | Keys.Shift | Keys.S, G("\uE792"));
         Sep(windowMenu);
-        _miPrint = Item(windowMenu, "btn.print", () => PrintLabel(), Keys.Control | Keys.P, G("\uE749"));
+        _miPrint = Item(windowMenu, "btn.print", () => _ = Guard(() => PrintAsync(false), "act.print", _s.Protocol!.AllowParallelPrint), Keys.Control | Keys.P, G("\uE749"));
         Item(windowMenu, "menu.preview", ShowPreview, icon: G("\uE8FF"));
         Sep(windowMenu);
         Item(windowMenu, "menu.settings", () => ShowSettings(), Keys.Control | Keys.Oemcomma, G("\uE713"));
@@ -181,10 +222,12 @@ internal sealed partial class MainForm : Form
         _needsSelection.Add(Item(app, "menu.flipV", () => FlipSelected(false), Keys.Control | Keys.Shift | Keys.M, G("\uE8AB", 90)));
 
         var menu = TopMenu("menu.view");
-        _miGuides = Item(menu, "menu.guides", () => _canvas.ShowGuides = _miGuides.Checked, icon: G("\uE7B3"));
-        _miCenterH = Item(menu, "menu.guideH", () => _canvas.ShowHGuide = _miCenterH.Checked);
-        _miCenterV = Item(menu, "menu.guideV", () => _canvas.ShowVGuide = _miCenterV.Checked);
-        _miSnap = Item(menu, "menu.snap", () => _canvas.Snap = _miSnap.Checked);
+        _miGuides = Item(menu, "menu.guides", () => _canvas.ShowGuides = _s.ShowGuides = _miGuides!.Checked, icon: G("\uE7B3"));
+        _miCenterH = Item(menu, "menu.guideH", () => _canvas.ShowCenterH = _s.ShowCenterH = _miCenterH!.Checked);
+        _miCenterV = Item(menu, "menu.guideV", () => _canvas.ShowCenterV = _s.ShowCenterV = _miCenterV!.Checked);
+        _miSnap = Item(menu, "menu.snap", () => _canvas.SnapToGrid = _s.SnapToGrid = _miSnap!.Checked);
+        // The check is the setting: a click toggles it before the handler above reads it.
+        foreach (var mi in new[] { _miGuides, _miCenterH, _miCenterV, _miSnap }) { mi.CheckOnClick = true; mi.Click += (_, _) => _canvas.Invalidate(); }
         Sep(menu);
         Item(menu, "menu.zoomIn", () => _canvas.ZoomBy(1.25), Keys.Control | Keys.Oemplus, G("\uE8A3"));
         // 0.8 is the reciprocal of 1.25, so one zoom out exactly undoes one zoom in.
@@ -195,32 +238,32 @@ internal sealed partial class MainForm : Form
         Bind(miTabs, "menu.tabs");
         SetIcon(miTabs, G("\uE81E"), 16);
         menu.DropDownItems.Add(miTabs);
-        _miTabProps = Item(miTabs, "tab.properties", () => BringTabToFront(_tabProps), icon: G("\uE70F"));
-        _miTabLayers = Item(miTabs, "tab.layers", () => BringTabToFront(_tabLayers), icon: G("\uE81E"));
-        _miTabPrinter = Item(miTabs, "tab.printer", () => BringTabToFront(_tabPrinter), icon: G("\uE749"));
-        _miTabTemplates = Item(miTabs, "tab.templates", () => BringTabToFront(_tabTemplates), icon: G("\uE8E5"));
-        _miLog = Item(miTabs, "tab.log", () => BringTabToFront(_tabLog), icon: G("\uE756"));
+        _miTabProps = Item(miTabs, "tab.properties", () => BringTabToFront(_tpProps), icon: G("\uE70F"));
+        _miTabLayers = Item(miTabs, "tab.layers", () => BringTabToFront(_tpLayers), icon: G("\uE81E"));
+        _miTabPrinter = Item(miTabs, "tab.printer", () => BringTabToFront(_tpPrinter), icon: G("\uE749"));
+        _miTabTemplates = Item(miTabs, "tab.templates", () => BringTabToFront(_tpTemplates), icon: G("\uE8E5"));
+        _miLog = Item(miTabs, "tab.log", () => BringTabToFront(_tpLog), icon: G("\uE756"));
         Sep(miTabs);
         Item(miTabs, "menu.tabsReset", ResetTabs);
 
         var printer = TopMenu("menu.printer");
-        _miConnect = Item(printer, "btn.connect", () => ConnectToggle(), icon: G("\uE702"));
-        _miSearch = Item(printer, "btn.search", () => SearchNow(), icon: G("\uE721"));
+        _miConnect = Item(printer, "btn.connect", () => _ = Guard(ToggleConnectAsync, "act.connect"), icon: G("\uE702"));
+        _miSearch = Item(printer, "btn.search", () => _ = Guard(ScanAsync, "act.search"), icon: G("\uE721"));
         Sep(printer);
         // The returned task is discarded on purpose, so the click handler returns at once while
         // the printer operation runs.
-        _miRollRead = Item(printer, "menu.rollRead", () => _ = ReadRollCore(), icon: G("\uE72C"));
+        _miRollRead = Item(printer, "menu.rollRead", () => _ = Guard(() => RefreshRollCoreAsync(false), "act.roll"), icon: G("\uE72C"));
         _miRollSize = Item(printer, "menu.rollSize", ChangeRollSize);
         Item(printer, "menu.rollManage", ManageRolls);
         Sep(printer);
-        _miInfo = Item(printer, "menu.info", () => _ = QueryInfo(), icon: G("\uE946"));
+        _miInfo = Item(printer, "menu.info", () => _ = RefreshDeviceInfoAsync(), icon: G("\uE946"));
         _advancedSep = new ToolStripSeparator();
         // The separator is kept in a field so ApplyAdvancedMenu can show or hide it together with
         // the advanced entries below it.
         printer.DropDownItems.Add(_advancedSep);   // advanced entries below follow the setting
-        _miDry = Item(printer, "menu.dryPrint", () => _ = DryPrint());
+        _miDry = Item(printer, "menu.dryPrint", () => _ = Guard(() => PrintAsync(true), "act.print"));
         _miHeartbeat = Item(printer, "menu.heartbeat", () => _ = SendHeartbeat());
-        _miRaw = Item(printer, "menu.raw", () => _ = RawCommand());
+        _miRaw = Item(printer, "menu.raw", () => _ = SendRawAsync());
         ApplyAdvancedMenu();
 
         var help = TopMenu("menu.help");
@@ -233,7 +276,7 @@ internal sealed partial class MainForm : Form
         miWebsite.Click += (_, _) => Docs.OpenWebsite();
         help.DropDownItems.Add(miWebsite);
         Sep(help);
-        Item(help, "menu.updates", () => ShowUpdater(), icon: G("\uE72C"));
+        Item(help, "menu.updates", () => ShowUpdateWindow(), icon: G("\uE72C"));
         Sep(help);
         var miAbout = new ToolStripMenuItem();
         // The About text embeds the localized app title, so both strings are looked up again on

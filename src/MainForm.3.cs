@@ -231,6 +231,7 @@ internal sealed partial class MainForm : Form
         Label lblShut = new() { AutoSize = true, Margin = new Padding(0, 2, 0, 2) };
         Bind(lblShut, "dev.shutdown");
         _cbShutdown.Margin = new Padding(0, 0, 0, 6);
+        _cbShutdown.Items.AddRange(EngineConst.ShutdownModes.Cast<object>().ToArray());
         _relabel.Add(() =>
         {
             // The captions are only rewritten when exactly four items are present. Item i takes
@@ -260,6 +261,43 @@ internal sealed partial class MainForm : Form
         RelayoutDevValues();
         _tpPrinter.Controls.Add(flow);
     }
+
+    /// <summary>The variables a text or barcode may hold, under the content box.</summary>
+    private void LayoutVariablesLine() => _lblVars.Text = Loc.T("lbl.vars") + " {date}  {time}  {datetime}";
+
+    /// <summary>The hint and warning lines wrap at the panel's width.</summary>
+    private void RelayoutContentPanel()
+    {
+        var max = new Size(Math.Max(50, _contentPanel.ClientSize.Width - _contentPanel.Padding.Horizontal), 0);
+        _lblVars.MaximumSize = max;
+        _lblWarn.MaximumSize = max;
+    }
+
+    private void LayoutRollValues() => LayoutValueTable(_rollTable, "roll.f.");
+
+    private void RelayoutDevValues() => LayoutValueTable(_devTable, "dev.");
+
+    /// <summary>
+    /// Gives a detail table's name cells their texts, and its values the width the page leaves
+    /// beside the name column.
+    /// </summary>
+    private void LayoutValueTable(TableLayoutPanel? table, string keyPrefix)
+    {
+        foreach ((Label name, string key) in _devNames)
+            if (key.StartsWith(keyPrefix, StringComparison.Ordinal)) name.Text = Loc.T(key);
+        if (table?.Parent is not { } page) return;
+        int w = Math.Max(80, page.ClientSize.Width - page.Padding.Horizontal - (int)table.ColumnStyles[0].Width
+                             - SystemInformation.VerticalScrollBarWidth);
+        foreach (Control c in table.Controls)
+        {
+            if (table.GetColumn(c) != 1) continue;
+            c.MaximumSize = new Size(w, 0);
+            if (c is RollTextCell) c.Width = w;
+        }
+    }
+
+    /// <summary>The log tab's close button: the log goes, its panel height kept for next time.</summary>
+    private void ShowLogPanel() => SetLogVisible(false);
 
     private void AlignPrinterTables()
     {

@@ -231,6 +231,9 @@ internal sealed partial class MainForm : Form
         {
             (_doc.WidthMm, _doc.HeightMm) = (_doc.HeightMm, _doc.WidthMm);
         }
+        // Sticking out of the (swapped) label, with the tolerance of the roll check.
+        bool ExceedsWidth(LabelElement e) => e.X < -0.01 || e.X + e.Width > _doc.WidthMm + 0.01;
+        bool ExceedsHeight(LabelElement e) => e.Y < -0.01 || e.Y + e.Height > _doc.HeightMm + 0.01;
         // The sides are swapped first because the outside check and the centring below measure
         // against the new width and height. Cancel swaps them back together with the orientation.
         Swap();
@@ -251,7 +254,7 @@ internal sealed partial class MainForm : Form
             // Yes centres only the elements that fall outside. No keeps them where they are.
             // Either way the choice applies to this change only, and `_s.OrientationOutside` stays
             // unchanged.
-            mode = r == DialogResult.Yes ? OrientationOutsideMode.Center : OrientationOutsideMode.LeaveUnchanged;
+            mode = r == DialogResult.Yes ? OrientationOutsideMode.Center : OrientationOutsideMode.Keep;
         }
         if (mode == OrientationOutsideMode.Center)
         {
@@ -316,7 +319,7 @@ internal sealed partial class MainForm : Form
         if (_printer is not { } p) return;
         try
         {
-            var info = await p.QueryInfoAsync(highPower: false);
+            var info = await p.QueryInfoAsync(quiet: false);
             if (ReferenceEquals(p, _printer)) _devInfo = info;
         }
         catch (Exception ex) { DebugLog.Info("INFO", "Reading device info failed: " + ex.Message); }

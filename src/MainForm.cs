@@ -161,6 +161,11 @@ internal sealed partial class MainForm : Form
 	TableLayoutPanel? _rollTable, _devTable;
 	string? _dropArea;
 	const int MaxRecent = 10;
+	/// <summary>The tab keys, in their default order.</summary>
+	static readonly string[] TabKeys = { "props", "layers", "printer", "templates", "log" };
+
+	/// <summary>The system DPI: Mono's Control has no DeviceDpi.</summary>
+	new int DeviceDpi { get { using var g = CreateGraphics(); return (int)Math.Round(g.DpiX); } }
 
 	public MainForm(string? openPath = null)
 	{
@@ -240,6 +245,21 @@ internal sealed partial class MainForm : Form
 				SetStatus(Loc.T("status.waitingPrinter", LastPrinterName()));
 		};
 		ApplyLanguage();
+	}
+
+	void OnFormClosing(object? sender, FormClosingEventArgs e)
+	{
+		if (!ConfirmDiscard()) { e.Cancel = true; return; }
+		_closing = true;
+		_watcher.Stop();
+		foreach (var t in new[] { _rollTimer, _hlTimer, _clearTimer, _contentTimer }) t.Stop();
+		Disconnect(Loc.T("status.disconnected"));
+		// Panel sizes are kept at 96 DPI, as OnLoad reads them.
+		float f = DeviceDpi / 96f;
+		_s.RightPanelWidth = (int)Math.Round(_rightPanel.Width / f);
+		_s.LeftPanelWidth = (int)Math.Round(_leftPanel.Width / f);
+		_s.LogHeight = (int)Math.Round(_logPanel.Height / f);
+		_s.Save();
 	}
 
 	protected override void OnLoad(EventArgs e)

@@ -28,3 +28,13 @@ internal static class Program
         Application.Run(new MainForm(args.FirstOrDefault(a => !a.StartsWith("--") && File.Exists(a))));
     }
 }
+
+/// <summary>Start-up settings that the .NET 6+ WinForms generator would emit; net48 lacks it.</summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
