@@ -28,18 +28,23 @@ internal static class RollCatalog
     public static string UserFile => Path.Combine(AppInfo.DataDir, "rolls.json");
 
     /// <summary>Loads the bundled catalogue, the user's rolls.json over it, then the legacy rolls from settings.</summary>
-    public static void Load(Dictionary<string, RollSize>? knownRolls)
+    public static void Load(Dictionary<string, RollSize>? knownRolls) => Load(knownRolls, Bundled());
+
+    private static string Bundled()
+    {
+        using var s = typeof(RollCatalog).Assembly.GetManifestResourceStream(Resource);
+        if (s == null) return "{}";
+        using var r = new StreamReader(s);
+        return r.ReadToEnd();
+    }
+
+    /// <summary>As Load, with the bundled catalogue given (tests hand in their own).</summary>
+    internal static void Load(Dictionary<string, RollSize>? knownRolls, string bundledJson)
     {
         lock (Gate)
         {
             _bundled = new(StringComparer.Ordinal);
-            try
-            {
-                using var s = typeof(RollCatalog).Assembly.GetManifestResourceStream(Resource);
-                if (s != null)
-                    using (var r = new StreamReader(s))
-                        Fill(_bundled, r.ReadToEnd());
-            }
+            try { Fill(_bundled, bundledJson); }
             catch (Exception ex) { DebugLog.Info("ROLLS", "Bundled catalogue not readable: " + ex.Message); }
 
             _user = new(StringComparer.Ordinal);

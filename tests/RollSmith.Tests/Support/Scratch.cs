@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace RollSmith.Tests;
@@ -13,7 +14,14 @@ internal static class Scratch
         Directory.CreateDirectory(Dir);
         // Mono reads the user's data folder from XDG_CONFIG_HOME on every call.
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Dir);
+        // Mono keeps the per-user registry under $HOME/.mono/registry and reads HOME only once, at
+        // start-up, so its store is pointed at the scratch folder directly, before any key opens.
+        RegistryStore?.SetValue(null, Path.Combine(Dir, "registry"));
         Loc.Load();
         Loc.SetLanguage("en");
     }
+
+    /// <summary>Mono's per-user registry folder; null off Mono, where nothing redirects HKCU.</summary>
+    internal static readonly FieldInfo? RegistryStore = typeof(Microsoft.Win32.Registry).Assembly
+        .GetType("Microsoft.Win32.KeyHandler")?.GetField("user_store", BindingFlags.Static | BindingFlags.NonPublic);
 }
