@@ -158,7 +158,7 @@ internal sealed class RollTextCell : Control
     private string FirstLine => _full.Replace("\r", "").Split('\n')[0];
     private bool MultiLine => _full.Contains('\n');
     private int TextWidth(string s) =>
-        TextRenderer.MeasureText(s, Font, new Size(int.MaxValue, 0), TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix).Width;
+        TextRenderer.MeasureText(s, Font, new Size(int.MaxValue, 0), TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix).Width;
 
     public override Size GetPreferredSize(Size proposedSize)
     {
@@ -179,12 +179,16 @@ internal sealed class RollTextCell : Control
             _text.SetBounds(0, 0, avail, h);
             return;
         }
-        bool fits = !MultiLine && TextWidth(_full) <= avail;
+        string shown = TextFit.Ellipsize(FirstLine, Font, avail, out bool cut);
+        bool fits = !cut && !MultiLine;
         _more.Visible = !fits;
         int linkW = fits ? 0 : _more.PreferredWidth + 6;
-        _text.Text = fits ? _full : TextFit.Ellipsize(FirstLine, Font, Math.Max(10, avail - linkW), out _);
-        _text.SetBounds(0, 0, Math.Max(0, avail - linkW), h);
-        _more.Location = new Point(avail - _more.PreferredWidth, 0);
+        // With the link beside it, the text has less room and is shortened again.
+        _text.Text = fits ? shown : TextFit.Ellipsize(FirstLine, Font, Math.Max(10, avail - linkW), out _);
+        // The link follows the shortened text rather than the far edge.
+        int textW = Math.Min(TextWidth(_text.Text), Math.Max(0, avail - linkW));
+        _text.SetBounds(0, 0, textW, h);
+        _more.Location = new Point(textW + 6, 0);
     }
 
     protected override void OnFontChanged(EventArgs e)

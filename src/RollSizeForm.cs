@@ -40,7 +40,7 @@ internal sealed class RollSizeForm : Form
     }
 
     private static NumericUpDown Number() =>
-        new() { DecimalPlaces = 1, Minimum = 0, Maximum = 1000, Increment = 1, Width = 90, TextAlign = HorizontalAlignment.Right };
+        new() { DecimalPlaces = 1, Minimum = 0, Maximum = 1000, Increment = 1, Width = 90 };
 
     private static decimal Clamp(double mm) => (decimal)Math.Clamp(Math.Round(mm, 1), 0, 1000);
 

@@ -54,6 +54,8 @@ internal sealed class UpdateForm : Form
         row.Controls.Add(_download);
         row.Controls.Add(_check);
         Controls.Add(row);
+        // Focus on Close, not in the changelog, which would select all of its text.
+        ActiveControl = (Control)AcceptButton;
 
         Load += async (_, _) =>
         {

@@ -1,0 +1,72 @@
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RollSmith.Tests;
+
+/// <summary>The dialogs and small controls; forms are shown non-modally and "OK" is clicked in code.</summary>
+[Collection("WinForms")]
+public class DialogTests
+{
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    [Fact]
+    public void SettingsDialogReturnsAnEditedCopyAndLeavesTheGivenSettingsAlone()
+    {
+        var live = new AppSettings { AutoConnect = true, LogKeepCount = 20 };
+        using var f = new SettingsForm(live, 1, null);
+        f.Show();
+        All(f).OfType<CheckBox>().Single(c => c.Text == Loc.T("chk.autoConnect")).Checked = false;
+        f.Result.Protocol!.RowDelayMs = live.Protocol!.RowDelayMs + 5;
+        f.AcceptButton.PerformClick();
+
+        Assert.Equal(DialogResult.OK, f.DialogResult);
+        Assert.False(f.Result.AutoConnect);
+        Assert.True(live.AutoConnect);
+        Assert.NotEqual(live.Protocol.RowDelayMs, f.Result.Protocol.RowDelayMs);
+        Assert.Equal(1, All(f).OfType<TabControl>().Single().SelectedIndex);
+    }
+
+    [Fact]
+    public void RollSizeDialogRefusesAZeroWidth()
+    {
+        using var f = new RollSizeForm("Roll", new RollSize { WidthMm = 0, HeightMm = 30, Name = "Shelf" }, allowCancel: false);
+        f.Show();
+        f.AcceptButton.PerformClick();
+        Assert.NotEqual(DialogResult.OK, f.DialogResult);
+        Assert.DoesNotContain(All(f).OfType<Button>(), b => b.Text == Loc.T("dlg.cancel"));
+
+        All(f).OfType<NumericUpDown>().First().Value = 50;
+        f.AcceptButton.PerformClick();
+        Assert.Equal(DialogResult.OK, f.DialogResult);
+        Assert.Equal((50.0, 30.0, "Shelf"), (f.Result.WidthMm, f.Result.HeightMm, f.Result.Name));
+    }
+
+    [Fact]
+    public void RollTextCellOffersMoreOnlyWhenTheTextIsCut()
+    {
+        using var f = new Form();
+        var cell = new RollTextCell { MaximumSize = new Size(120, 0), Width = 120 };
+        f.Controls.Add(cell);
+        f.Show();
+        var more = cell.Controls.OfType<LinkLabel>().Single();
+
+        cell.SetText("Shelf labels", "more");
+        Assert.False(more.Visible);
+        const string longText = "Shelf labels for the storage room in the basement, second row";
+        cell.SetText(longText, "more");
+        Assert.True(more.Visible);
+        Assert.NotEqual(longText, cell.Controls.OfType<Label>().Single(l => l is not LinkLabel).Text);
+    }
+
+    [Fact]
+    public void UpdateWindowShowsTheCheckErrorInTheWindow()
+    {
+        // No update address is configured in the test host, so the check fails at once.
+        using var f = new UpdateForm(new AppSettings(), null);
+        f.Show();
+        Application.DoEvents();
+        Assert.Contains(All(f).OfType<Label>(), l => l.Text == Loc.T("upd.err.notConfigured"));
+    }
+}
