@@ -113,6 +113,38 @@ internal static class Icons
         }
     });
 
+    /// <summary>
+    /// Layer-list thumbnail: the element alone, drawn by the label renderer on white and centred
+    /// in a px square; null when it cannot be drawn.
+    /// </summary>
+    public static Bitmap? ForElement(LabelElement el, int px)
+    {
+        if (px <= 0) return null;
+        var copy = el.CloneElement();
+        copy.X = 0;
+        copy.Y = 0;
+        double w = Math.Max(0.1, el.Width), h = Math.Max(0.1, el.Height), dpm = px / Math.Max(w, h);
+        var doc = new LabelDocument { WidthMm = w, HeightMm = h, Elements = { copy } };
+        int bw = Math.Max(1, (int)Math.Round(w * dpm)), bh = Math.Max(1, (int)Math.Round(h * dpm));
+        var bmp = new Bitmap(px, px);
+        try
+        {
+            using var g = Graphics.FromImage(bmp);
+            g.TranslateTransform((px - bw) / 2, (px - bh) / 2);
+            g.FillRectangle(Brushes.White, 0, 0, bw, bh);
+            g.SetClip(new Rectangle(0, 0, bw, bh));
+            // Errors (unknown variables, bad codes) belong to the canvas, not to the thumbnail.
+            LabelRenderer.DrawElements(g, doc, dpm, new List<string>(), imageCache: null);
+            return bmp;
+        }
+        catch (Exception ex)
+        {
+            DebugLog.Info("ICONS", "Thumbnail failed: " + ex.Message);
+            bmp.Dispose();
+            return null;
+        }
+    }
+
     private static Bitmap? Draw(int px, Action<Graphics, float> paint)
     {
         if (px <= 0) return null;

@@ -69,4 +69,19 @@ public class DialogTests
         Application.DoEvents();
         Assert.Contains(All(f).OfType<Label>(), l => l.Text == Loc.T("upd.err.notConfigured"));
     }
+
+    [Fact]
+    public void LayerThumbnailDrawsInkForAText()
+    {
+        using var icon = Icons.ForElement(new TextElement { Text = "AB", Width = 20, Height = 8 }, 24);
+        Assert.NotNull(icon);
+        bool ink = false;
+        for (int y = 0; y < icon!.Height && !ink; y++)
+            for (int x = 0; x < icon.Width && !ink; x++)
+            {
+                var c = icon.GetPixel(x, y);
+                ink = c.A > 0 && c.GetBrightness() < 0.5f;
+            }
+        Assert.True(ink);
+    }
 }
