@@ -1,4 +1,4 @@
-// Stand-in for a Niimbot D110 printer behind the Windows Runtime Bluetooth API; it is not part of that API.
+// Stand-in for the Windows Runtime API and a Niimbot printer: the simulated D110 that the API types talk to.
 using System;
 using System.Collections.Generic;
 using System.Text;
