@@ -104,10 +104,10 @@ internal sealed class D110
                 break;
             case 0xF3: Send(0xF4, 1); break;
             case 0x27: _autoOff = arg; Send(0x37, 1); break;
-            // Sounds: [1, item, state] sets, [2, item, 1] gets; the answer ends with the state.
+            // Sounds: [1, item, state] sets and answers 1 (changed); [2, item, 1] gets the state.
             case 0x58 when d.Length >= 3 && d[1] is 1 or 2:
                 if (arg == 1) _sounds[d[1]] = d[2];
-                Send(0x68, arg, d[1], _sounds[d[1]]);
+                Send(0x68, arg, d[1], arg == 1 ? (byte)1 : _sounds[d[1]]);
                 break;
         }
     }

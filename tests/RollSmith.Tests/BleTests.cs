@@ -44,7 +44,7 @@ public class BleTests
 
         Assert.True(await p.SetAutoShutdownAsync(45));
         Assert.Equal(45, (await p.QueryInfoAsync()).ShutdownMinutes);
-        await p.SetSoundAsync(2, false);
+        Assert.True(await p.SetSoundAsync(2, false));
         Assert.False(await p.GetSoundAsync(2));
         Assert.True(await p.SetSoundAsync(2, true));
         Assert.True(await p.GetSoundAsync(2));
