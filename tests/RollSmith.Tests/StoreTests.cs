@@ -67,4 +67,37 @@ public class StoreTests
         Assert.True(FileAssoc.Unregister());
         Assert.False(FileAssoc.IsRegistered());
     }
+
+    [Fact]
+    public void TemplateSavesListsRenamesAndLoadsBack()
+    {
+        var doc = LabelDocument.CreateDefault();
+        doc.WidthMm = 62;
+        TemplateLibrary.Save("shelf", doc);
+        TemplateLibrary.Save("taken", LabelDocument.CreateDefault());
+        var entry = Assert.Single(TemplateLibrary.Own(), e => e.Name == "shelf");
+        Assert.True(TemplateLibrary.Exists("shelf"));
+
+        var refused = Assert.ThrowsAny<Exception>(() => TemplateLibrary.Rename(entry, "taken"));
+        Assert.Equal(Loc.T("tpl.nameInUse", "taken"), refused.Message);
+        entry.Path = TemplateLibrary.Rename(entry, "shelf 2");
+        Assert.Equal(new[] { "shelf 2", "taken" }, TemplateLibrary.Own().Select(e => e.Name));
+        Assert.Equal(doc.ToJson(), TemplateLibrary.Load(entry).ToJson());
+        Directory.Delete(TemplateLibrary.Dir, true);
+    }
+
+    [Fact]
+    public void CablePageIsBuiltAtTheCurrentSize()
+    {
+        var current = LabelDocument.CreateDefault();
+        current.WidthMm = 50; current.HeightMm = 30;
+        var entry = Assert.Single(TemplateLibrary.BuiltIns());
+        var doc = TemplateLibrary.BuildBuiltIn(entry.BuiltInId!, current);
+        Assert.Equal((50.0, 30.0), (doc.WidthMm, doc.HeightMm));
+        var texts = doc.Elements.Cast<TextElement>().OrderBy(t => t.X).ToList();
+        Assert.Equal(2, texts.Count);
+        Assert.All(texts, t => Assert.Equal(Loc.T("tpl.cable.text"), t.Text));
+        Assert.Equal(new[] { 0, 180 }, texts.Select(t => t.Orientation).OrderBy(o => o));
+        Assert.True(texts[0].X + texts[0].Width <= 25 && texts[1].X >= 25);
+    }
 }

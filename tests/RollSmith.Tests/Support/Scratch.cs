@@ -1,6 +1,10 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
+// Under Mono a test on another thread can start while the module initializer below still runs
+// (and before the data folder is redirected); tests therefore run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RollSmith.Tests;
 
 /// <summary>Points the program's data folder at a scratch folder before any test runs.</summary>
