@@ -1,3 +1,5 @@
+using System.Drawing.Drawing2D;
+
 namespace RollSmith;
 
 /// <summary>One item of the template library: an own template file or a built-in page.</summary>
@@ -17,6 +19,7 @@ internal sealed class TemplateEntry
 internal static class TemplateLibrary
 {
     private const string Ext = ".rslbl";
+    private const double ThumbDotsPerMm = 8;
 
     public static string Dir => Path.Combine(AppInfo.DataDir, "templates");
 
@@ -80,5 +83,31 @@ internal static class TemplateLibrary
             });
         }
         return doc;
+    }
+
+    /// <summary>The design drawn by the label renderer, fitted into width × height with a frame.</summary>
+    public static Bitmap Thumbnail(LabelDocument doc, int width, int height)
+    {
+        // Drawn at printer resolution, then scaled down smoothly: text and codes drawn at a few
+        // dots per mm come out badly.
+        int w = Math.Max(1, (int)Math.Round(doc.WidthMm * ThumbDotsPerMm));
+        int h = Math.Max(1, (int)Math.Round(doc.HeightMm * ThumbDotsPerMm));
+        using var full = new Bitmap(w, h);
+        using (var g = Graphics.FromImage(full))
+        {
+            g.Clear(Color.White);
+            LabelRenderer.DrawElements(g, doc, ThumbDotsPerMm, new List<string>(), imageCache: null);
+        }
+        double k = Math.Min((width - 2.0) / w, (height - 2.0) / h);
+        var r = new Rectangle(0, 0, Math.Max(1, (int)(w * k)), Math.Max(1, (int)(h * k)));
+        r.Offset((width - r.Width) / 2, (height - r.Height) / 2);
+        var thumb = new Bitmap(width, height);
+        using (var g = Graphics.FromImage(thumb))
+        {
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            g.DrawImage(full, r);
+            g.DrawRectangle(Pens.Silver, r.X, r.Y, r.Width - 1, r.Height - 1);
+        }
+        return thumb;
     }
 }

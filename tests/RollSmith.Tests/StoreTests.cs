@@ -99,5 +99,9 @@ public class StoreTests
         Assert.All(texts, t => Assert.Equal(Loc.T("tpl.cable.text"), t.Text));
         Assert.Equal(new[] { 0, 180 }, texts.Select(t => t.Orientation).OrderBy(o => o));
         Assert.True(texts[0].X + texts[0].Width <= 25 && texts[1].X >= 25);
+        // The list thumbnail shows the drawn design: ink on both halves.
+        using var thumb = TemplateLibrary.Thumbnail(doc, 96, 64);
+        bool Ink(int x0, int x1) => Enumerable.Range(x0, x1 - x0).Any(x => Enumerable.Range(12, 40).Any(y => thumb.GetPixel(x, y).GetBrightness() < 0.5f));
+        Assert.True(Ink(5, 46) && Ink(50, 91));
     }
 }
