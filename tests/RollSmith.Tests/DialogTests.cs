@@ -5,7 +5,6 @@ using Xunit;
 namespace RollSmith.Tests;
 
 /// <summary>The dialogs and small controls; forms are shown non-modally and "OK" is clicked in code.</summary>
-[Collection("WinForms")]
 public class DialogTests
 {
     private static IEnumerable<Control> All(Control root) =>
@@ -61,13 +60,17 @@ public class DialogTests
     }
 
     [Fact]
-    public void UpdateWindowShowsTheCheckErrorInTheWindow()
+    public void UpdateWindowShowsAFailedDownloadInTheWindow()
     {
-        // No update address is configured in the test host, so the check fails at once.
-        using var f = new UpdateForm(new AppSettings(), null);
+        // Nothing listens on port 1, so the download fails with the connection error.
+        var reply = new UpdateReply(UpdateReplyKind.Download, UpdateIcon.Info, "Version 9", "http://127.0.0.1:1/setup.exe");
+        using var f = new UpdateForm(new AppSettings(), reply);
         f.Show();
-        Application.DoEvents();
-        Assert.Contains(All(f).OfType<Label>(), l => l.Text == Loc.T("upd.err.notConfigured"));
+        All(f).OfType<Button>().Single(b => b.Text == Loc.T("upd.win.download")).PerformClick();
+        bool Shown() => All(f).OfType<Label>().Any(l => l.Text == Loc.T("upd.err.connection"));
+        for (int i = 0; i < 500 && !Shown(); i++) { Application.DoEvents(); Thread.Sleep(20); }
+        Assert.True(Shown());
+        Assert.False(f.InstallerStarted);
     }
 
     [Fact]
