@@ -267,6 +267,8 @@ namespace RollSmith
                 using (var p = new NiimbotPrinter(t, _s.Protocol))
                 {
                     await p.PrintAsync(job, progress);
+                    // Progress<T> posts its reports: the queued last one runs first, not over the status below.
+                    await Task.Yield();
                     string capturePath = Path.Combine(AppInfo.LogDir, "dry-" + stamp + ".bin");
                     t.SaveCapture(capturePath);
                     DebugLog.Info("PRINT", "Dry print done; data stream saved: " + capturePath);
@@ -277,6 +279,7 @@ namespace RollSmith
             }
 
             await RequirePrinter().PrintAsync(job, progress);
+            await Task.Yield();   // as above: the posted progress reports first
             SetStatus(Loc.T("status.printed"));
             if (_s.ResetCopiesAfterPrint)
                 _numCopies.Value = 1;
@@ -346,6 +349,8 @@ namespace RollSmith
 
         void BuildLanguageMenu()
         {
+            // Read the lang folders again, so a language file dropped there since the start is offered.
+            Loc.Load();
             _miLang.DropDownItems.Clear();
             var auto = new ToolStripMenuItem(Loc.T("menu.languageAuto")) { Checked = string.Equals(_s.Language, "auto", StringComparison.OrdinalIgnoreCase) };
             auto.Click += (_, _) => ChangeLanguage("auto");

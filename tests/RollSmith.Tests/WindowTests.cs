@@ -1,0 +1,557 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+using static RollSmith.Tests.WindowDriver;
+
+namespace RollSmith.Tests;
+
+/// <summary>The user jobs of /work/shared/JOBS.md, run in the real main window under Xvfb (job numbers in brackets).</summary>
+public class WindowTests
+{
+    // The simulated D110's roll (stubs/WindowsRuntime/D110.cs); its size as the catalogue gives it.
+    private const string RollCode = "6972842743589";
+    private static readonly Lazy<ulong> Printer = new(() =>
+        Task.Run(() => BtDiscovery.ScanBleAsync(1)).Result.First(d => d.Name.Contains("D110")).Address);
+
+    private static string ScratchFile(string name) => Path.Combine(Scratch.Dir, name);
+
+    /// <summary>A window that knows the printer (and, unless told, its roll), for a one-click Connect.</summary>
+    private static WindowDriver Connected(Action<AppSettings>? more = null, bool knownRoll = true)
+    {
+        Directory.CreateDirectory(AppInfo.DataDir);
+        File.WriteAllText(RollCatalog.UserFile, knownRoll ? $$"""{ "{{RollCode}}": { "WidthMm": 40, "HeightMm": 12 } }""" : "{}");
+        var w = new WindowDriver(s => { s.LastAddress = Printer.Value; s.LastName = "D110"; more?.Invoke(s); });
+        w.Click("btn.connect");
+        return w;
+    }
+
+    private static bool ConnectedWithRoll(WindowDriver w) => w.Get<RollInfo?>("_roll") != null;
+
+    [Fact] // [2]
+    public void NewOpenRecentSaveAndSaveAs()
+    {
+        string path = ScratchFile("shelf.rslbl");
+        File.Delete(path);
+        using var w = new WindowDriver();
+        w.Click("menu.addRectangle");
+        w.OnDialog(f => SaveOrOpen(f, path));
+        w.Click("menu.saveAs");
+        Assert.Contains("shelf.rslbl", w.Form.Text);
+        Assert.DoesNotContain("*", w.Form.Text);
+        Assert.Contains("\"Rectangle\"", File.ReadAllText(path));
+
+        w.Click("menu.new");
+        Assert.Single(w.Doc.Elements);
+        w.OnDialog(f => SaveOrOpen(f, path));
+        w.Click("menu.open");
+        Assert.Equal(2, w.Doc.Elements.Count);
+
+        w.Click("menu.addEllipse");
+        w.Key(Keys.Control | Keys.S);
+        Assert.Contains("\"Ellipse\"", File.ReadAllText(path));
+
+        w.Click("menu.new");
+        var recent = w.Open(w.Get<ToolStripMenuItem>("_miRecent"));
+        Assert.Equal(path, recent[0].ToolTipText);
+        recent[0].PerformClick();
+        Assert.Equal(3, w.Doc.Elements.Count);
+        w.Open(w.Get<ToolStripMenuItem>("_miRecent")).Last().PerformClick();
+        Assert.Empty(w.Settings.RecentFiles!);
+    }
+
+    /// <summary>Answers Mono's file dialog: the path into the file-name box, then Save/Open.</summary>
+    private static bool SaveOrOpen(Form f, string path)
+    {
+        All(f).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        ((Button)f.AcceptButton).PerformClick();
+        return true;
+    }
+
+    [Fact] // [3]
+    public void AddsEachElementKind()
+    {
+        string png = ScratchFile("dot.png");
+        using (var bmp = new Bitmap(40, 20)) bmp.Save(png);
+        using var w = new WindowDriver();
+        foreach (var key in new[] { "menu.addText", "menu.addBarcode", "menu.addRectangle", "menu.addEllipse", "menu.addLine" })
+            w.Click(key);
+        w.OnDialog(f => SaveOrOpen(f, png));
+        w.Click("menu.addImage");
+
+        var added = w.Doc.Elements.Skip(1).ToList();
+        Assert.Equal(new[] { "kind.text", "kind.barcode", "kind.shape", "kind.shape", "kind.shape", "kind.image" }, added.Select(e => e.KindKey));
+        Assert.Equal("Rectangle Ellipse Line", string.Join(" ", added.OfType<ShapeElement>().Select(s => s.Kind)));
+        var img = (ImageElement)added.Last();
+        Assert.Equal(2.0, img.Width / img.Height, 2);
+        Assert.Same(img, w.Canvas.Selected);
+        Assert.Equal(6, w.Get<List<string>>("_undo").Count);
+    }
+
+    [Fact] // [4]
+    public void CanvasSelectsMovesResizesEditsDeletesAndUndoes()
+    {
+        using var w = new WindowDriver();
+        var text = (TextElement)w.Doc.Elements[0];
+        w.Click("menu.addRectangle");
+        var rect = w.Canvas.Selected!;
+        Mouse(w.Canvas, w.OnCanvas(-3, -3));
+        Assert.Null(w.Canvas.Selected);
+
+        double x0 = rect.X, w0 = rect.Width;
+        var c = w.OnCanvas(rect);
+        Mouse(w.Canvas, c, new Point(c.X + (int)Math.Round(2 * w.Canvas.Zoom), c.Y));
+        Assert.Same(rect, w.Canvas.Selected);
+        Assert.Equal(x0 + 2, rect.X, 3);
+        var corner = w.OnCanvas(rect.X + rect.Width, rect.Y + rect.Height);
+        Mouse(w.Canvas, corner, new Point(corner.X - (int)Math.Round(3 * w.Canvas.Zoom), corner.Y));
+        Assert.Equal(w0 - 3, rect.Width, 3);
+        w.Key(Keys.Right, w.Canvas);
+        Assert.Equal(x0 + 2.25, rect.X, 3);
+
+        Mouse(w.Canvas, w.OnCanvas(text.X + 1, text.Y + 1));
+        Assert.Same(text, w.Canvas.Selected);
+        w.Key(Keys.F2);
+        Call(w.Canvas, "OnKeyPress", new KeyPressEventArgs('!'));
+        var enter = new Message();
+        Call(w.Canvas, "ProcessCmdKey", enter, Keys.Enter);
+        Assert.Equal(Loc.T("default.text") + "!", text.Text);
+
+        w.Click("menu.addBarcode");
+        var code = (BarcodeElement)w.Canvas.Selected!;
+        Mouse(w.Canvas, w.OnCanvas(code), clicks: 2);
+        var box = w.Canvas.Controls.OfType<InlineTextBox>().Single();
+        box.Text = "12345";
+        Call(box, "ProcessCmdKey", enter, Keys.Enter);
+        Assert.Equal("12345", code.Content);
+
+        w.Key(Keys.Control | Keys.A, w.Canvas);
+        Assert.Equal(3, w.Canvas.Selection.Count);
+        w.Key(Keys.Control | Keys.D);
+        Assert.Equal(6, w.Doc.Elements.Count);
+        w.Key(Keys.Delete, w.Canvas);
+        Assert.Equal(3, w.Doc.Elements.Count);
+        w.Key(Keys.Control | Keys.Z);
+        Assert.Equal(6, w.Doc.Elements.Count);
+        w.Key(Keys.Control | Keys.Y);
+        Assert.Equal(3, w.Doc.Elements.Count);
+    }
+
+    [Fact] // [5]
+    public void ArrangesLayerOrderRotationFlipAndCentre()
+    {
+        using var w = new WindowDriver();
+        w.Click("menu.addEllipse");
+        var e = w.Canvas.Selected!;
+        w.Click("menu.toBack");
+        Assert.Same(e, w.Doc.Elements[0]);
+        w.Get<ToolStrip>("_layerTool").Items.Cast<ToolStripItem>().Single(b => b.Text == Loc.T("tip.layerUp")).PerformClick();
+        Assert.Same(e, w.Doc.Elements[1]);
+        Mouse(w.Canvas, w.OnCanvas(e), button: MouseButtons.Right);
+        var ctx = w.Get<ContextMenuStrip>("_ctx");
+        Assert.True(ctx.Visible);
+        Assert.False(w.Get<ToolStripMenuItem>("_ctxTop").Enabled);
+        w.Get<ToolStripMenuItem>("_ctxBottom").PerformClick();
+        ctx.Close();
+        Assert.Same(e, w.Doc.Elements[0]);
+
+        w.Click("menu.rotateCw");
+        w.Key(Keys.Control | Keys.Shift | Keys.T);
+        Assert.Equal(270, e.Orientation);
+        w.Click("menu.flipH");
+        w.Click("menu.flipV");
+        Assert.True(e.FlipH && e.FlipV);
+        for (int i = 0; i < 3; i++) { w.Key(Keys.Shift | Keys.Left, w.Canvas); w.Key(Keys.Shift | Keys.Up, w.Canvas); }
+        w.Click("menu.centerH");
+        w.Key(Keys.Control | Keys.Shift | Keys.V);
+        Assert.Equal((w.Doc.WidthMm - e.Width) / 2, e.X, 3);
+        Assert.Equal((w.Doc.HeightMm - e.Height) / 2, e.Y, 3);
+    }
+
+    [Fact] // [6]
+    public void PropertiesGridAndContentBoxEditTheElementAndTheLabel()
+    {
+        using var w = new WindowDriver(s => s.OrientationOutside = OrientationOutsideMode.Ask);
+        w.Click("menu.addBarcode");
+        var code = (BarcodeElement)w.Canvas.Selected!;
+        var grid = w.Get<PropertyGrid>("_grid");
+        Assert.Same(code, LocWrapper.Unwrap(grid.SelectedObject));
+        Assert.Equal(Loc.T("p.BarcodeKind"), GridItem(grid, "Kind").Label);
+
+        ChangeInGrid(grid, "Kind", BarcodeKind.Ean13);
+        Assert.Equal(LabelRenderer.SampleFor(BarcodeKind.Ean13), code.Content);
+        Assert.Equal(Math.Ceiling(LabelRenderer.ModuleCount(BarcodeKind.Ean13, code.Content, code.QrLevel) / 8.0 * 10) / 10, code.Width);
+
+        var undo = w.Get<List<string>>("_undo");
+        int steps = undo.Count;
+        w.Get<TextBox>("_txtContent").Text = "4006381333931";
+        Assert.Equal("4006381333931", code.Content);
+        Assert.True(Pump(() => undo.Count == steps + 1, 3000));
+
+        Mouse(w.Canvas, w.OnCanvas(-3, -3));
+        Assert.Same(w.Doc, LocWrapper.Unwrap(grid.SelectedObject));
+        w.OnDialog(f => Press(f, "Yes"));
+        ChangeInGrid(grid, "Orientation", LabelOrientation.Portrait);
+        Assert.Equal((12.0, 40.0), (w.Doc.WidthMm, w.Doc.HeightMm));
+        var text = w.Doc.Elements[0];
+        Assert.Equal((12 - text.Width) / 2, text.X);
+    }
+
+    private static GridItem GridItem(PropertyGrid grid, string name)
+    {
+        var root = grid.SelectedGridItem!;
+        while (root.Parent != null) root = root.Parent;
+        IEnumerable<GridItem> Flat(GridItem i) => new[] { i }.Concat(i.GridItems.Cast<GridItem>().SelectMany(Flat));
+        return Flat(root).First(i => i.PropertyDescriptor?.Name == name);
+    }
+
+    /// <summary>A value chosen in the grid, as its editor sets it and reports the change.</summary>
+    private static void ChangeInGrid(PropertyGrid grid, string name, object value)
+    {
+        var item = GridItem(grid, name);
+        var old = item.Value;
+        item.PropertyDescriptor!.SetValue(LocWrapper.Unwrap(grid.SelectedObject), value);
+        Call(grid, "OnPropertyValueChanged", new PropertyValueChangedEventArgs(item, old));
+    }
+
+    [Fact] // [7]
+    public void LayersPanelSelectsDragsRenamesAndOffersTheMenu()
+    {
+        using var w = new WindowDriver();
+        var text = w.Doc.Elements[0];
+        w.Click("menu.addRectangle");
+        w.Click("menu.addEllipse");
+        w.Click("tab.layers");
+        var layers = w.Get<LayerList>("_layers");
+        Assert.Equal(w.Doc.Elements.AsEnumerable().Reverse(), layers.Items);
+        Point Row(int i) { var r = layers.GetItemRectangle(i); return new Point(r.X + r.Width / 2, r.Y + r.Height / 2); }
+
+        Mouse(layers, Row(2));
+        Assert.Same(text, w.Canvas.Selected);
+        Mouse(layers, Row(2), new Point(Row(0).X, 1));
+        Assert.Same(text, w.Doc.Elements.Last());
+
+        Mouse(layers, Row(0), clicks: 2);
+        var box = layers.Controls.OfType<TextBox>().Single();
+        box.Text = "Title";
+        Call(box, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        Assert.Equal("Title", text.Name);
+
+        Mouse(layers, Row(0), button: MouseButtons.Right);
+        var ctx = w.Get<ContextMenuStrip>("_ctx");
+        Assert.True(ctx.Visible);
+        w.Get<ToolStripMenuItem>("_ctxBottom").PerformClick();
+        ctx.Close();
+        Assert.Same(text, w.Doc.Elements[0]);
+    }
+
+    [Fact] // [8]
+    public void ViewZoomsTogglesGuidesAndMovesTabs()
+    {
+        using var w = new WindowDriver();
+        double fit = w.Canvas.Zoom;
+        w.Click("menu.zoomIn");
+        Assert.Equal(fit * 1.25, w.Canvas.Zoom, 6);
+        w.Key(Keys.Control | Keys.OemMinus);
+        Assert.Equal(fit, w.Canvas.Zoom, 6);
+        w.Click("menu.zoomIn");
+        w.Click("menu.zoomFit");
+        Assert.Equal(fit, w.Canvas.Zoom, 6);
+        foreach (var key in new[] { "menu.guides", "menu.guideH", "menu.guideV", "menu.snap" }) w.Click(key);
+        Assert.Equal((false, true, true, false), (w.Canvas.ShowGuides, w.Canvas.ShowCenterH, w.Canvas.ShowCenterV, w.Canvas.SnapToGrid));
+        Assert.False(w.Settings.ShowGuides);
+
+        w.Click("tab.log");
+        var log = w.Get<TabPage>("_tpLog");
+        Assert.Same(w.Get<TabControl>("_logTabs"), log.Parent);
+        Assert.True(w.Get<Panel>("_logPanel").Visible);
+
+        // The Layers tab dragged from the right-hand strip onto the left panel.
+        var tabs = w.Get<TabControl>("_tabs");
+        var page = w.Get<TabPage>("_tpLayers");
+        var r = tabs.GetTabRect(tabs.TabPages.IndexOf(page));
+        var left = w.Get<Panel>("_leftPanel");
+        Cursor.Position = left.PointToScreen(new Point(left.Width / 2, left.Height / 2));
+        Mouse(tabs, new Point(r.X + 5, r.Y + 5), new Point(r.X - 60, r.Y + 40));
+        Assert.True(Pump(() => page.Parent == w.Get<TabControl>("_tabsLeft"), 2000));
+        Assert.Equal("left", w.Settings.TabAreas!["layers"]);
+
+        w.Click("menu.tabsReset");
+        Assert.Same(tabs, page.Parent);
+        Assert.Null(log.Parent);
+    }
+
+    [Fact] // [9]
+    public void TemplatesSaveRenameOpenShowAllAndDelete()
+    {
+        foreach (var e in TemplateLibrary.Own()) File.Delete(e.Path);
+        TemplateLibrary.Save("Wide", new LabelDocument { WidthMm = 50, HeightMm = 30 });
+        using var cleanUp = new Finally(() => { foreach (var e in TemplateLibrary.Own()) File.Delete(e.Path); });
+        using var w = new WindowDriver();
+        var panel = w.Get<TemplatePanel>("_templates");
+        var list = All(panel).OfType<ListView>().Single();
+        ListViewItem Find(string name) => list.Items.Cast<ListViewItem>().Single(i => i.Text == name);
+        Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => i.Text == "Wide");
+
+        w.OnDialog(f => { All(f).OfType<TextBox>().Single().Text = "Shelf"; ((Button)f.AcceptButton).PerformClick(); return true; });
+        All(panel).OfType<Button>().Single(b => b.Text == Loc.T("tpl.saveCurrent")).PerformClick();
+        Call(list, "OnAfterLabelEdit", new LabelEditEventArgs(Find("Shelf").Index, "Bin"));
+        Assert.True(Pump(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == "Bin")));
+        Assert.True(TemplateLibrary.Exists("Bin"));
+
+        All(panel).OfType<CheckBox>().Single().Checked = true;
+        Find("Wide");
+
+        list.Items.Cast<ListViewItem>().Single(i => ((TemplateEntry)i.Tag!).BuiltInId == "cable").Selected = true;
+        Call(list, "OnItemActivate", EventArgs.Empty);
+        Assert.Equal(Loc.T("tpl.applied"), w.Status);
+        Assert.True(w.Canvas.ShowCenterV);
+
+        Find("Bin").Selected = true;
+        w.OnDialog(f => Press(f, "Yes"));
+        Get<ToolStripMenuItem>(panel, "_miDelete").PerformClick();
+        Assert.False(TemplateLibrary.Exists("Bin"));
+    }
+
+    [Fact] // [10]
+    public void PreviewShowsThePrintBitmap()
+    {
+        using var w = new WindowDriver();
+        Image? shown = null;
+        w.OnDialog(f =>
+        {
+            shown = (Image)All(f).OfType<PictureBox>().Single().Image.Clone();
+            ((Button)f.AcceptButton).PerformClick();
+            return true;
+        });
+        w.Click("menu.preview");
+        using var r = LabelRenderer.Render(w.Doc, w.Settings.Protocol!, null);
+        Assert.Equal(r.Sent.Size, shown!.Size);
+    }
+
+    [Fact] // [11]
+    public void ScansConnectsDisconnectsAndAutoConnects()
+    {
+        Directory.CreateDirectory(AppInfo.DataDir);
+        File.WriteAllText(RollCatalog.UserFile, $$"""{ "{{RollCode}}": { "WidthMm": 40, "HeightMm": 12 } }""");
+        using (var w = new WindowDriver())
+        {
+            var devices = w.Get<ComboBox>("_cbDevices");
+            w.Click("btn.search");
+            Assert.True(Pump(() => devices.Items.Count > 0));
+            Assert.Contains("D110", devices.Text);
+            w.Click("btn.connect");
+            Assert.True(Pump(() => ConnectedWithRoll(w)));
+            Assert.Equal(Loc.T("state.connected", "D110-H1234567890"), w.Get<Label>("_lblConn").Text);
+            w.Click("btn.disconnect");
+            Assert.Null(w.Get<IPrinterTransport?>("_transport"));
+        }
+        using var auto = new WindowDriver(s => { s.AutoConnect = true; s.LastAddress = Printer.Value; s.LastName = "D110"; });
+        Assert.True(Pump(() => ConnectedWithRoll(auto)));
+    }
+
+    [Fact] // [12]
+    public void PrintsTwoCopiesAndTheRollCountDrops_DryPrintWritesTwoFiles()
+    {
+        using var w = Connected(s => s.Protocol!.ShowAdvancedMenu = true);
+        Assert.True(Pump(() => ConnectedWithRoll(w)));
+        int left = w.Get<RollInfo>("_roll").Remaining;
+        w.Get<NumericUpDown>("_numCopies").Value = 2;
+        w.Get<Button>("_btnPrint").PerformClick();
+        Assert.True(Pump(() => w.Get<RollInfo>("_roll").Remaining == left - 2, 10000));
+        Assert.Equal(Loc.T("status.printed"), w.Status);
+        Assert.Equal((left - 2).ToString(), w.Get<Dictionary<string, Label>>("_devValues")["roll.left"].Text);
+
+        var before = Directory.CreateDirectory(AppInfo.LogDir).GetFiles().Select(f => f.FullName);
+        w.Click("menu.dryPrint");
+        Assert.True(Pump(() => w.Status.StartsWith(Loc.T("status.dryDone", ""))));
+        var made = Directory.GetFiles(AppInfo.LogDir).Except(before).Select(Path.GetFileName).ToList();
+        Assert.Contains(made, f => f!.StartsWith("sent-") && f.EndsWith(".png"));
+        Assert.Contains(made, f => f!.StartsWith("dry-") && new FileInfo(Path.Combine(AppInfo.LogDir, f)).Length > 0);
+    }
+
+    [Fact] // [13]
+    public void ANewRollIsAskedItsSizeWhichTheDesignTakes()
+    {
+        static Func<Form, bool> Size(int width, int height) => f =>
+        {
+            var n = All(f).OfType<NumericUpDown>().ToList();
+            (n[0].Value, n[1].Value) = (width, height);
+            ((Button)f.AcceptButton).PerformClick();
+            return true;
+        };
+        using var w = new WindowDriver(s => { s.LastAddress = Printer.Value; s.LastName = "D110"; });
+        File.WriteAllText(RollCatalog.UserFile, "{}");
+        RollCatalog.Load(null);
+        w.OnDialog(Size(50, 30));
+        w.Click("btn.connect");
+        Assert.True(Pump(() => ConnectedWithRoll(w) && w.PendingDialogs == 0 && w.Doc.WidthMm == 50));
+        Assert.True(RollCatalog.TryGet(RollCode, out var roll));
+        Assert.Equal((50.0, 30.0), (roll.WidthMm, roll.HeightMm));
+        Assert.Equal(30, w.Doc.HeightMm);
+
+        w.OnDialog(Size(40, 12));
+        w.Click("menu.rollSize");
+        Assert.Equal((40.0, 12.0), (w.Doc.WidthMm, w.Doc.HeightMm));
+        w.Click("menu.rollRead");
+        Assert.True(Pump(() => !w.Get<bool>("_busy")));
+
+        w.OnDialog(f =>
+        {
+            var row = All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single();
+            Assert.Equal((Loc.T("rolls.current", RollCode), "40 x 12 mm"), (row.Text, row.SubItems[1].Text));
+            ((Button)f.AcceptButton).PerformClick();
+            return true;
+        });
+        w.Click("menu.rollManage");
+    }
+
+    [Fact] // [14]
+    public void DeviceInfoPowerOffSoundHeartbeatAndRawCommand()
+    {
+        using var w = Connected(s => s.Protocol!.ShowAdvancedMenu = true);
+        Assert.True(Pump(() => ConnectedWithRoll(w) && !w.Get<bool>("_busy")));
+        var values = w.Get<Dictionary<string, Label>>("_devValues");
+        w.Set("_devInfo", null);   // read at connecting: the menu reads it again
+        w.Click("menu.info");
+        Assert.True(Pump(() => w.Get<DeviceInfo?>("_devInfo") != null && values["model"].Text == "D110"));
+        Assert.NotEqual("-", values["battery"].Text);
+
+        var off = w.Get<ComboBox>("_cbShutdown");
+        off.SelectedIndex = 2;
+        Call(off, "OnSelectionChangeCommitted", EventArgs.Empty);
+        Assert.True(Pump(() => w.Status == Loc.T("status.settingSaved")));
+        Assert.Equal(45, w.Get<DeviceInfo>("_devInfo").ShutdownMinutes);
+        var beep = w.Get<CheckBox>("_chkSndPower");
+        bool on = !beep.Checked;
+        beep.Checked = on;
+        Assert.True(Pump(() => w.Get<bool?>("_sndPower") == on));
+
+        w.Click("menu.heartbeat");
+        w.OnDialog(f => { All(f).OfType<TextBox>().Single().Text = "DC 01"; ((Button)f.AcceptButton).PerformClick(); return true; });
+        w.Click("menu.raw");
+        Assert.True(Pump(() => w.Get<TextBox>("_txtLog").Text.Contains("0xDC")));
+        Assert.True(w.Settings.ShowLog);
+        Assert.DoesNotContain(Loc.T("status.failed", "", "").Trim(), w.Status);
+    }
+
+    [Fact] // [15]
+    public void SettingsDialogChangesReachTheWindow()
+    {
+        using var w = new WindowDriver();
+        w.OnDialog(f =>
+        {
+            All(f).OfType<CheckBox>().Single(c => c.Text == Loc.T("set.showGuides")).Checked = false;
+            ((SettingsForm)f).Result.Protocol!.ShowAdvancedMenu = true;
+            ((Button)f.AcceptButton).PerformClick();
+            return true;
+        });
+        w.Click("menu.settings");
+        Assert.False(w.Canvas.ShowGuides);
+        Assert.False(AppSettings.Load().ShowGuides);
+        Assert.True(w.Item("menu.dryPrint").Available);
+
+        int tab = -1;
+        w.OnDialog(f => { tab = All(f).OfType<TabControl>().Single().SelectedIndex; f.Close(); return true; });
+        w.Get<ContextMenuStrip>("_ctxPrintMore").Items.Cast<ToolStripItem>().Single(i => i.Text == Loc.T("menu.printerSettings")).PerformClick();
+        Pump(() => w.PendingDialogs == 0);
+        Assert.Equal(1, tab);
+    }
+
+    [Fact] // [16]
+    public void LanguageFileDroppedInTheLangFolderAppearsInTheMenuAndRelabelsTheWindow()
+    {
+        string file = Path.Combine(Directory.CreateDirectory(Path.Combine(AppInfo.DataDir, "lang")).FullName, "xx.json");
+        var arg = typeof(Program).GetProperty(nameof(Program.LangArg))!;
+        try
+        {
+            using (var w = new WindowDriver())
+            {
+                File.WriteAllText(file, """{ "_name": "Testish", "menu.file": "Fichier-x" }""");
+                var item = w.Open(w.Get<ToolStripMenuItem>("_miLang")).Single(i => i.Text == "Testish");
+                item.PerformClick();
+                Pump(() => false, 100);
+                Assert.Equal("Fichier-x", w.Form.MainMenuStrip!.Items[0].Text);
+                Assert.Equal("xx", AppSettings.Load().Language);
+            }
+            arg.SetValue(null, "xx");
+            using var started = new WindowDriver(s => s.Language = Loc.Auto);
+            Assert.Equal("Fichier-x", started.Form.MainMenuStrip!.Items[0].Text);
+        }
+        finally
+        {
+            arg.SetValue(null, null);
+            File.Delete(file);
+            Loc.Load();
+            Loc.SetLanguage("en");
+        }
+    }
+
+    [Fact] // [17]
+    public void LogPanelShowsLinesCopiesClearsClosesAndOldLogsGo()
+    {
+        Directory.CreateDirectory(AppInfo.LogDir);
+        foreach (var f in Directory.GetFiles(AppInfo.LogDir, "rollsmith-*.log")) File.Delete(f);
+        for (int d = 1; d <= 6; d++)
+        {
+            string f = Path.Combine(AppInfo.LogDir, $"rollsmith-2020010{d}.log");
+            File.WriteAllText(f, "old");
+            File.SetLastWriteTime(f, DateTime.Now.AddDays(-d));
+        }
+        using var w = new WindowDriver(s => { s.ShowLog = true; s.LogKeepCount = 3; s.LogKeepDays = 0; });
+        Assert.Equal(3, Directory.GetFiles(AppInfo.LogDir, "rollsmith-*.log").Length);
+
+        var log = w.Get<TextBox>("_txtLog");
+        DebugLog.Info("TEST", "hello window");
+        Assert.Contains("hello window", log.Text);
+        Button Btn(string key) => All(w.Form).OfType<Button>().Single(b => b.Text == Loc.T(key));
+        Btn("log.copy").PerformClick();
+        Assert.Contains("hello window", Clipboard.GetText());
+        Btn("log.clear").PerformClick();
+        Assert.Equal("", log.Text);
+        Btn("log.close").PerformClick();
+        Assert.False(w.Settings.ShowLog);
+        Assert.False(w.Get<Panel>("_logPanel").Visible);
+    }
+
+    [Fact] // [18]
+    public void HelpShowsAboutAndF1OpensTheTopicOfTheFocusedTab()
+    {
+        using var w = new WindowDriver();
+        string? about = null;
+        w.OnDialog(f => { about = MessageText(f); f.Close(); return true; });
+        w.MenuItems().Single(i => i.Text == string.Format(Loc.T("help.about"), Loc.T("app.title"))).PerformClick();
+        Pump(() => about != null);
+        Assert.Contains(AppInfo.VersionNumber, about);
+
+        w.Click("tab.layers");
+        w.Get<LayerList>("_layers").Focus();
+        Assert.Equal("lagen", w.Call("ContextTopic"));
+        int lines = DebugLog.Buffered().Count();
+        Call(w.Form, "OnKeyDown", new KeyEventArgs(Keys.F1));
+        Assert.Contains(DebugLog.Buffered().Skip(lines), l => l.Contains("[DOCS]"));
+    }
+
+    [Fact] // [20]
+    public void FileAssociationIsAskedOnceAndClearedInSettings()
+    {
+        FileAssoc.Unregister();
+        using var w = new WindowDriver(s => s.FileAssocAsked = false, answerFirst: f => Press(f, "Yes"));
+        Assert.True(Pump(() => FileAssoc.IsRegistered()));
+        Assert.True(AppSettings.Load().FileAssocAsked);
+
+        w.OnDialog(f =>
+        {
+            All(f).OfType<CheckBox>().Single(c => c.Text == Loc.T("set.fileAssoc")).Checked = false;
+            ((Button)f.AcceptButton).PerformClick();
+            return true;
+        });
+        w.Click("menu.settings");
+        Assert.False(FileAssoc.IsRegistered());
+    }
+
+    private sealed class Finally(Action done) : IDisposable
+    {
+        public void Dispose() => done();
+    }
+}
