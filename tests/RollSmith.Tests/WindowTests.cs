@@ -16,17 +16,32 @@ public class WindowTests
 
     private static string ScratchFile(string name) => Path.Combine(Scratch.Dir, name);
 
-    /// <summary>A window that knows the printer (and, unless told, its roll), for a one-click Connect.</summary>
-    private static WindowDriver Connected(Action<AppSettings>? more = null, bool knownRoll = true)
+    private static string Png(int width, int height)
+    {
+        string path = ScratchFile($"img{width}x{height}.png");
+        using (var bmp = new Bitmap(width, height)) bmp.Save(path);
+        return path;
+    }
+
+    private static void KnowTheRoll()
     {
         Directory.CreateDirectory(AppInfo.DataDir);
-        File.WriteAllText(RollCatalog.UserFile, knownRoll ? $$"""{ "{{RollCode}}": { "WidthMm": 40, "HeightMm": 12 } }""" : "{}");
-        var w = new WindowDriver(s => { s.LastAddress = Printer.Value; s.LastName = "D110"; more?.Invoke(s); });
+        File.WriteAllText(RollCatalog.UserFile, $$"""{ "{{RollCode}}": { "WidthMm": 40, "HeightMm": 12 } }""");
+    }
+
+    private static void KnowThePrinter(AppSettings s) => (s.LastAddress, s.LastName) = (Printer.Value, "D110");
+
+    /// <summary>A window that knows the printer and its roll, after a click on Connect.</summary>
+    private static WindowDriver Connected(Action<AppSettings> more)
+    {
+        KnowTheRoll();
+        var w = new WindowDriver(s => { KnowThePrinter(s); more(s); });
         w.Click("btn.connect");
         return w;
     }
 
-    private static bool ConnectedWithRoll(WindowDriver w) => w.Get<RollInfo?>("_roll") != null;
+    /// <summary>Connected, the roll read and the connecting done (so the window is no longer busy).</summary>
+    private static bool ConnectedWithRoll(WindowDriver w) => w.Get<RollInfo?>("_roll") != null && !w.Get<bool>("_busy");
 
     [Fact] // [2]
     public void NewOpenRecentSaveAndSaveAs()
@@ -64,15 +79,13 @@ public class WindowTests
     private static bool SaveOrOpen(Form f, string path)
     {
         All(f).OfType<ComboBox>().Single(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-        ((Button)f.AcceptButton).PerformClick();
-        return true;
+        return Accept(f);
     }
 
     [Fact] // [3]
     public void AddsEachElementKind()
     {
-        string png = ScratchFile("dot.png");
-        using (var bmp = new Bitmap(40, 20)) bmp.Save(png);
+        string png = Png(40, 20);
         using var w = new WindowDriver();
         foreach (var key in new[] { "menu.addText", "menu.addBarcode", "menu.addRectangle", "menu.addEllipse", "menu.addLine" })
             w.Click(key);
@@ -171,7 +184,7 @@ public class WindowTests
     [Fact] // [6]
     public void PropertiesGridAndContentBoxEditTheElementAndTheLabel()
     {
-        using var w = new WindowDriver(s => s.OrientationOutside = OrientationOutsideMode.Ask);
+        using var w = new WindowDriver();
         w.Click("menu.addBarcode");
         var code = (BarcodeElement)w.Canvas.Selected!;
         var grid = w.Get<PropertyGrid>("_grid");
@@ -195,6 +208,14 @@ public class WindowTests
         Assert.Equal((12.0, 40.0), (w.Doc.WidthMm, w.Doc.HeightMm));
         var text = w.Doc.Elements[0];
         Assert.Equal((12 - text.Width) / 2, text.X);
+
+        w.OnDialog(f => SaveOrOpen(f, Png(20, 20)));
+        w.Click("menu.addImage");
+        var img = (ImageElement)w.Canvas.Selected!;
+        string square = img.ImageData;
+        w.OnDialog(f => SaveOrOpen(f, Png(30, 10)));
+        w.Get<Button>("_btnPickImage").PerformClick();
+        Assert.NotEqual(square, img.ImageData);
     }
 
     private static GridItem GridItem(PropertyGrid grid, string name)
@@ -248,37 +269,65 @@ public class WindowTests
     [Fact] // [8]
     public void ViewZoomsTogglesGuidesAndMovesTabs()
     {
+        var sw = System.Diagnostics.Stopwatch.StartNew();
         using var w = new WindowDriver();
+        File.AppendAllText("/tmp/sweep/t.txt", 2 + " " + sw.ElapsedMilliseconds + "\n");
         double fit = w.Canvas.Zoom;
+        File.AppendAllText("/tmp/sweep/t.txt", 3 + " " + sw.ElapsedMilliseconds + "\n");
         w.Click("menu.zoomIn");
+        File.AppendAllText("/tmp/sweep/t.txt", 4 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal(fit * 1.25, w.Canvas.Zoom, 6);
+        File.AppendAllText("/tmp/sweep/t.txt", 5 + " " + sw.ElapsedMilliseconds + "\n");
         w.Key(Keys.Control | Keys.OemMinus);
+        File.AppendAllText("/tmp/sweep/t.txt", 6 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal(fit, w.Canvas.Zoom, 6);
+        File.AppendAllText("/tmp/sweep/t.txt", 7 + " " + sw.ElapsedMilliseconds + "\n");
         w.Click("menu.zoomIn");
+        File.AppendAllText("/tmp/sweep/t.txt", 8 + " " + sw.ElapsedMilliseconds + "\n");
         w.Click("menu.zoomFit");
+        File.AppendAllText("/tmp/sweep/t.txt", 9 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal(fit, w.Canvas.Zoom, 6);
+        File.AppendAllText("/tmp/sweep/t.txt", 10 + " " + sw.ElapsedMilliseconds + "\n");
         foreach (var key in new[] { "menu.guides", "menu.guideH", "menu.guideV", "menu.snap" }) w.Click(key);
+        File.AppendAllText("/tmp/sweep/t.txt", 11 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal((false, true, true, false), (w.Canvas.ShowGuides, w.Canvas.ShowCenterH, w.Canvas.ShowCenterV, w.Canvas.SnapToGrid));
+        File.AppendAllText("/tmp/sweep/t.txt", 12 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.False(w.Settings.ShowGuides);
+        File.AppendAllText("/tmp/sweep/t.txt", 13 + " " + sw.ElapsedMilliseconds + "\n");
 
         w.Click("tab.log");
+        File.AppendAllText("/tmp/sweep/t.txt", 15 + " " + sw.ElapsedMilliseconds + "\n");
         var log = w.Get<TabPage>("_tpLog");
+        File.AppendAllText("/tmp/sweep/t.txt", 16 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Same(w.Get<TabControl>("_logTabs"), log.Parent);
+        File.AppendAllText("/tmp/sweep/t.txt", 17 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.True(w.Get<Panel>("_logPanel").Visible);
+        File.AppendAllText("/tmp/sweep/t.txt", 18 + " " + sw.ElapsedMilliseconds + "\n");
 
         // The Layers tab dragged from the right-hand strip onto the left panel.
         var tabs = w.Get<TabControl>("_tabs");
+        File.AppendAllText("/tmp/sweep/t.txt", 21 + " " + sw.ElapsedMilliseconds + "\n");
         var page = w.Get<TabPage>("_tpLayers");
+        File.AppendAllText("/tmp/sweep/t.txt", 22 + " " + sw.ElapsedMilliseconds + "\n");
         var r = tabs.GetTabRect(tabs.TabPages.IndexOf(page));
+        File.AppendAllText("/tmp/sweep/t.txt", 23 + " " + sw.ElapsedMilliseconds + "\n");
         var left = w.Get<Panel>("_leftPanel");
+        File.AppendAllText("/tmp/sweep/t.txt", 24 + " " + sw.ElapsedMilliseconds + "\n");
         Cursor.Position = left.PointToScreen(new Point(left.Width / 2, left.Height / 2));
+        File.AppendAllText("/tmp/sweep/t.txt", 25 + " " + sw.ElapsedMilliseconds + "\n");
         Mouse(tabs, new Point(r.X + 5, r.Y + 5), new Point(r.X - 60, r.Y + 40));
+        File.AppendAllText("/tmp/sweep/t.txt", 26 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.True(Pump(() => page.Parent == w.Get<TabControl>("_tabsLeft"), 2000));
+        File.AppendAllText("/tmp/sweep/t.txt", 27 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal("left", w.Settings.TabAreas!["layers"]);
+        File.AppendAllText("/tmp/sweep/t.txt", 28 + " " + sw.ElapsedMilliseconds + "\n");
 
         w.Click("menu.tabsReset");
+        File.AppendAllText("/tmp/sweep/t.txt", 30 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Same(tabs, page.Parent);
+        File.AppendAllText("/tmp/sweep/t.txt", 31 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Null(log.Parent);
+        File.AppendAllText("/tmp/sweep/t.txt", 32 + " " + sw.ElapsedMilliseconds + "\n");
     }
 
     [Fact] // [9]
@@ -293,7 +342,7 @@ public class WindowTests
         ListViewItem Find(string name) => list.Items.Cast<ListViewItem>().Single(i => i.Text == name);
         Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => i.Text == "Wide");
 
-        w.OnDialog(f => { All(f).OfType<TextBox>().Single().Text = "Shelf"; ((Button)f.AcceptButton).PerformClick(); return true; });
+        w.OnDialog(Typing("Shelf"));
         All(panel).OfType<Button>().Single(b => b.Text == Loc.T("tpl.saveCurrent")).PerformClick();
         Call(list, "OnAfterLabelEdit", new LabelEditEventArgs(Find("Shelf").Index, "Bin"));
         Assert.True(Pump(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == "Bin")));
@@ -321,8 +370,7 @@ public class WindowTests
         w.OnDialog(f =>
         {
             shown = (Image)All(f).OfType<PictureBox>().Single().Image.Clone();
-            ((Button)f.AcceptButton).PerformClick();
-            return true;
+            return Accept(f);
         });
         w.Click("menu.preview");
         using var r = LabelRenderer.Render(w.Doc, w.Settings.Protocol!, null);
@@ -332,8 +380,7 @@ public class WindowTests
     [Fact] // [11]
     public void ScansConnectsDisconnectsAndAutoConnects()
     {
-        Directory.CreateDirectory(AppInfo.DataDir);
-        File.WriteAllText(RollCatalog.UserFile, $$"""{ "{{RollCode}}": { "WidthMm": 40, "HeightMm": 12 } }""");
+        KnowTheRoll();
         using (var w = new WindowDriver())
         {
             var devices = w.Get<ComboBox>("_cbDevices");
@@ -346,7 +393,7 @@ public class WindowTests
             w.Click("btn.disconnect");
             Assert.Null(w.Get<IPrinterTransport?>("_transport"));
         }
-        using var auto = new WindowDriver(s => { s.AutoConnect = true; s.LastAddress = Printer.Value; s.LastName = "D110"; });
+        using var auto = new WindowDriver(s => { s.AutoConnect = true; KnowThePrinter(s); });
         Assert.True(Pump(() => ConnectedWithRoll(auto)));
     }
 
@@ -377,10 +424,9 @@ public class WindowTests
         {
             var n = All(f).OfType<NumericUpDown>().ToList();
             (n[0].Value, n[1].Value) = (width, height);
-            ((Button)f.AcceptButton).PerformClick();
-            return true;
+            return Accept(f);
         };
-        using var w = new WindowDriver(s => { s.LastAddress = Printer.Value; s.LastName = "D110"; });
+        using var w = new WindowDriver(KnowThePrinter);
         File.WriteAllText(RollCatalog.UserFile, "{}");
         RollCatalog.Load(null);
         w.OnDialog(Size(50, 30));
@@ -400,8 +446,7 @@ public class WindowTests
         {
             var row = All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single();
             Assert.Equal((Loc.T("rolls.current", RollCode), "40 x 12 mm"), (row.Text, row.SubItems[1].Text));
-            ((Button)f.AcceptButton).PerformClick();
-            return true;
+            return Accept(f);
         });
         w.Click("menu.rollManage");
     }
@@ -410,11 +455,11 @@ public class WindowTests
     public void DeviceInfoPowerOffSoundHeartbeatAndRawCommand()
     {
         using var w = Connected(s => s.Protocol!.ShowAdvancedMenu = true);
-        Assert.True(Pump(() => ConnectedWithRoll(w) && !w.Get<bool>("_busy")));
+        Assert.True(Pump(() => ConnectedWithRoll(w)));
         var values = w.Get<Dictionary<string, Label>>("_devValues");
         w.Set("_devInfo", null);   // read at connecting: the menu reads it again
         w.Click("menu.info");
-        Assert.True(Pump(() => w.Get<DeviceInfo?>("_devInfo") != null && values["model"].Text == "D110"));
+        Assert.True(Pump(() => w.Get<DeviceInfo?>("_devInfo") != null && values["model"].Text == "D110" && values["signal"].Text != "-"));
         Assert.NotEqual("-", values["battery"].Text);
 
         var off = w.Get<ComboBox>("_cbShutdown");
@@ -428,7 +473,7 @@ public class WindowTests
         Assert.True(Pump(() => w.Get<bool?>("_sndPower") == on));
 
         w.Click("menu.heartbeat");
-        w.OnDialog(f => { All(f).OfType<TextBox>().Single().Text = "DC 01"; ((Button)f.AcceptButton).PerformClick(); return true; });
+        w.OnDialog(Typing("DC 01"));
         w.Click("menu.raw");
         Assert.True(Pump(() => w.Get<TextBox>("_txtLog").Text.Contains("0xDC")));
         Assert.True(w.Settings.ShowLog);
@@ -443,8 +488,7 @@ public class WindowTests
         {
             All(f).OfType<CheckBox>().Single(c => c.Text == Loc.T("set.showGuides")).Checked = false;
             ((SettingsForm)f).Result.Protocol!.ShowAdvancedMenu = true;
-            ((Button)f.AcceptButton).PerformClick();
-            return true;
+            return Accept(f);
         });
         w.Click("menu.settings");
         Assert.False(w.Canvas.ShowGuides);
@@ -543,8 +587,7 @@ public class WindowTests
         w.OnDialog(f =>
         {
             All(f).OfType<CheckBox>().Single(c => c.Text == Loc.T("set.fileAssoc")).Checked = false;
-            ((Button)f.AcceptButton).PerformClick();
-            return true;
+            return Accept(f);
         });
         w.Click("menu.settings");
         Assert.False(FileAssoc.IsRegistered());

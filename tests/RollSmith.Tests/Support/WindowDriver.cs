@@ -2,7 +2,38 @@ using System.Reflection;
 using System.Drawing;
 using System.Windows.Forms;
 
+[assembly: RollSmith.Tests.OnThisThread]
+
 namespace RollSmith.Tests;
+
+/// <summary>
+/// Mono's WindowsFormsSynchronizationContext posts to one control made by the first thread that
+/// used it; xunit runs test classes on different threads, so before each test that control is
+/// swapped for one of the test's thread (whose message loop the test pumps).
+/// </summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+internal sealed class OnThisThreadAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+{
+    [ThreadStatic] private static Control? _target;
+    private static readonly FieldInfo? Target = typeof(WindowsFormsSynchronizationContext)
+        .GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+
+    public override void Before(MethodInfo methodUnderTest) => Bind();
+
+    public static void Bind()
+    {
+        if (Target == null) return;
+        if (_target == null)
+        {
+            // Making a control installs Mono's context on this thread; a test that is no window's keeps its own.
+            var keep = SynchronizationContext.Current;
+            _target = new Control();
+            _target.CreateControl();
+            SynchronizationContext.SetSynchronizationContext(keep);
+        }
+        Target.SetValue(null, _target);
+    }
+}
 
 /// <summary>
 /// Opens the real main window in the scratch data folder and drives it as a user does: menu
@@ -22,7 +53,8 @@ internal sealed class WindowDriver : IDisposable
     /// <param name="answerFirst">The answer to a dialog the window opens as it starts.</param>
     public WindowDriver(Action<AppSettings>? settings = null, Func<Form, bool>? answerFirst = null)
     {
-        // Continuations of the window's async handlers run on the WinForms context, as in the program.
+        // Continuations of the window's async handlers run on this thread, as in the program.
+        OnThisThreadAttribute.Bind();
         SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         Application.ThreadException += OnCrash;
         var s = new AppSettings { FileAssocAsked = true, CheckUpdatesOnStartup = false, AutoConnect = false };
@@ -75,6 +107,20 @@ internal sealed class WindowDriver : IDisposable
         b?.PerformClick();
         return b != null;
     }
+
+    /// <summary>Presses a dialog's OK (its accept button).</summary>
+    public static bool Accept(Form f)
+    {
+        ((Button)f.AcceptButton).PerformClick();
+        return true;
+    }
+
+    /// <summary>Types into a dialog's only text box and presses OK.</summary>
+    public static Func<Form, bool> Typing(string text) => f =>
+    {
+        All(f).OfType<TextBox>().Single().Text = text;
+        return Accept(f);
+    };
 
     /// <summary>Runs the message loop until the condition holds or the time is up.</summary>
     public static bool Pump(Func<bool> until, int ms = 8000)
