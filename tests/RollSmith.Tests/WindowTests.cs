@@ -269,65 +269,37 @@ public class WindowTests
     [Fact] // [8]
     public void ViewZoomsTogglesGuidesAndMovesTabs()
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
         using var w = new WindowDriver();
-        File.AppendAllText("/tmp/sweep/t.txt", 2 + " " + sw.ElapsedMilliseconds + "\n");
         double fit = w.Canvas.Zoom;
-        File.AppendAllText("/tmp/sweep/t.txt", 3 + " " + sw.ElapsedMilliseconds + "\n");
         w.Click("menu.zoomIn");
-        File.AppendAllText("/tmp/sweep/t.txt", 4 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal(fit * 1.25, w.Canvas.Zoom, 6);
-        File.AppendAllText("/tmp/sweep/t.txt", 5 + " " + sw.ElapsedMilliseconds + "\n");
         w.Key(Keys.Control | Keys.OemMinus);
-        File.AppendAllText("/tmp/sweep/t.txt", 6 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal(fit, w.Canvas.Zoom, 6);
-        File.AppendAllText("/tmp/sweep/t.txt", 7 + " " + sw.ElapsedMilliseconds + "\n");
         w.Click("menu.zoomIn");
-        File.AppendAllText("/tmp/sweep/t.txt", 8 + " " + sw.ElapsedMilliseconds + "\n");
         w.Click("menu.zoomFit");
-        File.AppendAllText("/tmp/sweep/t.txt", 9 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal(fit, w.Canvas.Zoom, 6);
-        File.AppendAllText("/tmp/sweep/t.txt", 10 + " " + sw.ElapsedMilliseconds + "\n");
         foreach (var key in new[] { "menu.guides", "menu.guideH", "menu.guideV", "menu.snap" }) w.Click(key);
-        File.AppendAllText("/tmp/sweep/t.txt", 11 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal((false, true, true, false), (w.Canvas.ShowGuides, w.Canvas.ShowCenterH, w.Canvas.ShowCenterV, w.Canvas.SnapToGrid));
-        File.AppendAllText("/tmp/sweep/t.txt", 12 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.False(w.Settings.ShowGuides);
-        File.AppendAllText("/tmp/sweep/t.txt", 13 + " " + sw.ElapsedMilliseconds + "\n");
 
         w.Click("tab.log");
-        File.AppendAllText("/tmp/sweep/t.txt", 15 + " " + sw.ElapsedMilliseconds + "\n");
         var log = w.Get<TabPage>("_tpLog");
-        File.AppendAllText("/tmp/sweep/t.txt", 16 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Same(w.Get<TabControl>("_logTabs"), log.Parent);
-        File.AppendAllText("/tmp/sweep/t.txt", 17 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.True(w.Get<Panel>("_logPanel").Visible);
-        File.AppendAllText("/tmp/sweep/t.txt", 18 + " " + sw.ElapsedMilliseconds + "\n");
 
         // The Layers tab dragged from the right-hand strip onto the left panel.
         var tabs = w.Get<TabControl>("_tabs");
-        File.AppendAllText("/tmp/sweep/t.txt", 21 + " " + sw.ElapsedMilliseconds + "\n");
         var page = w.Get<TabPage>("_tpLayers");
-        File.AppendAllText("/tmp/sweep/t.txt", 22 + " " + sw.ElapsedMilliseconds + "\n");
         var r = tabs.GetTabRect(tabs.TabPages.IndexOf(page));
-        File.AppendAllText("/tmp/sweep/t.txt", 23 + " " + sw.ElapsedMilliseconds + "\n");
         var left = w.Get<Panel>("_leftPanel");
-        File.AppendAllText("/tmp/sweep/t.txt", 24 + " " + sw.ElapsedMilliseconds + "\n");
         Cursor.Position = left.PointToScreen(new Point(left.Width / 2, left.Height / 2));
-        File.AppendAllText("/tmp/sweep/t.txt", 25 + " " + sw.ElapsedMilliseconds + "\n");
         Mouse(tabs, new Point(r.X + 5, r.Y + 5), new Point(r.X - 60, r.Y + 40));
-        File.AppendAllText("/tmp/sweep/t.txt", 26 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.True(Pump(() => page.Parent == w.Get<TabControl>("_tabsLeft"), 2000));
-        File.AppendAllText("/tmp/sweep/t.txt", 27 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Equal("left", w.Settings.TabAreas!["layers"]);
-        File.AppendAllText("/tmp/sweep/t.txt", 28 + " " + sw.ElapsedMilliseconds + "\n");
 
         w.Click("menu.tabsReset");
-        File.AppendAllText("/tmp/sweep/t.txt", 30 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Same(tabs, page.Parent);
-        File.AppendAllText("/tmp/sweep/t.txt", 31 + " " + sw.ElapsedMilliseconds + "\n");
         Assert.Null(log.Parent);
-        File.AppendAllText("/tmp/sweep/t.txt", 32 + " " + sw.ElapsedMilliseconds + "\n");
     }
 
     [Fact] // [9]
@@ -473,6 +445,7 @@ public class WindowTests
         Assert.True(Pump(() => w.Get<bool?>("_sndPower") == on));
 
         w.Click("menu.heartbeat");
+        Assert.True(Pump(() => !w.Get<bool>("_busy")));
         w.OnDialog(Typing("DC 01"));
         w.Click("menu.raw");
         Assert.True(Pump(() => w.Get<TextBox>("_txtLog").Text.Contains("0xDC")));
