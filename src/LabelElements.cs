@@ -139,12 +139,5 @@ internal sealed class ShapeElement : LabelElement
     [LCat("pc.shape"), LName("p.ShapeKind"), LDesc("p.ShapeKind.d")]
     public ShapeKind Kind { get; set; }
 
-    [LCat("pc.shape"), LName("p.LineWidthMm"), LDesc("p.LineWidthMm.d"), SliderRange(0.1, 5)]
-    public double LineWidthMm { get; set; } = 0.5;
-
-    /// <summary>Fills a rectangle or ellipse; a line ignores it.</summary>
-    [LCat("pc.shape"), LName("p.Fill"), LDesc("p.Fill.d")]
-    public bool Fill { get; set; }
-
     public override string KindKey => "kind.shape";
 }

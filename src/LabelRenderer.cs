@@ -138,7 +138,7 @@ internal static class LabelRenderer
     }
 
     /// <summary>The font of a text as drawn: its fixed size, else the size that fits the box.</summary>
-    private static Font TextFont(TextElement t, string s, Rectangle c, double dpm, List<string>? errors)
+    private static Font TextFont(TextElement t, string s, Rectangle c, double dpm)
     {
         var style = (t.Bold ? FontStyle.Bold : FontStyle.Regular) | (t.Italic ? FontStyle.Italic : FontStyle.Regular);
         Font Make(float px)
@@ -147,18 +147,14 @@ internal static class LabelRenderer
             catch (ArgumentException) { return new Font(FontFamily.GenericSansSerif, Math.Max(1f, px), style, GraphicsUnit.Pixel); }
         }
         // Points to mm to dots: 10 pt at 8 dots/mm is 28.2 dots.
-        var font = t.FontSizePt > 0 ? Make((float)(t.FontSizePt * 25.4 / 72 * dpm)) : MotifText.Fit(s, Make, c.Width, c.Height);
-        // A missing family falls back silently (always so under Mono); only the name tells.
-        if (!string.Equals(font.Name, t.FontName, StringComparison.OrdinalIgnoreCase))
-            AddError(errors, Loc.T("render.noFont", t.FontName));
-        return font;
+        return t.FontSizePt > 0 ? Make((float)(t.FontSizePt * 25.4 / 72 * dpm)) : MotifText.Fit(s, Make, c.Width, c.Height);
     }
 
     private static bool DrawText(Graphics g, TextElement t, Rectangle c, double dpm, List<string> errors)
     {
         var expanded = Expand(t.Text, errors);
         var s = ReferenceEquals(t, RawTextElement) ? t.Text : expanded;
-        using var font = TextFont(t, s, c, dpm, errors);
+        using var font = TextFont(t, s, c, dpm);
         var lines = MotifText.Layout(s, font, c.Width, c.Height, t.HAlign, t.VAlign, t.FontSizePt > 0, out _);
         if (t.Invert) g.FillRectangle(Brushes.Black, c);
         foreach (var l in lines) MotifText.DrawLine(g, s, l, font, t.Invert ? Brushes.White : Brushes.Black);
@@ -171,7 +167,7 @@ internal static class LabelRenderer
     /// </summary>
     public static TextCaretMap BuildCaretMap(TextElement t, Rectangle content, double dotsPerMm, float k)
     {
-        using var font = TextFont(t, t.Text, content, dotsPerMm, null);
+        using var font = TextFont(t, t.Text, content, dotsPerMm);
         var lines = MotifText.Layout(t.Text, font, content.Width, content.Height, t.HAlign, t.VAlign, t.FontSizePt > 0, out var lh);
         return new TextCaretMap(lines, lh);
     }
@@ -308,14 +304,12 @@ internal static class LabelRenderer
 
     private static bool DrawShape(Graphics g, ShapeElement s, Rectangle c, double dpm)
     {
-        float pw = Math.Max(1, (float)Math.Round(s.LineWidthMm * dpm));
+        // One fixed stroke of half a millimetre.
+        float pw = Math.Max(1, (float)Math.Round(0.5 * dpm));
         switch (s.Kind)
         {
             case ShapeKind.Line:
                 g.FillRectangle(Brushes.Black, 0, (float)Math.Round((c.Height - pw) / 2), c.Width, pw);
-                break;
-            case ShapeKind.Rectangle when s.Fill:
-                g.FillRectangle(Brushes.Black, c);
                 break;
             case ShapeKind.Rectangle:
                 // Four bands inside the box, so the outline never grows past it.
@@ -324,9 +318,6 @@ internal static class LabelRenderer
                 g.FillRectangle(Brushes.Black, 0, c.Height - by, c.Width, by);
                 g.FillRectangle(Brushes.Black, 0, 0, bx, c.Height);
                 g.FillRectangle(Brushes.Black, c.Width - bx, 0, bx, c.Height);
-                break;
-            case ShapeKind.Ellipse when s.Fill:
-                g.FillEllipse(Brushes.Black, c);
                 break;
             default:
                 using (var pen = new Pen(Color.Black, pw))

@@ -27,9 +27,6 @@ internal static class RollCatalog
 
     public static string UserFile => Path.Combine(AppInfo.DataDir, "rolls.json");
 
-    /// <summary>Loads the bundled catalogue, the user's rolls.json over it, then the legacy rolls from settings.</summary>
-    public static void Load(Dictionary<string, RollSize>? knownRolls) => Load(knownRolls, Bundled());
-
     private static string Bundled()
     {
         using var s = typeof(RollCatalog).Assembly.GetManifestResourceStream(Resource);
@@ -38,13 +35,13 @@ internal static class RollCatalog
         return r.ReadToEnd();
     }
 
-    /// <summary>As Load, with the bundled catalogue given (tests hand in their own).</summary>
-    internal static void Load(Dictionary<string, RollSize>? knownRolls, string bundledJson)
+    /// <summary>Loads the bundled catalogue, the user's rolls.json over it, then the legacy rolls from settings.</summary>
+    public static void Load(Dictionary<string, RollSize>? knownRolls)
     {
         lock (Gate)
         {
             _bundled = new(StringComparer.Ordinal);
-            try { Fill(_bundled, bundledJson); }
+            try { Fill(_bundled, Bundled()); }
             catch (Exception ex) { DebugLog.Info("ROLLS", "Bundled catalogue not readable: " + ex.Message); }
 
             _user = new(StringComparer.Ordinal);

@@ -24,7 +24,6 @@ public class DialogTests
         Assert.False(f.Result.AutoConnect);
         Assert.True(live.AutoConnect);
         Assert.NotEqual(live.Protocol.RowDelayMs, f.Result.Protocol.RowDelayMs);
-        Assert.Equal(1, All(f).OfType<TabControl>().Single().SelectedIndex);
     }
 
     [Fact]

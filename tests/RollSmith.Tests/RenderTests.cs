@@ -5,7 +5,7 @@ namespace RollSmith.Tests;
 
 public class RenderTests
 {
-    // A small red-green PNG, so an image element has real pixels.
+    // A small black PNG, so an image element has real pixels.
     private static string Png()
     {
         using var bmp = new Bitmap(4, 2);
@@ -22,7 +22,7 @@ public class RenderTests
         doc.Elements.Add(new TextElement { Name = "t", X = 1.5, Y = 2, Width = 20, Height = 6, Orientation = 90, FlipH = true, Text = "a\nb {date}", FontName = "DejaVu Serif", FontSizePt = 9.5, Bold = true, Italic = true, HAlign = HAlign.Right, VAlign = VAlign.Bottom, Invert = true });
         doc.Elements.Add(new BarcodeElement { Kind = BarcodeKind.Ean13, Content = "590123412345", QrLevel = QrLevel.H, FlipV = true });
         doc.Elements.Add(new ImageElement { ImageData = Png(), ImageMode = ImageMode.DitherCrisp });
-        doc.Elements.Add(new ShapeElement { Kind = ShapeKind.Ellipse, LineWidthMm = 1.25, Fill = true });
+        doc.Elements.Add(new ShapeElement { Kind = ShapeKind.Ellipse });
         var json = doc.ToJson(true);
         var back = LabelDocument.FromJson(json);
         Assert.Equal(json, back.ToJson(true));
@@ -69,11 +69,10 @@ public class RenderTests
             Assert.True(LabelRenderer.ModuleCount(k, LabelRenderer.SampleFor(k), QrLevel.M) > 0, k.ToString());
         var doc = LabelDocument.CreateDefault();
         doc.Elements.Add(new BarcodeElement { Kind = BarcodeKind.Ean13, Content = "12345ABC" });
-        doc.Elements.Add(new TextElement { Text = "{nope}", FontName = "No Such Font" });
+        doc.Elements.Add(new TextElement { Text = "{nope}" });
         using var r = LabelRenderer.Render(doc, ProtocolSettings.Default, null);
         Assert.Contains(r.Errors, e => e.StartsWith(Loc.T("kind.barcode") + ": "));
         Assert.Contains(Loc.T("render.unknownVar", "{nope}"), r.Errors);
-        Assert.Contains(Loc.T("render.noFont", "No Such Font"), r.Errors);
     }
 
     [Fact]
@@ -90,7 +89,7 @@ public class RenderTests
 
         // 40 x 12 mm landscape: the 12 mm side runs across the 96-dot head.
         var doc = new LabelDocument();
-        doc.Elements.Add(new ShapeElement { Fill = true, Width = 2, Height = 2 });
+        doc.Elements.Add(new ShapeElement { Width = 2, Height = 2 });
         var layout = LabelRenderer.Layout(doc, ProtocolSettings.Default);
         Assert.Equal((320, 96, 90, true), (layout.W, layout.H, layout.Rot, layout.CrossIsHeight));
         using var r = LabelRenderer.Render(doc, ProtocolSettings.Default, null);

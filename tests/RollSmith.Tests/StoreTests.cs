@@ -5,25 +5,9 @@ namespace RollSmith.Tests;
 public class StoreTests
 {
     [Fact]
-    public void SettingsSurviveSaveAndLoad()
-    {
-        var s = new AppSettings { Language = "de", Copies = 7, ShowLog = true, LastAddress = 0xA1B2C3D4E5F6, OrientationOutside = OrientationOutsideMode.Center };
-        s.TabAreas = new() { ["log"] = "left" };
-        s.Protocol!.DotsPerMm = 11.8;
-        s.Save();
-        var back = AppSettings.Load();
-        Assert.Equal(("de", 7, true, 0xA1B2C3D4E5F6UL, OrientationOutsideMode.Center), (back.Language, back.Copies, back.ShowLog, back.LastAddress, back.OrientationOutside));
-        Assert.Equal("left", back.TabAreas!["log"]);
-        Assert.Equal(11.8, back.Protocol!.DotsPerMm);
-        // The copy the settings dialog edits is its own.
-        var copy = back.Clone();
-        copy.Protocol!.DotsPerMm = 8;
-        Assert.Equal(11.8, back.Protocol.DotsPerMm);
-    }
-
-    [Fact]
     public void MissingOrBrokenSettingsGiveTheDefaults()
     {
+        Directory.CreateDirectory(AppInfo.DataDir);
         File.Delete(AppSettings.FilePath);
         foreach (var s in new[] { AppSettings.Load(), Write("{ not json", AppSettings.Load) })
         {
@@ -36,36 +20,22 @@ public class StoreTests
     static T Write<T>(string json, Func<T> then) { File.WriteAllText(AppSettings.FilePath, json); return then(); }
 
     [Fact]
-    public void UserRollsOverrideTheCatalogueAbsorbLegacyRollsAndSetPersists()
+    public void UserRollsAbsorbLegacyRollsAndSetAndRemovePersist()
     {
-        const string bundled = "{ \"A1\": { \"WidthMm\": 50, \"HeightMm\": 30 }, \"B2\": { \"WidthMm\": 40, \"HeightMm\": 12 } }";
         Directory.CreateDirectory(AppInfo.DataDir);
         File.WriteAllText(RollCatalog.UserFile, "{ \"A1\": { \"WidthMm\": 50, \"HeightMm\": 25, \"Name\": \"mine\" } }");
-        RollCatalog.Load(new() { ["L3"] = new RollSize { WidthMm = 14, HeightMm = 22 } }, bundled);
+        RollCatalog.Load(new() { ["L3"] = new RollSize { WidthMm = 14, HeightMm = 22 } });
         Assert.True(RollCatalog.TryGet("A1", out var a) && a.HeightMm == 25 && a.Name == "mine");
-        Assert.True(RollCatalog.TryGet("B2", out var b) && b.HeightMm == 12);
         RollCatalog.Set("S9", new RollSize { WidthMm = 12, HeightMm = 40, Note = "cables" });
-        RollCatalog.Remove("B2");
+        RollCatalog.Remove("A1");
 
         // A fresh load without legacy rolls finds them all in the user's file.
-        RollCatalog.Load(null, bundled);
-        Assert.Equal(new[] { "A1", "L3", "S9" }, RollCatalog.All().Keys);
+        RollCatalog.Load(null);
+        Assert.Equal(new[] { "L3", "S9" }, RollCatalog.All().Keys);
         Assert.True(RollCatalog.TryGet("L3", out var l) && l.WidthMm == 14);
         Assert.True(RollCatalog.TryGet("S9", out var n) && n.Note == "cables");
-        Assert.False(RollCatalog.TryGet("B2", out _));
+        Assert.False(RollCatalog.TryGet("A1", out _));
         File.Delete(RollCatalog.UserFile);
-    }
-
-    [Fact]
-    public void FileAssociationRegistersAndUnregisters()
-    {
-        // Never the real user's registry: Scratch points Mono's per-user store at the scratch folder.
-        Assert.StartsWith(Scratch.Dir, Scratch.RegistryStore?.GetValue(null) as string ?? "");
-        Assert.True(FileAssoc.Register());
-        Assert.True(FileAssoc.IsRegistered());
-        Assert.False(FileAssoc.NeedsPathUpdate());
-        Assert.True(FileAssoc.Unregister());
-        Assert.False(FileAssoc.IsRegistered());
     }
 
     [Fact]

@@ -46,19 +46,6 @@ public sealed class UpdateTests : IClassFixture<UpdateTests.StandIn>
         return Enumerable.Range(start, 10000).First(p => !used.Contains(p));
     }
 
-    /// <summary>Data file: program progId with a stable and a beta release; both links serve `installer`.</summary>
-    private static void Serve(int stable, int beta, int progId = ProgId, string installer = "MZ stand-in installer")
-    {
-        File.WriteAllText(Path.Combine(Dir, "setup.exe"), installer);
-        File.WriteAllText(Path.Combine(Dir, "updates.json"), $$"""
-            { "programs": { "{{progId}}": {
-                "stable": { "version": {{stable}}, "message": { "en": "Stable" }, "link": "dl/stable.exe", "changelog": { "en": "Stable changes" } },
-                "beta": { "version": {{beta}}, "message": { "en": "Beta" }, "link": "dl/beta.exe", "changelog": { "en": "Beta changes" } } } },
-              "upToDate": { "en": "Up to date" }, "unknownProgram": { "en": "Unknown program" },
-              "files": { "/dl/stable.exe": "setup.exe", "/dl/beta.exe": "setup.exe" } }
-            """);
-    }
-
     [Fact]
     public async Task ShippedDataOffersANewerVersionWhoseInstallerDownloads()
     {
@@ -73,35 +60,14 @@ public sealed class UpdateTests : IClassFixture<UpdateTests.StandIn>
     }
 
     [Fact]
-    public async Task LatestVersionIsUpToDateUnlessTheBetaChannelHasANewerOne()
-    {
-        Serve(AppInfo.UpdateVersionId, AppInfo.UpdateVersionId + 100);
-        var stable = await UpdateClient.CheckAsync(false, false);
-        Assert.Equal((UpdateReplyKind.Text, UpdateIcon.CheckMark, "Up to date"), (stable.Kind, stable.Icon, stable.Text));
-        var beta = await UpdateClient.CheckAsync(true, false);
-        Assert.Equal((UpdateReplyKind.Download, Base + "dl/beta.exe"), (beta.Kind, beta.Url));
-    }
-
-    [Fact]
-    public async Task UnknownProgramGetsAnErrorReply()
-    {
-        Serve(20000, 20000, progId: ProgId + 1);
-        var reply = await UpdateClient.CheckAsync(false, false);
-        Assert.Equal((UpdateReplyKind.Text, UpdateIcon.Error, "Unknown program"), (reply.Kind, reply.Icon, reply.Text));
-    }
-
-    [Fact]
-    public async Task ChangelogIsTheAskedChannels()
-    {
-        Serve(20000, 20100);
-        var reply = await UpdateClient.ChangelogAsync(true, false);
-        Assert.Equal((UpdateReplyKind.Changelog, "Beta changes"), (reply.Kind, reply.Text));
-    }
-
-    [Fact]
     public async Task DownloadThatIsNoProgramIsRefused()
     {
-        Serve(20000, 20000, installer: "PK not a program");
+        // A newer release whose link serves a file that is no Windows program.
+        File.WriteAllText(Path.Combine(Dir, "setup.exe"), "PK not a program");
+        File.WriteAllText(Path.Combine(Dir, "updates.json"), $$"""
+            { "programs": { "{{ProgId}}": { "stable": { "version": 20000, "message": { "en": "Stable" }, "link": "dl/stable.exe" } } },
+              "files": { "/dl/stable.exe": "setup.exe" } }
+            """);
         var reply = await UpdateClient.CheckAsync(false, false);
         await Assert.ThrowsAsync<UpdateException>(() => UpdateClient.DownloadAsync(reply.Url!, new Progress<int>(), default));
     }

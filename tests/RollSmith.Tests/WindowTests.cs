@@ -555,6 +555,7 @@ public class WindowTests
         FileAssoc.Unregister();
         using var w = new WindowDriver(s => s.FileAssocAsked = false, answerFirst: f => Press(f, "Yes"));
         Assert.True(Pump(() => FileAssoc.IsRegistered()));
+        Assert.False(FileAssoc.NeedsPathUpdate());
         Assert.True(AppSettings.Load().FileAssocAsked);
 
         w.OnDialog(f =>
