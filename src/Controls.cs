@@ -69,6 +69,7 @@ internal sealed class BatteryIcon : Control
             value = Math.Clamp(value, -1, 4);
             if (value == _level) return;
             _level = value;
+            Visible = value >= 0;
             Invalidate();
         }
     }
@@ -89,6 +90,20 @@ internal sealed class BatteryIcon : Control
         float slot = (body.Width - gap) / 4f;
         for (int i = 0; i < _level; i++)
             e.Graphics.FillRectangle(fill, body.X + gap + i * slot, body.Y + gap, slot - gap, body.Height - 2 * gap + 1);
+    }
+}
+
+/// <summary>
+/// Mono's NumericUpDown leaves a typed number unread (until Enter) once an earlier one was taken;
+/// Windows takes the shown text whenever the value is read.
+/// </summary>
+internal static class NumberBox
+{
+    /// <summary>The number the box shows, committed as its value.</summary>
+    public static decimal Shown(this NumericUpDown n)
+    {
+        if (decimal.TryParse(n.Text, out var v)) n.Value = Math.Max(n.Minimum, Math.Min(n.Maximum, v));
+        return n.Value;
     }
 }
 

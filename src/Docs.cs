@@ -24,9 +24,18 @@ internal static class Docs
     private static void Browse(string url)
     {
         if (url.Length == 0) { DebugLog.Info("DOCS", "No WebsiteUrl in App.config"); return; }
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
+        try { Process.Start(OpenerFor(url))?.Dispose(); }
         catch (Exception ex) { DebugLog.Error("DOCS", ex); }
     }
+
+    /// <summary>
+    /// The start of an address or folder in the desktop's handler. Mono's shell-execute no longer
+    /// hands them to the desktop, so off Windows xdg-open is started with the address.
+    /// </summary>
+    public static ProcessStartInfo OpenerFor(string target) =>
+        Environment.OSVersion.Platform == PlatformID.Win32NT
+            ? new ProcessStartInfo(target) { UseShellExecute = true }
+            : new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false };
 
     /// <summary>F1 while a tab strip has the focus opens the topic of its selected page.</summary>
     public static void AttachToTabs(TabControl tabs, Func<TabPage, string?> topicOf)

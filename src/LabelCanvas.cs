@@ -316,6 +316,9 @@ internal sealed partial class LabelCanvas : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
+        // libgdiplus (Mono) moves the paint's clip with the world transforms below, which cuts
+        // turned elements; the canvas is drawn whole anyway.
+        g.ResetClip();
         g.Clear(BackColor);
         if (_doc == null) return;
 

@@ -263,7 +263,7 @@ internal sealed partial class MainForm : Form
         printer.DropDownItems.Add(_advancedSep);   // advanced entries below follow the setting
         _miDry = Item(printer, "menu.dryPrint", () => _ = Guard(() => PrintAsync(true), "act.print"));
         _miHeartbeat = Item(printer, "menu.heartbeat", () => _ = SendHeartbeat());
-        _miRaw = Item(printer, "menu.raw", () => _ = SendRawAsync());
+        _miRaw = Item(printer, "menu.raw", () => _ = Guard(SendRawAsync, "act.connect"));
         ApplyAdvancedMenu();
 
         var help = TopMenu("menu.help");

@@ -34,6 +34,9 @@ internal sealed partial class MainForm : Form
         // _layerTool is added after _layers so it docks first and the list fills below it.
         _tpLayers.Controls.Add(_layers);
         _tpLayers.Controls.Add(_layerTool);
+        // Mono keeps the item places of a strip laid out while hidden (text buttons, shown where an
+        // icon is missing, overlap), so the strip is laid out again when it is shown.
+        _layerTool.VisibleChanged += (_, _) => _layerTool.PerformLayout();
         Bind(_tpLayers, "tab.layers");
 
         BuildPrinterPage();

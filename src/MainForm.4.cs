@@ -118,9 +118,10 @@ internal sealed partial class MainForm
         {
             if (_canvas.Selected is BarcodeElement b && e.ChangedItem?.PropertyDescriptor?.Name == "Kind") AdaptBarcodeToKind(b);
             // Orientation on the document itself (nothing selected) moves elements through
-            // ApplyOrientationChange with the old value.
-            if (!_canvas.IsMulti && _canvas.Selected == null && e.ChangedItem?.PropertyDescriptor?.Name == "Orientation" && e.OldValue is LabelOrientation oldO)
-                ApplyOrientationChange(oldO);
+            // ApplyOrientationChange with the old value, taken from the last committed state:
+            // Mono's grid hands the new value as e.OldValue.
+            if (!_canvas.IsMulti && _canvas.Selected == null && e.ChangedItem?.PropertyDescriptor?.Name == "Orientation")
+                ApplyOrientationChange(LabelDocument.FromJson(_snapshot).Orientation);
             _canvas.Refresh(true);
             UpdateContentPanel();
             Commit();

@@ -247,7 +247,7 @@ namespace RollSmith
 
             // A one-off copies override wins over the number field and is cleared right away so it
             // affects only this job.
-            var job = new PrintJob(r.Rows, r.WidthPx, _doc.Density, _s.Protocol.LabelType, _copiesOverride ?? (int)_numCopies.Value);
+            var job = new PrintJob(r.Rows, r.WidthPx, _doc.Density, _s.Protocol.LabelType, _copiesOverride ?? (int)_numCopies.Shown());
             _copiesOverride = null;
             _clearTimer.Stop();
             SetProgress(0, Loc.T("prog.prepare"));
@@ -651,7 +651,7 @@ namespace RollSmith
             try
             {
                 Directory.CreateDirectory(AppInfo.LogDir);
-                Process.Start(new ProcessStartInfo(AppInfo.LogDir) { UseShellExecute = true });
+                Process.Start(Docs.OpenerFor(AppInfo.LogDir));
             }
             catch (Exception ex)
             {

@@ -24,8 +24,8 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         AppFonts.Load();
         // The first argument that is not an option and names an existing file is passed to the
-        // form; otherwise null.
-        Application.Run(new MainForm(args.FirstOrDefault(a => !a.StartsWith("--") && File.Exists(a))));
+        // form with its full path, so the recent list finds it from any folder; otherwise null.
+        Application.Run(new MainForm(args.Where(a => !a.StartsWith("--") && File.Exists(a)).Select(Path.GetFullPath).FirstOrDefault()));
     }
 }
 

@@ -8,6 +8,7 @@ internal sealed class SettingsForm : Form
 {
     private readonly TabControl _tabs = new() { Dock = DockStyle.Fill };
     private readonly CheckBox _assoc;
+    private readonly List<NumericUpDown> _numbers = new();
 
     /// <summary>The edited copy; the caller applies it after DialogResult.OK.</summary>
     public AppSettings Result { get; }
@@ -84,7 +85,8 @@ internal sealed class SettingsForm : Form
 
         _tabs.SelectedIndex = Math.Clamp(startTab, 0, _tabs.TabCount - 1);
         Controls.Add(_tabs);
-        Controls.Add(DialogButtons.Row(this, null, cancel: true));
+        // OK saves the numbers the boxes show (NumberBox).
+        Controls.Add(DialogButtons.Row(this, () => { _numbers.ForEach(n => n.Shown()); DialogResult = DialogResult.OK; }, cancel: true));
     }
 
     /// <summary>Checks with the channels as chosen here, not yet saved.</summary>
@@ -121,11 +123,12 @@ internal sealed class SettingsForm : Form
         return c;
     }
 
-    private static NumericUpDown Number(int value, Action<int> set)
+    private NumericUpDown Number(int value, Action<int> set)
     {
         var n = new NumericUpDown { Minimum = 0, Maximum = 9999, Width = 90 };
         n.Value = Math.Clamp(value, 0, 9999);
         n.ValueChanged += (_, _) => set((int)n.Value);
+        _numbers.Add(n);
         return n;
     }
 

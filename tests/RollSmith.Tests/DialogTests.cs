@@ -17,11 +17,18 @@ public class DialogTests
         using var f = new SettingsForm(live, 1, null);
         f.Show();
         All(f).OfType<CheckBox>().Single(c => c.Text == Loc.T("chk.autoConnect")).Checked = false;
+        // A number clamped to the maximum, then another typed without Enter: OK saves the one shown.
+        var keep = All(f).OfType<NumericUpDown>().First();
+        var typed = keep.Controls.OfType<TextBox>().Single();
+        typed.Text = "99999";
+        Assert.Equal(9999, keep.Value);
+        typed.Text = "5";
         f.Result.Protocol!.RowDelayMs = live.Protocol!.RowDelayMs + 5;
         f.AcceptButton.PerformClick();
 
         Assert.Equal(DialogResult.OK, f.DialogResult);
         Assert.False(f.Result.AutoConnect);
+        Assert.Equal(5, f.Result.LogKeepCount);
         Assert.True(live.AutoConnect);
         Assert.NotEqual(live.Protocol.RowDelayMs, f.Result.Protocol.RowDelayMs);
     }

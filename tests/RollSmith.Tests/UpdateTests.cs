@@ -22,7 +22,7 @@ public sealed class UpdateTests : IClassFixture<UpdateTests.StandIn>
         public void Dispose() => _server.Dispose();
     }
 
-    // The program reads the update address from the running config file (here the test assembly's). Mono reads
+    // The program reads the update and website addresses from the running config file (here the test assembly's). Mono reads
     // that file once, at the first use of the config or of a socket, and ignores RefreshSection (which .NET
     // Framework needs): so the address goes in before any other code runs, with a port found without a socket.
     [ModuleInitializer]
@@ -35,6 +35,8 @@ public sealed class UpdateTests : IClassFixture<UpdateTests.StandIn>
         s.Add("UpdateBaseUrl", Base + "update.php?x=1");
         s.Remove("UpdateProgId");
         s.Add("UpdateProgId", ProgId.ToString());
+        s.Remove("WebsiteUrl");
+        s.Add("WebsiteUrl", Base);
         cfg.Save(ConfigurationSaveMode.Modified);
         ConfigurationManager.RefreshSection("appSettings");
     }

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
@@ -42,6 +43,40 @@ public class WindowTests
 
     /// <summary>Connected, the roll read and the connecting done (so the window is no longer busy).</summary>
     private static bool ConnectedWithRoll(WindowDriver w) => w.Get<RollInfo?>("_roll") != null && !w.Get<bool>("_busy");
+
+    [Fact] // [1]
+    public void StartsWithARelativeDesignFileAndKeepsItsFullPath()
+    {
+        var design = LabelDocument.CreateDefault();
+        design.Elements.Add(new ShapeElement());
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(ScratchFile("designs")).FullName, "alpha.rslbl"), design.ToJson());
+        new AppSettings { FileAssocAsked = true, CheckUpdatesOnStartup = false, AutoConnect = false }.Save();
+        (int Elements, string Title, string Recent)? seen = null;
+        using var look = new System.Windows.Forms.Timer { Interval = 100 };
+        look.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible) is not { } f) return;
+            look.Stop();
+            seen = (Get<LabelDocument>(f, "_doc").Elements.Count, f.Text, Get<AppSettings>(f, "_s").RecentFiles![0]);
+            f.Close();
+        };
+        look.Start();
+        string cwd = Environment.CurrentDirectory;
+        try
+        {
+            Environment.CurrentDirectory = Scratch.Dir;
+            typeof(Program).GetMethod("Main", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!
+                .Invoke(null, new object[] { new[] { Path.Combine("designs", "alpha.rslbl"), "--lang=en" } });
+        }
+        finally
+        {
+            Environment.CurrentDirectory = cwd;
+            typeof(Program).GetProperty(nameof(Program.LangArg))!.SetValue(null, null);
+        }
+        Assert.Equal(2, seen?.Elements);
+        Assert.Contains("alpha.rslbl", seen?.Title);
+        Assert.Equal(Path.Combine(Scratch.Dir, "designs", "alpha.rslbl"), seen?.Recent);
+    }
 
     [Fact] // [2]
     public void NewOpenRecentSaveAndSaveAs()
@@ -154,6 +189,13 @@ public class WindowTests
     public void ArrangesLayerOrderRotationFlipAndCentre()
     {
         using var w = new WindowDriver();
+        // The text turned upside down, then painted as a paint message paints it.
+        var text = w.Doc.Elements[0];
+        Mouse(w.Canvas, w.OnCanvas(text));
+        w.Key(Keys.Control | Keys.Shift | Keys.T);
+        Mouse(w.Canvas, w.OnCanvas(-3, -3));
+        Assert.True(text.Orientation == 180 && PaintedInk(w, text));
+
         w.Click("menu.addEllipse");
         var e = w.Canvas.Selected!;
         w.Click("menu.toBack");
@@ -179,6 +221,19 @@ public class WindowTests
         w.Key(Keys.Control | Keys.Shift | Keys.V);
         Assert.Equal((w.Doc.WidthMm - e.Width) / 2, e.X, 3);
         Assert.Equal((w.Doc.HeightMm - e.Height) / 2, e.Y, 3);
+    }
+
+    /// <summary>Paints the canvas as a paint message does, clipped to the client area, and looks for ink in the element's box.</summary>
+    private static bool PaintedInk(WindowDriver w, LabelElement e)
+    {
+        using var bmp = new Bitmap(w.Canvas.Width, w.Canvas.Height);
+        using (var g = Graphics.FromImage(bmp))
+        {
+            g.SetClip(w.Canvas.ClientRectangle);
+            Call(w.Canvas, "OnPaint", new PaintEventArgs(g, w.Canvas.ClientRectangle));
+        }
+        Point a = w.OnCanvas(e.X, e.Y), b = w.OnCanvas(e.X + e.Width, e.Y + e.Height);
+        return Enumerable.Range(a.X, b.X - a.X).Any(x => Enumerable.Range(a.Y, b.Y - a.Y).Any(y => bmp.GetPixel(x, y).GetBrightness() < 0.3f));
     }
 
     [Fact] // [6]
@@ -226,14 +281,9 @@ public class WindowTests
         return Flat(root).First(i => i.PropertyDescriptor?.Name == name);
     }
 
-    /// <summary>A value chosen in the grid, as its editor sets it and reports the change.</summary>
-    private static void ChangeInGrid(PropertyGrid grid, string name, object value)
-    {
-        var item = GridItem(grid, name);
-        var old = item.Value;
-        item.PropertyDescriptor!.SetValue(LocWrapper.Unwrap(grid.SelectedObject), value);
-        Call(grid, "OnPropertyValueChanged", new PropertyValueChangedEventArgs(item, old));
-    }
+    /// <summary>A value chosen in the grid: its own entry sets it and reports the change (Mono's entry).</summary>
+    private static void ChangeInGrid(PropertyGrid grid, string name, object value) =>
+        Assert.True((bool)Call(GridItem(grid, name), "SetValue", value, null!)!);
 
     [Fact] // [7]
     public void LayersPanelSelectsDragsRenamesAndOffersTheMenu()
@@ -243,6 +293,8 @@ public class WindowTests
         w.Click("menu.addRectangle");
         w.Click("menu.addEllipse");
         w.Click("tab.layers");
+        var tools = w.Get<ToolStrip>("_layerTool").Items.Cast<ToolStripItem>().Where(i => i.Placement == ToolStripItemPlacement.Main).ToList();
+        Assert.All(tools.Zip(tools.Skip(1), (a, b) => b.Bounds.Left >= a.Bounds.Right), Assert.True);
         var layers = w.Get<LayerList>("_layers");
         Assert.Equal(w.Doc.Elements.AsEnumerable().Reverse(), layers.Items);
         Point Row(int i) { var r = layers.GetItemRectangle(i); return new Point(r.X + r.Width / 2, r.Y + r.Height / 2); }
@@ -375,7 +427,12 @@ public class WindowTests
         using var w = Connected(s => s.Protocol!.ShowAdvancedMenu = true);
         Assert.True(Pump(() => ConnectedWithRoll(w)));
         int left = w.Get<RollInfo>("_roll").Remaining;
-        w.Get<NumericUpDown>("_numCopies").Value = 2;
+        // Typed as a user types, after the box was read once, and not committed with Enter.
+        var copies = w.Get<NumericUpDown>("_numCopies");
+        var typed = copies.Controls.OfType<TextBox>().Single();
+        typed.Text = "3";
+        Assert.Equal(3, copies.Value);
+        typed.Text = "2";
         w.Get<Button>("_btnPrint").PerformClick();
         Assert.True(Pump(() => w.Get<RollInfo>("_roll").Remaining == left - 2, 10000));
         Assert.Equal(Loc.T("status.printed"), w.Status);
@@ -433,6 +490,8 @@ public class WindowTests
         w.Click("menu.info");
         Assert.True(Pump(() => w.Get<DeviceInfo?>("_devInfo") != null && values["model"].Text == "D110" && values["signal"].Text != "-"));
         Assert.NotEqual("-", values["battery"].Text);
+        var battery = w.Get<BatteryIcon>("_battery");
+        Assert.True(battery.Visible && battery.Level == 4);
 
         var off = w.Get<ComboBox>("_cbShutdown");
         off.SelectedIndex = 2;
@@ -451,6 +510,12 @@ public class WindowTests
         Assert.True(Pump(() => w.Get<TextBox>("_txtLog").Text.Contains("0xDC")));
         Assert.True(w.Settings.ShowLog);
         Assert.DoesNotContain(Loc.T("status.failed", "", "").Trim(), w.Status);
+        w.OnDialog(Typing("ZZ 01"));
+        w.Click("menu.raw");
+        Assert.True(Pump(() => w.Status.StartsWith(Loc.T("status.failed", Loc.T("act.connect"), ""))));
+
+        w.Click("btn.disconnect");
+        Assert.False(battery.Visible);
     }
 
     [Fact] // [15]
@@ -541,12 +606,21 @@ public class WindowTests
         Pump(() => about != null);
         Assert.Contains(AppInfo.VersionNumber, about);
 
-        w.Click("tab.layers");
-        w.Get<LayerList>("_layers").Focus();
-        Assert.Equal("lagen", w.Call("ContextTopic"));
-        int lines = DebugLog.Buffered().Count();
-        Call(w.Form, "OnKeyDown", new KeyEventArgs(Keys.F1));
-        Assert.Contains(DebugLog.Buffered().Skip(lines), l => l.Contains("[DOCS]"));
+        // An opener first on PATH that writes down the address it is handed.
+        string bin = Directory.CreateDirectory(ScratchFile("bin")).FullName, got = ScratchFile("opened.txt");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{got}'\n");
+        Process.Start("chmod", $"+x '{bin}/xdg-open'")!.WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            w.Click("tab.printer");
+            w.Get<Button>("_btnScan").Focus();
+            Call(w.Form, "OnKeyDown", new KeyEventArgs(Keys.F1));
+            Assert.True(Pump(() => File.Exists(got) && File.ReadAllText(got).EndsWith("\n")));
+            Assert.Equal(Docs.Website + "/docs/printer", File.ReadAllText(got).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact] // [20]
