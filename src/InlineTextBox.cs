@@ -31,7 +31,8 @@ internal sealed class InlineTextBox : TextBox
         // let the parent form's shortcut system consume them first. Ctrl+C/V/X
         // fall through to the base TextBox handler so the OS clipboard flows
         // through the native edit control.
-        if ((keyData & Keys.Control) == Keys.Control)
+        // Ctrl+Alt is AltGr on European layouts (@, {, }, ...): left to the base handler, so the character is typed.
+        if ((keyData & (Keys.Control | Keys.Alt)) == Keys.Control)
         {
             switch (keyData & Keys.KeyCode)
             {

@@ -222,12 +222,14 @@ internal sealed partial class LabelCanvas : Control
         // A disabled bar is reset to 0 so that OnScrollBar never uses a stale value.
         if (!enabled) { bar.Minimum = 0; bar.Maximum = 0; bar.Value = 0; return; }
 
-        bar.LargeChange = Math.Max(10, viewPx / 2);
+        // The local, not the getter: LargeChange reads back capped to the old range.
+        int large = Math.Max(10, viewPx / 2);
+        bar.LargeChange = large;
         bar.SmallChange = 20;
         bar.Minimum = 0;
         // A WinForms scrollbar reaches at most Maximum - LargeChange + 1, so adding LargeChange -
         // 1 makes the reachable range equal content - viewPx.
-        bar.Maximum = content - viewPx + bar.LargeChange - 1;
+        bar.Maximum = content - viewPx + large - 1;
 
         // origin = ScrollPad - value, so value = ScrollPad - origin, capped to range.
         int want = (int)Math.Round(ScrollPad - origin);
@@ -748,6 +750,7 @@ internal sealed partial class LabelCanvas : Control
         _txt = te;
         GrowToFit(te);
         _txtStart = te.Text ?? "";
+        _txtStartBox = (te.Y, te.Height);
         _caret = _anchor = _txtStart.Length;
         Focus();
         RestartBlink();
@@ -858,9 +861,10 @@ internal sealed partial class LabelCanvas : Control
         }
         else if (now != _txtStart)
         {
-            // Cancel restores the original text. Edited(false) tells listeners the live changes
-            // were undone.
+            // Cancel restores the original text and the box that typing grew. Edited(false) tells
+            // listeners the live changes were undone.
             t.Text = _txtStart;
+            (t.Y, t.Height) = _txtStartBox;
             Edited?.Invoke(false);
         }
         Invalidate();
@@ -878,6 +882,7 @@ internal sealed partial class LabelCanvas : Control
         string text = editor.Text.Replace("\r\n", "\n");
         Controls.Remove(editor);
         editor.Dispose();
+        editor.Font.Dispose(); // made for this editor; the text box does not free it
         if (!IsDisposed) Focus();
         // Unchanged text raises no Edited event, so an edit that changes nothing leaves the design
         // clean.
@@ -946,6 +951,7 @@ internal sealed partial class LabelCanvas : Control
     // rendered normally by LabelRenderer, and we draw the caret / selection ourselves from
     // the same parsed document + the renderer's exact TextWrap. Click to place the caret, drag /
     // shift-click to select, type; Enter commits and Esc cancels.
+    private (double Y, double Height) _txtStartBox;
     private TextElement? _txt; private string? _txtStart; private int _caret, _anchor; private bool _caretOn, _selDrag;
     private readonly System.Windows.Forms.Timer _blink;
     private string? _mapKey; private TextCaretMap? _mapCache;

@@ -62,8 +62,8 @@ internal sealed partial class MainForm : Form
         btnCopy.Click += (_, _) =>
         {
             // With a selection only the selected text is copied. Otherwise the whole log goes to
-            // the clipboard.
-            if (_txtLog.SelectionLength > 0) _txtLog.Copy(); else Clipboard.SetText(_txtLog.Text);
+            // the clipboard; an empty log copies nothing, as SetText refuses empty text.
+            if (_txtLog.SelectionLength > 0) _txtLog.Copy(); else if (_txtLog.TextLength > 0) Clipboard.SetText(_txtLog.Text);
         };
         btnClear.Click += (_, _) => _txtLog.Clear();
         btnFolder.Click += (_, _) => OpenLogFolder();

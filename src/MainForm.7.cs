@@ -113,10 +113,13 @@ namespace RollSmith
                 DebugLog.Info("ROLL", "Reading the roll failed: " + ex.Message);
             }
 
-            _rssi = dev.Rssi;
+            // As with the sounds below, values are kept only while the same printer is still connected.
+            var printer = _printer;
+            if (printer != null) _rssi = dev.Rssi;
             try
             {
-                _devInfo = await _printer.QueryInfoAsync(true);
+                var info = await _printer.QueryInfoAsync(true);
+                if (ReferenceEquals(printer, _printer)) _devInfo = info;
             }
             catch (Exception ex)
             {

@@ -187,7 +187,8 @@ sealed class TemplatePanel : UserControl
         }
         // ImageList entries are only ever appended, so stale thumbnails pile up; past 200 images
         // the cache is dropped and a fresh reload refills it with only the images still in use.
-        if (_images.Images.Count > 200)
+        // Not when all of them are in use: that reload would refill past 200 again, for ever.
+        if (_images.Images.Count > Math.Max(200, _list.Items.Count))
         {
             _images.Images.Clear();
             _thumbs.Clear();

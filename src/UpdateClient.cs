@@ -128,7 +128,7 @@ internal static class UpdateClient
 
     /// <summary>
     /// The DOWNLOAD link is allowed to be a full URL OR a path ON THE SAME SERVER.
-    /// → Absolute http(s) URL.
+    /// → Absolute http(s) URL; plain http only on the update script's own server (its scheme, host and port).
     /// </summary>
     private static string ResolveUrl(string link)
     {
@@ -137,6 +137,10 @@ internal static class UpdateClient
             if (!Uri.TryCreate(new Uri(UpdateSettings.BaseUrl), link, out uri))
                 throw new UpdateException(Loc.T("upd.err.badLink"));
         if (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) // never blindly fetch a file:// or ftp:// link
+            throw new UpdateException(Loc.T("upd.err.badLink"));
+        // An installer is run: it is not fetched without TLS from a server other than the script's.
+        if (uri.Scheme != Uri.UriSchemeHttps && Uri.Compare(uri, new Uri(UpdateSettings.BaseUrl), UriComponents.SchemeAndServer,
+                UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
             throw new UpdateException(Loc.T("upd.err.badLink"));
         return uri.AbsoluteUri;
     }

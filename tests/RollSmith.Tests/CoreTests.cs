@@ -55,6 +55,8 @@ public class CoreTests
         var html = Assert.Throws<UpdateException>(() => UpdateClient.Parse("<html><body>Not found</body></html>"));
         Assert.Equal(Loc.T("upd.err.html"), html.Message);
         Assert.Throws<UpdateException>(() => UpdateClient.Parse("DOWNLOAD|INFO|no link|ftp://host/x.exe"));
+        // An installer over plain http only from the update script's own server (here the stand-in's http://localhost).
+        Assert.Throws<UpdateException>(() => UpdateClient.Parse("DOWNLOAD|INFO|no TLS|http://example.org/setup.exe"));
     }
 
     [Fact]

@@ -170,6 +170,8 @@ public class WindowTests
         Mouse(w.Canvas, w.OnCanvas(code), clicks: 2);
         var box = w.Canvas.Controls.OfType<InlineTextBox>().Single();
         box.Text = "12345";
+        // AltGr (Ctrl+Alt) chords type characters such as @ and { on European layouts: not swallowed.
+        Assert.False((bool)Call(box, "ProcessCmdKey", enter, Keys.Control | Keys.Alt | Keys.Q)!);
         Call(box, "ProcessCmdKey", enter, Keys.Enter);
         Assert.Equal("12345", code.Content);
 
@@ -358,22 +360,23 @@ public class WindowTests
     public void TemplatesSaveRenameOpenShowAllAndDelete()
     {
         foreach (var e in TemplateLibrary.Own()) File.Delete(e.Path);
-        TemplateLibrary.Save("Wide", new LabelDocument { WidthMm = 50, HeightMm = 30 });
+        // More than 200 thumbnails in use once all are shown.
+        for (int i = 0; i < 200; i++) TemplateLibrary.Save("Wide" + i, new LabelDocument { WidthMm = 50, HeightMm = 30 });
         using var cleanUp = new Finally(() => { foreach (var e in TemplateLibrary.Own()) File.Delete(e.Path); });
         using var w = new WindowDriver();
         var panel = w.Get<TemplatePanel>("_templates");
         var list = All(panel).OfType<ListView>().Single();
         ListViewItem Find(string name) => list.Items.Cast<ListViewItem>().Single(i => i.Text == name);
-        Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => i.Text == "Wide");
+        Assert.DoesNotContain(list.Items.Cast<ListViewItem>(), i => i.Text == "Wide0");
+        All(panel).OfType<CheckBox>().Single().Checked = true;
+        Find("Wide199");
+        Assert.Equal(list.Items.Count, list.LargeImageList!.Images.Count); // each shown template keeps its thumbnail
 
         w.OnDialog(Typing("Shelf"));
         All(panel).OfType<Button>().Single(b => b.Text == Loc.T("tpl.saveCurrent")).PerformClick();
         Call(list, "OnAfterLabelEdit", new LabelEditEventArgs(Find("Shelf").Index, "Bin"));
         Assert.True(Pump(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == "Bin")));
         Assert.True(TemplateLibrary.Exists("Bin"));
-
-        All(panel).OfType<CheckBox>().Single().Checked = true;
-        Find("Wide");
 
         list.Items.Cast<ListViewItem>().Single(i => ((TemplateEntry)i.Tag!).BuiltInId == "cable").Selected = true;
         Call(list, "OnItemActivate", EventArgs.Empty);
@@ -591,6 +594,7 @@ public class WindowTests
         Assert.Contains("hello window", Clipboard.GetText());
         Btn("log.clear").PerformClick();
         Assert.Equal("", log.Text);
+        Btn("log.copy").PerformClick(); // an empty log copies nothing, and throws nothing
         Btn("log.close").PerformClick();
         Assert.False(w.Settings.ShowLog);
         Assert.False(w.Get<Panel>("_logPanel").Visible);
