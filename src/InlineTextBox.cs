@@ -41,7 +41,8 @@ internal sealed class InlineTextBox : TextBox
                 case Keys.C:
                 case Keys.V:
                 case Keys.X:
-                    return base.ProcessCmdKey(ref msg, keyData);
+                    // Not a command key: the text box gets it, and no form shortcut does (Ctrl+Shift+V centres).
+                    return false;
                 case Keys.Enter: CommitRequested?.Invoke(); return true;
                 // Every other Ctrl chord is swallowed, so Ctrl+Backspace, Ctrl+arrows and similar
                 // do nothing here and never reach the form.

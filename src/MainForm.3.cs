@@ -19,8 +19,8 @@ internal sealed partial class MainForm : Form
         // again.
         _contentPanel.SizeChanged += (_, _) => { _txtContent.Width = _contentPanel.ClientSize.Width; RelayoutContentPanel(); };
         _relabel.Add(LayoutVariablesLine);
-        // Multiline is reset to false on every relabel pass.
-        _relabel.Add(() => _txtContent.Multiline = false);
+        // Multiline is set again on every relabel pass: the content box holds texts of several lines.
+        _relabel.Add(() => _txtContent.Multiline = true);
         _pnlMulti.Controls.Add(_lblMulti);
 
         // Same docking rule: _contentPanel and _pnlMulti, added after _grid, take their edges

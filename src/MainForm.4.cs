@@ -519,6 +519,8 @@ internal sealed partial class MainForm
 
     private bool ConfirmDiscard()
     {
+        // An open text edit on the canvas is ended first, so what was typed there counts as a change.
+        if (_canvas.IsEditingText) _canvas.SetSelection(_canvas.Selection);
         if (!_dirty) return true;
         var r = MessageBox.Show(this, Loc.T("msg.saveChanges", DocName()),
             "RollSmith", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);

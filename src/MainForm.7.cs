@@ -234,6 +234,7 @@ namespace RollSmith
         {
             if (!dry && _transport == null)
             {
+                _copiesOverride = null; // a Retry that finds no connection leaves no count for the next print
                 MessageBox.Show(this, Loc.T("msg.printNoConnection"), "RollSmith", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }

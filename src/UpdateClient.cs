@@ -133,7 +133,8 @@ internal static class UpdateClient
     private static string ResolveUrl(string link)
     {
         if (link.Length == 0) throw new UpdateException(Loc.T("upd.err.badLink"));
-        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri))
+        // Mono reads a "/path" link as an absolute file:// URI: that one too is a path on the server.
+        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.IsFile)
             if (!Uri.TryCreate(new Uri(UpdateSettings.BaseUrl), link, out uri))
                 throw new UpdateException(Loc.T("upd.err.badLink"));
         if (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp) // never blindly fetch a file:// or ftp:// link

@@ -57,6 +57,7 @@ public class CoreTests
         Assert.Throws<UpdateException>(() => UpdateClient.Parse("DOWNLOAD|INFO|no link|ftp://host/x.exe"));
         // An installer over plain http only from the update script's own server (here the stand-in's http://localhost).
         Assert.Throws<UpdateException>(() => UpdateClient.Parse("DOWNLOAD|INFO|no TLS|http://example.org/setup.exe"));
+        Assert.Equal(new Uri(new Uri(UpdateSettings.BaseUrl), "/dl/setup.exe").AbsoluteUri, UpdateClient.Parse("DOWNLOAD|INFO|on the server|/dl/setup.exe").Url);
     }
 
     [Fact]

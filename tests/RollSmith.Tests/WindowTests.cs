@@ -106,6 +106,13 @@ public class WindowTests
         Assert.Equal(path, recent[0].ToolTipText);
         recent[0].PerformClick();
         Assert.Equal(3, w.Doc.Elements.Count);
+        // Text typed on the canvas and not yet confirmed is a change: New asks first, and Yes saves it.
+        w.Canvas.Selected = w.Doc.Elements.OfType<TextElement>().First();
+        w.Key(Keys.F2);
+        Call(w.Canvas, "OnKeyPress", new KeyPressEventArgs('!'));
+        w.OnDialog(f => Press(f, "Yes"));
+        w.Click("menu.new");
+        Assert.Contains("!", File.ReadAllText(path));
         w.Open(w.Get<ToolStripMenuItem>("_miRecent")).Last().PerformClick();
         Assert.Empty(w.Settings.RecentFiles!);
     }
@@ -170,8 +177,10 @@ public class WindowTests
         Mouse(w.Canvas, w.OnCanvas(code), clicks: 2);
         var box = w.Canvas.Controls.OfType<InlineTextBox>().Single();
         box.Text = "12345";
-        // AltGr (Ctrl+Alt) chords type characters such as @ and { on European layouts: not swallowed.
-        Assert.False((bool)Call(box, "ProcessCmdKey", enter, Keys.Control | Keys.Alt | Keys.Q)!);
+        // AltGr (Ctrl+Alt) chords type characters such as @ and { on European layouts: not swallowed; Ctrl+Shift+V
+        // stays in the box (the form would centre the code).
+        foreach (var chord in new[] { Keys.Control | Keys.Alt | Keys.Q, Keys.Control | Keys.Shift | Keys.V })
+            Assert.False((bool)Call(box, "ProcessCmdKey", enter, chord)!);
         Call(box, "ProcessCmdKey", enter, Keys.Enter);
         Assert.Equal("12345", code.Content);
 
@@ -265,6 +274,12 @@ public class WindowTests
         Assert.Equal((12.0, 40.0), (w.Doc.WidthMm, w.Doc.HeightMm));
         var text = w.Doc.Elements[0];
         Assert.Equal((12 - text.Width) / 2, text.X);
+        // Enter typed at the end of the content box starts a new line of the text.
+        w.Canvas.Selected = text;
+        var content = w.Get<TextBox>("_txtContent");
+        content.SelectionStart = content.TextLength;
+        foreach (int msg in new[] { 0x100, 0x102 }) Call(content, "WndProc", Message.Create(content.Handle, msg, (IntPtr)13, IntPtr.Zero));
+        Assert.Equal(Loc.T("default.text") + "\n", ((TextElement)text).Text);
 
         w.OnDialog(f => SaveOrOpen(f, Png(20, 20)));
         w.Click("menu.addImage");
