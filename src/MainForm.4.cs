@@ -490,6 +490,8 @@ internal sealed partial class MainForm
 
     private void Undo()
     {
+        // What was typed in an open canvas edit becomes a step first, so Undo takes back just that.
+        if (_canvas.IsEditingText) _canvas.SetSelection(_canvas.Selection);
         if (_undo.Count == 0) return;
         _redo.Add(_snapshot);
         string prev = _undo[_undo.Count - 1]; _undo.RemoveAt(_undo.Count - 1);
@@ -498,6 +500,7 @@ internal sealed partial class MainForm
 
     private void Redo()
     {
+        if (_canvas.IsEditingText) _canvas.SetSelection(_canvas.Selection); // typing is a step; Redo then has none to redo
         if (_redo.Count == 0) return;
         _undo.Add(_snapshot);
         string next = _redo[_redo.Count - 1]; _redo.RemoveAt(_redo.Count - 1);

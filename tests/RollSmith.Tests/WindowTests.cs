@@ -171,6 +171,11 @@ public class WindowTests
         var enter = new Message();
         Call(w.Canvas, "ProcessCmdKey", enter, Keys.Enter);
         Assert.Equal(Loc.T("default.text") + "!", text.Text);
+        // Undo while typing undoes just the typing.
+        w.Key(Keys.F2);
+        Call(w.Canvas, "OnKeyPress", new KeyPressEventArgs('?'));
+        w.Click("menu.undo");
+        Assert.Equal(Loc.T("default.text") + "!", ((TextElement)w.Doc.Elements[0]).Text);
 
         w.Click("menu.addBarcode");
         var code = (BarcodeElement)w.Canvas.Selected!;
