@@ -488,10 +488,15 @@ internal sealed partial class MainForm
         RefreshTemplateSize(force: false);
     }
 
+    /// <summary>Ends an open text edit on the canvas (re-selecting commits it), so what was typed there is a step.</summary>
+    private void EndCanvasEdit()
+    {
+        if (_canvas.IsEditingText) _canvas.SetSelection(_canvas.Selection);
+    }
+
     private void Undo()
     {
-        // What was typed in an open canvas edit becomes a step first, so Undo takes back just that.
-        if (_canvas.IsEditingText) _canvas.SetSelection(_canvas.Selection);
+        EndCanvasEdit(); // so Undo takes back just the typing
         if (_undo.Count == 0) return;
         _redo.Add(_snapshot);
         string prev = _undo[_undo.Count - 1]; _undo.RemoveAt(_undo.Count - 1);
@@ -500,7 +505,7 @@ internal sealed partial class MainForm
 
     private void Redo()
     {
-        if (_canvas.IsEditingText) _canvas.SetSelection(_canvas.Selection); // typing is a step; Redo then has none to redo
+        EndCanvasEdit(); // typing is a step; Redo then has none to redo
         if (_redo.Count == 0) return;
         _undo.Add(_snapshot);
         string next = _redo[_redo.Count - 1]; _redo.RemoveAt(_redo.Count - 1);
@@ -522,8 +527,7 @@ internal sealed partial class MainForm
 
     private bool ConfirmDiscard()
     {
-        // An open text edit on the canvas is ended first, so what was typed there counts as a change.
-        if (_canvas.IsEditingText) _canvas.SetSelection(_canvas.Selection);
+        EndCanvasEdit(); // so what was typed there counts as a change
         if (!_dirty) return true;
         var r = MessageBox.Show(this, Loc.T("msg.saveChanges", DocName()),
             "RollSmith", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
