@@ -5,7 +5,7 @@ namespace RollSmith;
 /// preview/print paths use (WYSIWYG), overlays selection + handles, and supports
 /// click select, drag-move, 8-handle resize, zoom, pan, and arrow-key nudging.
 /// </summary>
-internal sealed partial class LabelCanvas : Control
+internal sealed class LabelCanvas : Control
 {
     /// <summary>
     /// Null until a document is assigned; almost every handler returns early while it is null.
@@ -104,7 +104,7 @@ internal sealed partial class LabelCanvas : Control
     public event Action<bool>? Edited;
     public event Action? SelectionChanged;
     /// <summary>Fired when an element is picked on the canvas (single click) so the
-    /// layers list can reveal it. Optional — selection still works without it.</summary>
+    /// host can show its properties. Optional — selection still works without it.</summary>
     public event Action<LabelElement>? ElementPicked;
 
     /// <summary>The window/visible area inside the scrollbars.</summary>
@@ -411,9 +411,7 @@ internal sealed partial class LabelCanvas : Control
     }
 
     private const int HandleSize = 8;
-    /// <summary>
-    /// Resize code uses the literal 0.5 for this same minimum.
-    /// </summary>
+    /// <summary>Smallest width or height (mm) that a resize leaves.</summary>
     private const double MinSizeMm = 0.5;
 
     private static RectangleF[] HandleRects(RectangleF r)
@@ -448,7 +446,7 @@ internal sealed partial class LabelCanvas : Control
     {
         if (_doc == null) return null;
         // Walks backwards because later elements are drawn on top.
-        for (int i = _doc.Elements.Count - 1; i >= 0; i--) // topmost first
+        for (int i = _doc.Elements.Count - 1; i >= 0; i--)
         {
             var r = ElementScreenRect(_doc.Elements[i]);
             r.Inflate(2, 2);
@@ -479,7 +477,7 @@ internal sealed partial class LabelCanvas : Control
     /// <summary>
     /// When mousedown lands on an element that is already part of a multi-selection we
     /// DON'T collapse immediately — a plain click should keep the multi-selection so a
-    /// grab bar can move them all together. If this click turns out to be a simple
+    /// drag can move them all together. If this click turns out to be a simple
     /// click (no drag), we collapse to this element on mouse-up (Figma/Canva behaviour).
     /// </summary>
     private LabelElement? _pendingCollapse;
@@ -492,10 +490,10 @@ internal sealed partial class LabelCanvas : Control
         Focus();
         if (_doc == null) return;
         // inline text editor: left-press positions the caret (shift extends the selection)
-        if (_txt != null && e.Button == MouseButtons.Left && TextPoint(e.Location, out int gi, out bool gin) && gin)
+        if (_txt != null && e.Button == MouseButtons.Left && TextPoint(e.Location, out int index, out bool inside) && inside)
         {
-            _caret = gi;
-            if ((ModifierKeys & Keys.Shift) == 0) _anchor = gi;
+            _caret = index;
+            if ((ModifierKeys & Keys.Shift) == 0) _anchor = index;
             _selDrag = true;
             RestartBlink();
             return;
@@ -512,11 +510,10 @@ internal sealed partial class LabelCanvas : Control
             {
                 // A right-click on an unselected element replaces the selection. A right-click on
                 // a selected one keeps a multi-selection intact.
-                if (!Selection.Contains(hit)) Selected = hit; // keep a multi-selection intact when right-clicking part of it
+                if (!Selection.Contains(hit)) Selected = hit;
                 _ctxPending = hit;
                 return; // no pan from a right-click on an element
             }
-            // fall through: right-drag on empty canvas pans
         }
 
         // A right-press on empty canvas falls through to here and pans.
@@ -549,7 +546,7 @@ internal sealed partial class LabelCanvas : Control
             }
             else if (hit != null && IsMulti && Selection.Contains(hit))
             {
-                // Already multi-selected: keep the set (grab bar / simple click) — the
+                // Already multi-selected: keep the set — the
                 // click collapses to `hit` only on mouse-up if there was no real drag.
                 _pendingCollapse = hit;
                 _drag = Drag.Move;
@@ -560,8 +557,7 @@ internal sealed partial class LabelCanvas : Control
                 if (hit == null) { _drag = Drag.None; return; }
                 else
                 {
-                    // Single click on an element → reveal it in the layers tree (its
-                    // title-bar select button), so the list stays in sync with the canvas.
+                    // Single click on an element → tell the host, which shows its properties.
                     ElementPicked?.Invoke(hit);
                     _drag = Drag.Move;
                 }
@@ -585,9 +581,9 @@ internal sealed partial class LabelCanvas : Control
         // inline text editor: drag extends the selection; hover decides the I-beam cursor
         if (_txt != null)
         {
-            TextPoint(e.Location, out int ti, out bool tin);
-            if (_selDrag) { _caret = ti; RestartBlink(); }
-            else Cursor = tin ? Cursors.IBeam : Cursors.Default;
+            TextPoint(e.Location, out int index, out bool inside);
+            if (_selDrag) { _caret = index; RestartBlink(); }
+            else Cursor = inside ? Cursors.IBeam : Cursors.Default;
             return;
         }
         if (_drag == Drag.Pan)
@@ -628,10 +624,10 @@ internal sealed partial class LabelCanvas : Control
             double x = _startX, y = _startY, r = _startX + _startW, b = _startY + _startH;
             // Each edge being dragged is clamped to at least 0.5 mm from the opposite edge, so the
             // box never flips or collapses.
-            if (_handle is 0 or 6 or 7) x = Math.Min(Snap(_startX + dx), r - 0.5);
-            if (_handle is 2 or 3 or 4) r = Math.Max(Snap(_startX + _startW + dx), x + 0.5);
-            if (_handle is 0 or 1 or 2) y = Math.Min(Snap(_startY + dy), b - 0.5);
-            if (_handle is 4 or 5 or 6) b = Math.Max(Snap(_startY + _startH + dy), y + 0.5);
+            if (_handle is 0 or 6 or 7) x = Math.Min(Snap(_startX + dx), r - MinSizeMm);
+            if (_handle is 2 or 3 or 4) r = Math.Max(Snap(_startX + _startW + dx), x + MinSizeMm);
+            if (_handle is 0 or 1 or 2) y = Math.Min(Snap(_startY + dy), b - MinSizeMm);
+            if (_handle is 4 or 5 or 6) b = Math.Max(Snap(_startY + _startH + dy), y + MinSizeMm);
             // Shift: lock the element's aspect ratio, scaling AROUND the handle's
             // opposite anchor (corners anchor the opposite corner, edge handles anchor
             // the opposite edge).
@@ -645,14 +641,14 @@ internal sealed partial class LabelCanvas : Control
                     // cursor on both axes.
                     double s = Math.Max(curW / _startW, curH / _startH);
                     // Keeps both sides at least 0.5 mm after scaling.
-                    s = Math.Max(s, Math.Max(0.5 / _startW, 0.5 / _startH));
+                    s = Math.Max(s, Math.Max(MinSizeMm / _startW, MinSizeMm / _startH));
                     double nw = _startW * s, nh = _startH * s;
                     if (_handle is 0 or 6) x = r - nw; else r = x + nw;
                     if (_handle is 0 or 2) y = b - nh; else b = y + nh;
                 }
                 else if (_handle is 3 or 7) // width drives; centre height on the element's mid
                 {
-                    double nw = curW, nh = Math.Max(0.5, nw / ratio);
+                    double nw = curW, nh = Math.Max(MinSizeMm, nw / ratio);
                     // Recomputing the width keeps the exact ratio after the height was clamped to
                     // 0.5.
                     nw = nh * ratio;
@@ -662,7 +658,7 @@ internal sealed partial class LabelCanvas : Control
                 }
                 else // 1 or 5: height drives; centre width
                 {
-                    double nh = curH, nw = Math.Max(0.5, nh * ratio);
+                    double nh = curH, nw = Math.Max(MinSizeMm, nh * ratio);
                     nh = nw / ratio;
                     double cx = _startX + _startW / 2.0;
                     if (_handle == 1) y = b - nh; else b = y + nh;
@@ -687,7 +683,7 @@ internal sealed partial class LabelCanvas : Control
         if (e.Button == MouseButtons.Right && _ctxPending is { } ctx)
         {
             _ctxPending = null;
-            ElementContextMenu?.Invoke(ctx, e.Location); // context menu on mouse-UP so right-drag can pan
+            ElementContextMenu?.Invoke(ctx, e.Location);
             return;
         }
         // Read before the state is reset below.
@@ -714,7 +710,7 @@ internal sealed partial class LabelCanvas : Control
         base.OnMouseDoubleClick(e);
         if (_doc == null || e.Button != MouseButtons.Left) return;
         // double-click inside the text being edited → select all of it
-        if (_txt != null && TextPoint(e.Location, out int di, out bool din) && din)
+        if (_txt != null && TextPoint(e.Location, out _, out bool inside) && inside)
         {
             _anchor = 0;
             // Sets the anchor to the start and the caret to the end, selecting all the text.
@@ -740,7 +736,7 @@ internal sealed partial class LabelCanvas : Control
             case TextElement te: BeginTextEdit(te); break;
             // Every non-text element goes to the overlay, which does nothing for types other than
             // barcodes.
-            default: BeginOverlayEdit(); break; // overlay field for a barcode value
+            default: BeginOverlayEdit(); break;
         }
     }
 
@@ -949,7 +945,7 @@ internal sealed partial class LabelCanvas : Control
     // --- Inline text editing ---------------------------------------------------
     // Text is edited AS the label (no overlay separate from the design): the committed text is
     // rendered normally by LabelRenderer, and we draw the caret / selection ourselves from
-    // the same parsed document + the renderer's exact TextWrap. Click to place the caret, drag /
+    // the same layout as the renderer (LabelRenderer.BuildCaretMap). Click to place the caret, drag /
     // shift-click to select, type; Enter commits and Esc cancels.
     private (double Y, double Height) _txtStartBox;
     private TextElement? _txt; private string? _txtStart; private int _caret, _anchor; private bool _caretOn, _selDrag;
@@ -1045,7 +1041,7 @@ internal sealed partial class LabelCanvas : Control
     {
         // Fixed font size only. Rotated text is skipped because its height would not match its
         // line height.
-        if (t.FontSizePt <= 0 || t.Orientation % 180 != 0) return; // auto-fit only applies at the natural 0/180 orientations
+        if (t.FontSizePt <= 0 || t.Orientation % 180 != 0) return;
         try
         {
             double dpm = _protocol.DotsPerMm;
@@ -1077,7 +1073,7 @@ internal sealed partial class LabelCanvas : Control
         bool ctrl = (keyData & Keys.Control) != 0; bool alt = (keyData & Keys.Alt) != 0;
         // AltGr arrives as Ctrl+Alt. Returning false lets it reach WM_CHAR, so typed symbols still
         // arrive through OnKeyPress.
-        if (ctrl && alt) return false; // let AltGr (Ctrl+Alt) fall through to WM_CHAR for OEM glyphs (@ [ ] {} | €)
+        if (ctrl && alt) return false;
         switch (key)
         {
             case Keys.Escape: EndEdit(commit: false); return true;

@@ -147,7 +147,7 @@ internal static class LabelRenderer
             catch (ArgumentException) { return new Font(FontFamily.GenericSansSerif, Math.Max(1f, px), style, GraphicsUnit.Pixel); }
         }
         // Points to mm to dots: 10 pt at 8 dots/mm is 28.2 dots.
-        return t.FontSizePt > 0 ? Make((float)(t.FontSizePt * 25.4 / 72 * dpm)) : MotifText.Fit(s, Make, c.Width, c.Height);
+        return t.FontSizePt > 0 ? Make((float)(t.FontSizePt * 25.4 / 72 * dpm)) : TextLayout.Fit(s, Make, c.Width, c.Height);
     }
 
     private static bool DrawText(Graphics g, TextElement t, Rectangle c, double dpm, List<string> errors)
@@ -155,9 +155,9 @@ internal static class LabelRenderer
         var expanded = Expand(t.Text, errors);
         var s = ReferenceEquals(t, RawTextElement) ? t.Text : expanded;
         using var font = TextFont(t, s, c, dpm);
-        var lines = MotifText.Layout(s, font, c.Width, c.Height, t.HAlign, t.VAlign, t.FontSizePt > 0, out _);
+        var lines = TextLayout.Layout(s, font, c.Width, c.Height, t.HAlign, t.VAlign, t.FontSizePt > 0, out _);
         if (t.Invert) g.FillRectangle(Brushes.Black, c);
-        foreach (var l in lines) MotifText.DrawLine(g, s, l, font, t.Invert ? Brushes.White : Brushes.Black);
+        foreach (var l in lines) TextLayout.DrawLine(g, s, l, font, t.Invert ? Brushes.White : Brushes.Black);
         return t.Invert || s.Any(ch => !char.IsWhiteSpace(ch));
     }
 
@@ -168,7 +168,7 @@ internal static class LabelRenderer
     public static TextCaretMap BuildCaretMap(TextElement t, Rectangle content, double dotsPerMm, float k)
     {
         using var font = TextFont(t, t.Text, content, dotsPerMm);
-        var lines = MotifText.Layout(t.Text, font, content.Width, content.Height, t.HAlign, t.VAlign, t.FontSizePt > 0, out var lh);
+        var lines = TextLayout.Layout(t.Text, font, content.Width, content.Height, t.HAlign, t.VAlign, t.FontSizePt > 0, out var lh);
         return new TextCaretMap(lines, lh);
     }
 

@@ -68,8 +68,7 @@ internal sealed class LayerList : Control
         foreach (var el in selection) if (_items.Contains(el)) _sel.Add(el);
         // The primary item becomes the last one in the given order that was actually kept; it is
         // null when none of them is in the list.
-        var last = selection.LastOrDefault(el => _sel.Contains(el));
-        _selected = last;
+        _selected = selection.LastOrDefault(el => _sel.Contains(el));
         EnsureVisible();
         Invalidate();
     }
@@ -80,8 +79,7 @@ internal sealed class LayerList : Control
         _items.AddRange(items);
         _sel.Clear();
         foreach (var el in selection) if (_items.Contains(el)) _sel.Add(el);
-        var last = selection.LastOrDefault(el => _sel.Contains(el));
-        _selected = last;
+        _selected = selection.LastOrDefault(el => _sel.Contains(el));
         UpdateScroll();
         Invalidate();
     }
@@ -160,11 +158,11 @@ internal sealed class LayerList : Control
         g.Clear(BackColor);
         // While dragging, rows at and below the drop slot are pushed down by the bar height to
         // open a gap for the bar.
-        var i = _dragging && _drop >= 0 ? BarHeight : 0;
+        var gap = _dragging && _drop >= 0 ? BarHeight : 0;
         for (var n = 0; n < _items.Count; n++)
         {
             var r = GetItemRectangle(n);
-            if (i > 0 && n >= _drop) r.Y += i;
+            if (gap > 0 && n >= _drop) r.Y += gap;
             if (r.Bottom < 0 || r.Top > ClientSize.Height) continue;
             // Muted (ghost) only while it IS the active dragged set: a plain
             // click-select must draw undimmed.
@@ -183,25 +181,25 @@ internal sealed class LayerList : Control
                 using var bar = new SolidBrush(Color.FromArgb(0, 120, 215));
                 // The bar is drawn at the unshifted slot position, so it fills exactly the gap
                 // opened above row _drop.
-                g.FillRectangle(bar, new Rectangle(2, _drop * _itemHeight - Offset, Math.Max(1, ViewWidth - 4), i));
+                g.FillRectangle(bar, new Rectangle(2, _drop * _itemHeight - Offset, Math.Max(1, ViewWidth - 4), gap));
             }
             if (_from >= 0 && _from < _items.Count && ViewWidth > 0)
             {
                 // The floating copy of the grabbed row is centred on the pointer; _mouseY was
                 // clamped to the client height in OnMouseMove.
-                var camera = new Rectangle(0, _mouseY - _itemHeight / 2, ViewWidth, _itemHeight);
-                using var standIn = new Bitmap(camera.Width, camera.Height);
-                using (var sg = Graphics.FromImage(standIn))
+                var ghostRect = new Rectangle(0, _mouseY - _itemHeight / 2, ViewWidth, _itemHeight);
+                using var ghost = new Bitmap(ghostRect.Width, ghostRect.Height);
+                using (var sg = Graphics.FromImage(ghost))
                 {
-                    DrawRow?.Invoke(sg, new Rectangle(0, 0, camera.Width, camera.Height), _items[_from], true);
+                    DrawRow?.Invoke(sg, new Rectangle(0, 0, ghostRect.Width, ghostRect.Height), _items[_from], true);
                     using var border = new Pen(Color.FromArgb(0, 120, 215));
-                    sg.DrawRectangle(border, 0, 0, camera.Width - 1, camera.Height - 1);
+                    sg.DrawRectangle(border, 0, 0, ghostRect.Width - 1, ghostRect.Height - 1);
                 }
                 // Matrix33 scales alpha, so the floating copy is drawn at 55% opacity.
                 var dim = new ColorMatrix { Matrix33 = .55f };
                 using var attrs = new ImageAttributes();
                 attrs.SetColorMatrix(dim);
-                g.DrawImage(standIn, camera, 0, 0, standIn.Width, standIn.Height, GraphicsUnit.Pixel, attrs);
+                g.DrawImage(ghost, ghostRect, 0, 0, ghost.Width, ghost.Height, GraphicsUnit.Pixel, attrs);
             }
         }
     }
@@ -213,13 +211,13 @@ internal sealed class LayerList : Control
 
         if (e.Button == MouseButtons.Right)
         {
-            var ctx = IndexFromPoint(e.Location);
-            if (ctx < 0) return;
-            if (!_sel.Contains(_items[ctx]))
+            var row = IndexFromPoint(e.Location);
+            if (row < 0) return;
+            if (!_sel.Contains(_items[row]))
             {
                 _sel.Clear();
-                _sel.Add(_items[ctx]);
-                _selected = _items[ctx];
+                _sel.Add(_items[row]);
+                _selected = _items[row];
                 Invalidate();
                 SelectionChanged?.Invoke();
             }
@@ -289,8 +287,7 @@ internal sealed class LayerList : Control
         _mouseY = Math.Clamp(e.Y, 0, ClientSize.Height);
         // Rounding to the nearest row boundary gives a slot from 0 to Count; slot Count means
         // after the last row.
-        var raw = (int)Math.Round((double)(e.Y + Offset) / _itemHeight);
-        _drop = Math.Clamp(raw, 0, _items.Count);
+        _drop = Math.Clamp((int)Math.Round((double)(e.Y + Offset) / _itemHeight), 0, _items.Count);
         if (_scroll.Visible)
         {
             var max = Math.Max(0, _scroll.Maximum - _scroll.LargeChange + 1);
@@ -387,8 +384,6 @@ internal sealed class LayerList : Control
             case Keys.Down: target = Math.Min(_items.Count - 1, index + 1); break;
             case Keys.Home: target = 0; break;
             case Keys.End: target = _items.Count - 1; break;
-            case Keys.Left:
-            case Keys.Right: return;
             default: return;
         }
         e.Handled = true;

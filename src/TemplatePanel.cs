@@ -29,7 +29,7 @@ sealed class TemplatePanel : UserControl
 
         // The menu is shown from MouseUp only when an item is under the cursor, so right-clicking
         // empty space opens nothing.
-        _list.ContextMenuStrip = null! ; // rechts-klik hieronder zelf behandelen
+        _list.ContextMenuStrip = null; // rechts-klik hieronder zelf behandelen
 
         _btnSave.Click += (_, _) => SaveCurrent();
 

@@ -4,7 +4,7 @@ namespace RollSmith;
 
 /// <summary>
 /// Caret (I-beam) geometry for a word-wrapped, tab-justified string rendered with
-/// <see cref="MotifText.DrawLine"/> / <see cref="MotifText.DrawLineJustified"/>.
+/// <see cref="TextLayout.DrawLine"/> / <see cref="TextLayout.DrawLineJustified"/>.
 /// Built once from identical layout math so the editor hit-testing (click, select,
 /// arrow-key movement) matches painting exactly.
 /// </summary>

@@ -8,7 +8,7 @@ namespace RollSmith;
 /// spread across the box (its parts at the left edge, the right edge and evenly between).
 /// The same lines draw the text and make the caret map, so both always agree.
 /// </summary>
-internal static class MotifText
+internal static class TextLayout
 {
     /// <summary>No padding and trailing spaces counted, so a prefix's width is where its next character starts.</summary>
     private static readonly StringFormat Format = MakeFormat();
@@ -103,7 +103,7 @@ internal static class MotifText
         {
             var off = new float[len + 1];
             float x;
-            if (s.IndexOf('\t', start, len) >= 0) x = Justify(s, start, len, font, w, off);
+            if (s.IndexOf('\t', start, len) >= 0) { Justify(s, start, len, font, w, off); x = 0; }
             else
             {
                 for (int k = 1; k <= len; k++) off[k] = Measure(s, start, start + k, font);
@@ -118,7 +118,7 @@ internal static class MotifText
     }
 
     /// <summary>Caret offsets of a tabbed line whose parts are spread across the width w.</summary>
-    private static float Justify(string s, int start, int len, Font font, float w, float[] off)
+    private static void Justify(string s, int start, int len, Font font, float w, float[] off)
     {
         var parts = new List<(int A, int B)>();
         for (int p = start; ; )
@@ -138,7 +138,6 @@ internal static class MotifText
             // The caret after a tab stands where the next part begins.
             px += widths[j] + gap;
         }
-        return 0;
     }
 
     /// <summary>
