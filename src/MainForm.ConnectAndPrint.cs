@@ -147,7 +147,7 @@ namespace RollSmith
                 DebugLog.Info("INFO", "Reading sound settings failed: " + ex.Message);
             }
             UpdateDeviceUi();
-            RefreshSignalAsync();
+            _ = RefreshSignalAsync();
         }
 
         void OnTransportLost(IPrinterTransport t, string reason)
@@ -226,7 +226,7 @@ namespace RollSmith
                 DebugLog.Info("CONNECT", "Auto-connect: last printer seen");
                 // The last name and address stand in for a scanned device; no signal strength is
                 // known.
-                Guard(() => ConnectToAsync(new BtDevice(_s.LastName, _s.LastAddress, null)), "act.connect", false);
+                _ = Guard(() => ConnectToAsync(new BtDevice(_s.LastName, _s.LastAddress, null)), "act.connect");
             });
         }
 
@@ -356,8 +356,8 @@ namespace RollSmith
             // Read the lang folders again, so a language file dropped there since the start is offered.
             Loc.Load();
             _miLang.DropDownItems.Clear();
-            var auto = new ToolStripMenuItem(Loc.T("menu.languageAuto")) { Checked = string.Equals(_s.Language, "auto", StringComparison.OrdinalIgnoreCase) };
-            auto.Click += (_, _) => ChangeLanguage("auto");
+            var auto = new ToolStripMenuItem(Loc.T("menu.languageAuto")) { Checked = string.Equals(_s.Language, Loc.Auto, StringComparison.OrdinalIgnoreCase) };
+            auto.Click += (_, _) => ChangeLanguage(Loc.Auto);
             _miLang.DropDownItems.Add(auto);
             _miLang.DropDownItems.Add(new ToolStripSeparator());
             foreach (var lang in Loc.Available())
@@ -637,12 +637,12 @@ namespace RollSmith
                 float scale = DeviceDpi / 96f;
                 // The maximum never falls below the DPI-scaled minimum, so Clamp gets min <= max
                 // even in a narrow window: at 144 DPI the right panel minimum is 615 px.
-                int rightMax = Math.Max((int)(410f * scale), (int)(ClientSize.Width * 0.5));
-                _rightPanel.Width = Math.Clamp(_rightPanel.Width, (int)(410f * scale), rightMax);
-                int leftMax = Math.Max((int)(200f * scale), (int)(ClientSize.Width * 0.4));
-                _leftPanel.Width = Math.Clamp(_leftPanel.Width, (int)(200f * scale), leftMax);
-                int logMax = Math.Max((int)(110f * scale), (int)(ClientSize.Height * 0.6));
-                _logPanel.Height = Math.Clamp(_logPanel.Height, (int)(110f * scale), logMax);
+                int rightMax = Math.Max((int)(RightMinWidth * scale), (int)(ClientSize.Width * 0.5));
+                _rightPanel.Width = Math.Clamp(_rightPanel.Width, (int)(RightMinWidth * scale), rightMax);
+                int leftMax = Math.Max((int)(LeftMinWidth * scale), (int)(ClientSize.Width * 0.4));
+                _leftPanel.Width = Math.Clamp(_leftPanel.Width, (int)(LeftMinWidth * scale), leftMax);
+                int logMax = Math.Max((int)(LogMinHeight * scale), (int)(ClientSize.Height * 0.6));
+                _logPanel.Height = Math.Clamp(_logPanel.Height, (int)(LogMinHeight * scale), logMax);
             }
             finally
             {

@@ -47,18 +47,18 @@ internal sealed partial class MainForm : Form
             // A single & would be taken as an access-key marker in the menu text.
             string name = Path.GetFileName(path).Replace("&", "&&");
 
-            // With MaxRecent of 10 the tenth entry shows 0, matching the keyboard row. Only the
+            // The tenth entry shows 0, matching the keyboard row. Only the
             // first nine get an access key.
-            ToolStripMenuItem item = new($"{(i + 1) % MaxRecent}  {name}");
+            ToolStripMenuItem item = new($"{(i + 1) % 10}  {name}");
             item.ToolTipText = path;
-            if (i < 9) item.Text = $"&{(i + 1) % MaxRecent}  {name}";
+            if (i < 9) item.Text = $"&{(i + 1) % 10}  {name}";
             item.Click += (_, _) => OpenRecent(path);
             _miRecent.DropDownItems.Add(item);
         }
 
         _miRecent.DropDownItems.Add(new ToolStripSeparator());
         var clear = new ToolStripMenuItem(Loc.T("menu.recentClear"));
-        clear.Click += (_, _) => { _s?.RecentFiles?.Clear(); _s?.Save(); };
+        clear.Click += (_, _) => { _s.RecentFiles?.Clear(); _s.Save(); };
         _miRecent.DropDownItems.Add(clear);
     }
 
@@ -80,15 +80,15 @@ internal sealed partial class MainForm : Form
         OpenPath(path);
     }
 
-    private void OpenPath(string? path)
+    private void OpenPath(string path)
     {
         try
         {
-            LabelDocument doc = LabelDocument.FromJson(File.ReadAllText(path!));
+            LabelDocument doc = LabelDocument.FromJson(File.ReadAllText(path));
             SetDocument(doc, path);
-            _s.LastTemplate = path!;
+            _s.LastTemplate = path;
             AddRecent(path);
-            SetStatus(Loc.T("status.opened", Path.GetFileName(path!)));
+            SetStatus(Loc.T("status.opened", Path.GetFileName(path)));
         }
         catch (Exception ex)
         {
@@ -100,7 +100,7 @@ internal sealed partial class MainForm : Form
 
     private bool Save()
     {
-        if (!string.IsNullOrEmpty(_docPath)) return SaveTo(_docPath!);
+        if (!string.IsNullOrEmpty(_docPath)) return SaveTo(_docPath);
         return SaveAs();
     }
 
@@ -246,11 +246,11 @@ internal sealed partial class MainForm : Form
         using Image src = Image.FromFile(path);
         // Scale never exceeds 1, so small images are not enlarged. A 2048 x 1024 source becomes
         // 1024 x 512.
-        double s = Math.Min(1d, 1024d / Math.Max(src.Width, src.Height));
+        double scale = Math.Min(1d, 1024d / Math.Max(src.Width, src.Height));
         // At least 1 pixel on each side, so a very thin image still gives a valid bitmap and a
         // finite aspect ratio.
-        int w = Math.Max(1, (int)Math.Round(src.Width * s));
-        int h = Math.Max(1, (int)Math.Round(src.Height * s));
+        int w = Math.Max(1, (int)Math.Round(src.Width * scale));
+        int h = Math.Max(1, (int)Math.Round(src.Height * scale));
         using Bitmap bmp = new(w, h, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         using (Graphics g = Graphics.FromImage(bmp))
         {
@@ -540,24 +540,24 @@ internal sealed partial class MainForm : Form
     /* Right-click menu for the current selection. */
     private void BuildContextMenu()
     {
-        ToolStripMenuItem mi = _ctxEdit = new ToolStripMenuItem();
-        Bind(mi, "ctx.edit");
-        SetIcon(mi, G("\uE70F", 0, false, null), 16); /* pencil */
-        mi.Click += (_, _) => EditFromMenu();
+        ToolStripMenuItem edit = _ctxEdit = new ToolStripMenuItem();
+        Bind(edit, "ctx.edit");
+        SetIcon(edit, G("\uE70F"), 16); /* pencil */
+        edit.Click += (_, _) => EditFromMenu();
 
         /* Layers submenu: move the selection to the top or bottom, or one
            step at a time. */
         ToolStripMenuItem layers = new();
         Bind(layers, "ctx.layers");
-        SetIcon(layers, G("\uE81E", 0, false, null), 16);
+        SetIcon(layers, G("\uE81E"), 16);
 
         _ctxTop = new ToolStripMenuItem(); Bind(_ctxTop, "layer.top");
         _ctxUp = new ToolStripMenuItem(); Bind(_ctxUp, "layer.up");
         _ctxDown = new ToolStripMenuItem(); Bind(_ctxDown, "layer.down");
         _ctxBottom = new ToolStripMenuItem(); Bind(_ctxBottom, "layer.bottom");
         SetIcon(_ctxTop, px => Icons.Order(px, true), 16);
-        SetIcon(_ctxUp, G("\uE70E", 0, false, null), 16);
-        SetIcon(_ctxDown, G("\uE70D", 0, false, null), 16);
+        SetIcon(_ctxUp, G("\uE70E"), 16);
+        SetIcon(_ctxDown, G("\uE70D"), 16);
         SetIcon(_ctxBottom, px => Icons.Order(px, false), 16);
 
         _ctxTop.Click += (_, _) => ReorderSelected(true);
@@ -568,24 +568,24 @@ internal sealed partial class MainForm : Form
 
         layers.DropDownItems.AddRange([_ctxTop, _ctxUp, _ctxDown, _ctxBottom]);
 
-        ToolStripMenuItem duplicate = Cmd("menu.duplicate", DuplicateSelected, G("\uE8C8", 0, false, null));
-        ToolStripMenuItem delete = Cmd("menu.delete", () => _canvas.DeleteSelected(), G("\uE74D", 0, false, null));
+        ToolStripMenuItem duplicate = Cmd("menu.duplicate", DuplicateSelected, G("\uE8C8"));
+        ToolStripMenuItem delete = Cmd("menu.delete", () => _canvas.DeleteSelected(), G("\uE74D"));
 
         ToolStripMenuItem position = Submenu("ctx.position", null,
             Cmd("menu.centerH", CenterH, px => Icons.Center(px, true)),
             Cmd("menu.centerV", CenterV, px => Icons.Center(px, false)));
 
-        ToolStripMenuItem rotate = Submenu("ctx.rotate", G("\uE7AD", 0, false, null),
-            Cmd("menu.rotateCcw", () => RotateSelected(-90), G("\uE7AD", 0, true, null)),
-            Cmd("menu.rotateCw", () => RotateSelected(90), G("\uE7AD", 0, false, null)),
-            Cmd("menu.rotate180", () => RotateSelected(180), G("\uE7AD", 0, false, "180")));
+        ToolStripMenuItem rotate = Submenu("ctx.rotate", G("\uE7AD"),
+            Cmd("menu.rotateCcw", () => RotateSelected(-90), G("\uE7AD", mirror: true)),
+            Cmd("menu.rotateCw", () => RotateSelected(90), G("\uE7AD")),
+            Cmd("menu.rotate180", () => RotateSelected(180), G("\uE7AD", overlay: "180")));
 
-        ToolStripMenuItem flip = Submenu("ctx.flip", G("\uE8AB", 0, false, null),
-            Cmd("menu.flipH", () => FlipSelected(true), G("\uE8AB", 0, false, null)),
-            Cmd("menu.flipV", () => FlipSelected(false), G("\uE8AB", 90, false, null)));
+        ToolStripMenuItem flip = Submenu("ctx.flip", G("\uE8AB"),
+            Cmd("menu.flipH", () => FlipSelected(true), G("\uE8AB")),
+            Cmd("menu.flipV", () => FlipSelected(false), G("\uE8AB", 90)));
 
         _ctx.Items.AddRange([
-            mi, duplicate, delete,
+            edit, duplicate, delete,
             new ToolStripSeparator(),
             position, rotate, flip,
             new ToolStripSeparator(),

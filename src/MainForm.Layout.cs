@@ -1,5 +1,3 @@
-using System.Drawing.Drawing2D;
-
 namespace RollSmith;
 
 internal sealed partial class MainForm : Form
@@ -47,7 +45,7 @@ internal sealed partial class MainForm : Form
         BuildStatusSection();
         _rightPanel.Controls.Add(_pnlStatus);
 
-        FlowLayoutPanel? btns = new()
+        FlowLayoutPanel btns = new()
         {
             Dock = DockStyle.Bottom,
             AutoSize = true,
@@ -74,7 +72,7 @@ internal sealed partial class MainForm : Form
             // Tag holds a previous log panel height. It is restored only when it is a positive
             // int, and any other value leaves the current height unchanged.
             if (_logPanel.Tag is int h && h > 0) _logPanel.Height = h;
-            ShowLogPanel();
+            HideLogPanel();
         };
         btns.Controls.AddRange(new Control[] { btnCopy, btnClear, btnFolder, btnClose });
         // The button row is added after the text box so it claims the bottom edge before the log
@@ -129,7 +127,7 @@ internal sealed partial class MainForm : Form
         Bind(_btnConnect, "btn.connect");
         // A minimum width of 90 limits how much the button changes in size when its text changes.
         _btnConnect.MinimumSize = new Size(90, 0);
-        FlowLayoutPanel? printerRow = new() { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 4, 0, 4) };
+        FlowLayoutPanel printerRow = new() { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 4, 0, 4) };
         printerRow.Controls.Add(_btnScan);
         printerRow.Controls.Add(_btnConnect);
         _lblStateTab.Margin = new Padding(0, 4, 0, 8);
@@ -142,7 +140,7 @@ internal sealed partial class MainForm : Form
         Bind(_btnRollRefresh, "btn.rollRefresh");
         Bind(_btnRollSize, "btn.rollSize");
         Bind(_btnRollManage, "btn.rollManage");
-        FlowLayoutPanel? rollRow = new()
+        FlowLayoutPanel rollRow = new()
         {
             AutoSize = true,
             FlowDirection = FlowDirection.LeftToRight,
@@ -237,10 +235,10 @@ internal sealed partial class MainForm : Form
         _cbShutdown.Items.AddRange(EngineConst.ShutdownModes.Cast<object>().ToArray());
         _relabel.Add(() =>
         {
-            // The captions are only rewritten when exactly four items are present. Item i takes
+            // The captions are only rewritten when there is one item per mode. Item i takes
             // the text for EngineConst.ShutdownModes[i], so the item order must match that array.
-            if (_cbShutdown.Items.Count == 4)
-                for (int i = 0; i < 4; i++)
+            if (_cbShutdown.Items.Count == EngineConst.ShutdownModes.Length)
+                for (int i = 0; i < EngineConst.ShutdownModes.Length; i++)
                     _cbShutdown.Items[i] = Loc.T($"dev.shutdown.{EngineConst.ShutdownModes[i]}");
         });
         Bind(_chkSndPower, "chk.soundPower");
@@ -300,7 +298,7 @@ internal sealed partial class MainForm : Form
     }
 
     /// <summary>The log tab's close button: the log goes, its panel height kept for next time.</summary>
-    private void ShowLogPanel() => SetLogVisible(false);
+    private void HideLogPanel() => SetLogVisible(false);
 
     private void AlignPrinterTables()
     {
@@ -342,7 +340,7 @@ internal sealed partial class MainForm : Form
         _numCopies.Margin = new Padding(0);
 
         _btnPrint.Font = new Font(Font, FontStyle.Bold);
-        _btnPrint.Padding = new Padding(MaxRecent, 2, MaxRecent, 2);
+        _btnPrint.Padding = new Padding(10, 2, 10, 2);
         _btnPrint.Anchor = AnchorStyles.Right;
         _btnPrint.Margin = new Padding(0);
         _btnPrintMore.Anchor = AnchorStyles.Right;

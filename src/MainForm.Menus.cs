@@ -164,80 +164,80 @@ internal sealed partial class MainForm : Form
 
     private void BuildMenu()
     {
-        var windowMenu = TopMenu("menu.file");
-        Item(windowMenu, "menu.new", NewDocument, Keys.Control | Keys.N, G("\uE7C3"));
-        Item(windowMenu, "menu.open", OpenDocument, Keys.Control | Keys.O, G("\uE8E5"));
+        var fileMenu = TopMenu("menu.file");
+        Item(fileMenu, "menu.new", NewDocument, Keys.Control | Keys.N, G("\uE7C3"));
+        Item(fileMenu, "menu.open", OpenDocument, Keys.Control | Keys.O, G("\uE8E5"));
         _miRecent = new ToolStripMenuItem();
         Bind(_miRecent, "menu.recent");
         _miRecent.DropDownOpening += (_, _) => BuildRecentMenu();
         _miRecent.DropDownItems.Add(new ToolStripMenuItem("-"));   // empty dropdown would not open
-        windowMenu.DropDownItems.Add(_miRecent);
-        Item(windowMenu, "menu.save", () => Save(), Keys.Control | Keys.S, G("\uE74E"));
-        Item(windowMenu, "menu.saveAs", () => SaveAs(), Keys.Control | Keys.Shift | Keys.S, G("\uE792"));
-        Sep(windowMenu);
-        _miPrint = Item(windowMenu, "btn.print", () => _ = Guard(() => PrintAsync(false), "act.print", _s.Protocol!.AllowParallelPrint), Keys.Control | Keys.P, G("\uE749"));
-        Item(windowMenu, "menu.preview", ShowPreview, icon: G("\uE8FF"));
-        Sep(windowMenu);
-        Item(windowMenu, "menu.settings", () => ShowSettings(), Keys.Control | Keys.Oemcomma, G("\uE713"));
+        fileMenu.DropDownItems.Add(_miRecent);
+        Item(fileMenu, "menu.save", () => Save(), Keys.Control | Keys.S, G("\uE74E"));
+        Item(fileMenu, "menu.saveAs", () => SaveAs(), Keys.Control | Keys.Shift | Keys.S, G("\uE792"));
+        Sep(fileMenu);
+        _miPrint = Item(fileMenu, "btn.print", () => _ = Guard(() => PrintAsync(false), "act.print", _s.Protocol!.AllowParallelPrint), Keys.Control | Keys.P, G("\uE749"));
+        Item(fileMenu, "menu.preview", ShowPreview, icon: G("\uE8FF"));
+        Sep(fileMenu);
+        Item(fileMenu, "menu.settings", () => ShowSettings(), Keys.Control | Keys.Oemcomma, G("\uE713"));
         _miLang = new ToolStripMenuItem();
         Bind(_miLang, "menu.language");
         SetIcon(_miLang, G("\uE774"), 16);
         // BuildLanguageMenu replaces this placeholder each time the dropdown opens, so the
         // language list is always current.
-        _miLang.DropDownItems.Add(new ToolStripMenuItem("-"));   // fill before dropdown opens
+        _miLang.DropDownItems.Add(new ToolStripMenuItem("-"));
         _miLang.DropDownOpening += (_, _) => BuildLanguageMenu();
-        windowMenu.DropDownItems.Add(_miLang);
-        Sep(windowMenu);
+        fileMenu.DropDownItems.Add(_miLang);
+        Sep(fileMenu);
         // "Alt+F4" is only display text; closing on that key is left to the window system.
-        Item(windowMenu, "menu.exit", Close, shortcutText: "Alt+F4", icon: G("\uE7E8"));
+        Item(fileMenu, "menu.exit", Close, shortcutText: "Alt+F4", icon: G("\uE7E8"));
 
-        var app = TopMenu("menu.edit");
-        _miUndo = Item(app, "menu.undo", Undo, Keys.Control | Keys.Z, G("\uE7A7"));
-        _miRedo = Item(app, "menu.redo", Redo, Keys.Control | Keys.Y, G("\uE7A6"));
-        Sep(app);
-        Item(app, "menu.addText", AddText, icon: G("\uE8D2"));
-        Item(app, "menu.addBarcode", AddBarcode, icon: GBarcode());
-        Item(app, "menu.addImage", AddImage, icon: G("\uE91B"));
-        Item(app, "menu.addRectangle", () => AddShape(ShapeKind.Rectangle), icon: G("\uE739"));
-        Item(app, "menu.addEllipse", () => AddShape(ShapeKind.Ellipse), icon: px => Icons.Ellipse(px));
-        Item(app, "menu.addLine", () => AddShape(ShapeKind.Line), icon: G("\uE738"));
-        Sep(app);
-        _needsSelection.Add(Item(app, "menu.editText", () => EditSelectedText(), Keys.F2, G("\uE70F")));
-        _needsSelection.Add(Item(app, "menu.duplicate", DuplicateSelected, Keys.Control | Keys.D, G("\uE8C8")));
+        var editMenu = TopMenu("menu.edit");
+        _miUndo = Item(editMenu, "menu.undo", Undo, Keys.Control | Keys.Z, G("\uE7A7"));
+        _miRedo = Item(editMenu, "menu.redo", Redo, Keys.Control | Keys.Y, G("\uE7A6"));
+        Sep(editMenu);
+        Item(editMenu, "menu.addText", AddText, icon: G("\uE8D2"));
+        Item(editMenu, "menu.addBarcode", AddBarcode, icon: GBarcode());
+        Item(editMenu, "menu.addImage", AddImage, icon: G("\uE91B"));
+        Item(editMenu, "menu.addRectangle", () => AddShape(ShapeKind.Rectangle), icon: G("\uE739"));
+        Item(editMenu, "menu.addEllipse", () => AddShape(ShapeKind.Ellipse), icon: px => Icons.Ellipse(px));
+        Item(editMenu, "menu.addLine", () => AddShape(ShapeKind.Line), icon: G("\uE738"));
+        Sep(editMenu);
+        _needsSelection.Add(Item(editMenu, "menu.editText", () => EditSelectedText(), Keys.F2, G("\uE70F")));
+        _needsSelection.Add(Item(editMenu, "menu.duplicate", DuplicateSelected, Keys.Control | Keys.D, G("\uE8C8")));
         // ShortcutKeys is not set here, so the menu only displays "Del" and does not claim the
         // Delete key from other controls.
-        _needsSelection.Add(Item(app, "menu.delete", () => _canvas.DeleteSelected(), Keys.None, G("\uE74D"), "Del"));
-        Sep(app);
-        _needsSelection.Add(Item(app, "menu.toFront", () => ReorderSelected(true), icon: px => Icons.Order(px, true)));
-        _needsSelection.Add(Item(app, "menu.toBack", () => ReorderSelected(false), icon: px => Icons.Order(px, false)));
-        Sep(app);
-        _needsSelection.Add(Item(app, "menu.centerH", CenterH, Keys.Control | Keys.Shift | Keys.H, px => Icons.Center(px, true)));
-        _needsSelection.Add(Item(app, "menu.centerV", CenterV, Keys.Control | Keys.Shift | Keys.V, px => Icons.Center(px, false)));
-        Sep(app);
-        _needsSelection.Add(Item(app, "menu.rotateCw", () => RotateSelected(90), Keys.Control | Keys.R, G("\uE7AD")));
-        _needsSelection.Add(Item(app, "menu.rotateCcw", () => RotateSelected(-90), Keys.Control | Keys.Shift | Keys.R, G("\uE7AD", mirror: true)));
-        _needsSelection.Add(Item(app, "menu.rotate180", () => RotateSelected(180), Keys.Control | Keys.Shift | Keys.T, G("\uE7AD", overlay: "180")));
-        Sep(app);
-        _needsSelection.Add(Item(app, "menu.flipH", () => FlipSelected(true), Keys.Control | Keys.M, G("\uE8AB")));
-        _needsSelection.Add(Item(app, "menu.flipV", () => FlipSelected(false), Keys.Control | Keys.Shift | Keys.M, G("\uE8AB", 90)));
+        _needsSelection.Add(Item(editMenu, "menu.delete", () => _canvas.DeleteSelected(), Keys.None, G("\uE74D"), "Del"));
+        Sep(editMenu);
+        _needsSelection.Add(Item(editMenu, "menu.toFront", () => ReorderSelected(true), icon: px => Icons.Order(px, true)));
+        _needsSelection.Add(Item(editMenu, "menu.toBack", () => ReorderSelected(false), icon: px => Icons.Order(px, false)));
+        Sep(editMenu);
+        _needsSelection.Add(Item(editMenu, "menu.centerH", CenterH, Keys.Control | Keys.Shift | Keys.H, px => Icons.Center(px, true)));
+        _needsSelection.Add(Item(editMenu, "menu.centerV", CenterV, Keys.Control | Keys.Shift | Keys.V, px => Icons.Center(px, false)));
+        Sep(editMenu);
+        _needsSelection.Add(Item(editMenu, "menu.rotateCw", () => RotateSelected(90), Keys.Control | Keys.R, G("\uE7AD")));
+        _needsSelection.Add(Item(editMenu, "menu.rotateCcw", () => RotateSelected(-90), Keys.Control | Keys.Shift | Keys.R, G("\uE7AD", mirror: true)));
+        _needsSelection.Add(Item(editMenu, "menu.rotate180", () => RotateSelected(180), Keys.Control | Keys.Shift | Keys.T, G("\uE7AD", overlay: "180")));
+        Sep(editMenu);
+        _needsSelection.Add(Item(editMenu, "menu.flipH", () => FlipSelected(true), Keys.Control | Keys.M, G("\uE8AB")));
+        _needsSelection.Add(Item(editMenu, "menu.flipV", () => FlipSelected(false), Keys.Control | Keys.Shift | Keys.M, G("\uE8AB", 90)));
 
-        var menu = TopMenu("menu.view");
-        _miGuides = Item(menu, "menu.guides", () => _canvas.ShowGuides = _s.ShowGuides = _miGuides!.Checked, icon: G("\uE7B3"));
-        _miCenterH = Item(menu, "menu.guideH", () => _canvas.ShowCenterH = _s.ShowCenterH = _miCenterH!.Checked);
-        _miCenterV = Item(menu, "menu.guideV", () => _canvas.ShowCenterV = _s.ShowCenterV = _miCenterV!.Checked);
-        _miSnap = Item(menu, "menu.snap", () => _canvas.SnapToGrid = _s.SnapToGrid = _miSnap!.Checked);
+        var viewMenu = TopMenu("menu.view");
+        _miGuides = Item(viewMenu, "menu.guides", () => _canvas.ShowGuides = _s.ShowGuides = _miGuides!.Checked, icon: G("\uE7B3"));
+        _miCenterH = Item(viewMenu, "menu.guideH", () => _canvas.ShowCenterH = _s.ShowCenterH = _miCenterH!.Checked);
+        _miCenterV = Item(viewMenu, "menu.guideV", () => _canvas.ShowCenterV = _s.ShowCenterV = _miCenterV!.Checked);
+        _miSnap = Item(viewMenu, "menu.snap", () => _canvas.SnapToGrid = _s.SnapToGrid = _miSnap!.Checked);
         // The check is the setting: a click toggles it before the handler above reads it.
         foreach (var mi in new[] { _miGuides, _miCenterH, _miCenterV, _miSnap }) { mi.CheckOnClick = true; mi.Click += (_, _) => _canvas.Invalidate(); }
-        Sep(menu);
-        Item(menu, "menu.zoomIn", () => _canvas.ZoomBy(1.25), Keys.Control | Keys.Oemplus, G("\uE8A3"));
+        Sep(viewMenu);
+        Item(viewMenu, "menu.zoomIn", () => _canvas.ZoomBy(1.25), Keys.Control | Keys.Oemplus, G("\uE8A3"));
         // 0.8 is the reciprocal of 1.25, so one zoom out exactly undoes one zoom in.
-        Item(menu, "menu.zoomOut", () => _canvas.ZoomBy(0.8), Keys.Control | Keys.OemMinus, G("\uE71F"));
-        Item(menu, "menu.zoomFit", () => _canvas.FitToWindow(), Keys.Control | Keys.D0, G("\uE740"));
-        Sep(menu);
+        Item(viewMenu, "menu.zoomOut", () => _canvas.ZoomBy(0.8), Keys.Control | Keys.OemMinus, G("\uE71F"));
+        Item(viewMenu, "menu.zoomFit", () => _canvas.FitToWindow(), Keys.Control | Keys.D0, G("\uE740"));
+        Sep(viewMenu);
         var miTabs = new ToolStripMenuItem();
         Bind(miTabs, "menu.tabs");
         SetIcon(miTabs, G("\uE81E"), 16);
-        menu.DropDownItems.Add(miTabs);
+        viewMenu.DropDownItems.Add(miTabs);
         _miTabProps = Item(miTabs, "tab.properties", () => BringTabToFront(_tpProps), icon: G("\uE70F"));
         _miTabLayers = Item(miTabs, "tab.layers", () => BringTabToFront(_tpLayers), icon: G("\uE81E"));
         _miTabPrinter = Item(miTabs, "tab.printer", () => BringTabToFront(_tpPrinter), icon: G("\uE749"));
@@ -260,7 +260,7 @@ internal sealed partial class MainForm : Form
         _advancedSep = new ToolStripSeparator();
         // The separator is kept in a field so ApplyAdvancedMenu can show or hide it together with
         // the advanced entries below it.
-        printer.DropDownItems.Add(_advancedSep);   // advanced entries below follow the setting
+        printer.DropDownItems.Add(_advancedSep);
         _miDry = Item(printer, "menu.dryPrint", () => _ = Guard(() => PrintAsync(true), "act.print"));
         _miHeartbeat = Item(printer, "menu.heartbeat", () => _ = SendHeartbeat());
         _miRaw = Item(printer, "menu.raw", () => _ = Guard(SendRawAsync, "act.connect"));

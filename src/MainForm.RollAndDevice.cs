@@ -14,12 +14,12 @@ internal sealed partial class MainForm : Form
         var sel = _canvas.Selection;
         if (sel.Count == 0) return;
         int total = _doc.Elements.Count;
-        var idx = Enumerable.Select(sel, e => _doc.Elements.IndexOf(e)).Where(static i => i >= 0).ToList();
+        var idx = sel.Select(e => _doc.Elements.IndexOf(e)).Where(static i => i >= 0).ToList();
         // The selection counts as on top when its indexes fill the last slots of the list. With 5
         // elements, selecting indexes 3 and 4 gives min 3 == 5 - 2. A selection with gaps can
         // still be moved.
-        bool onTop = idx.Count > 0 && Enumerable.Min(idx) == total - idx.Count;
-        bool onBottom = idx.Count > 0 && Enumerable.Max(idx) == idx.Count - 1;
+        bool onTop = idx.Count > 0 && idx.Min() == total - idx.Count;
+        bool onBottom = idx.Count > 0 && idx.Max() == idx.Count - 1;
         _ctxTop.Enabled = idx.Count > 0 && !onTop;
         _ctxUp.Enabled = idx.Count > 0 && !onTop;
         _ctxDown.Enabled = idx.Count > 0 && !onBottom;
@@ -27,7 +27,7 @@ internal sealed partial class MainForm : Form
         // Edit needs exactly one element, while the ordering items also work on a multiple
         // selection.
         _ctxEdit.Enabled = !_canvas.IsMulti;
-        _ctx.Show(at ?? (Control)_canvas, where);
+        _ctx.Show(at ?? _canvas, where);
     }
     void ShowPropertiesWithHighlight()
     {
@@ -48,8 +48,7 @@ internal sealed partial class MainForm : Form
         // The panel that holds the tab is reached through its parent's client area, converted to
         // screen coordinates and then to this form's coordinates. The highlight then covers the
         // window in which the tab actually lives.
-        var w = RectangleToClient(panel.Parent!.RectangleToScreen(panel.Parent.ClientRectangle));
-        ShowHighlight(w);
+        ShowHighlight(RectangleToClient(panel.Parent!.RectangleToScreen(panel.Parent.ClientRectangle)));
         _hlTimer.Stop();
         _hlTimer.Start();
     }
@@ -148,7 +147,7 @@ internal sealed partial class MainForm : Form
         else if (changed)
         {
             DebugLog.Info("ROLL", $"Roll: barcode '{roll.Barcode}', serial '{roll.Serial}', {roll.Remaining}/{roll.Total} labels left");
-            await HandleNewRollAsync(roll);
+            HandleNewRoll(roll);
         }
     }
 
@@ -168,7 +167,7 @@ internal sealed partial class MainForm : Form
         _ = RefreshSignalAsync();
     }
 
-    async Task HandleNewRollAsync(RollInfo info)
+    void HandleNewRoll(RollInfo info)
     {
         string key = RollKey(info);
         // A roll with neither a barcode nor a serial has no catalogue key. It is never stored or
@@ -188,7 +187,6 @@ internal sealed partial class MainForm : Form
             UpdateRollUi();
         }
         ApplyRollToDocument(size, key, force: false);
-        await Task.CompletedTask;
     }
 
     void ApplyRollToDocument(RollSize size, string key, bool force)
@@ -364,8 +362,8 @@ internal sealed partial class MainForm : Form
         Set("hardware", _devInfo?.Hardware);
 
         // Acculampje: 4 niveaus.
-        _battery.Level = conn && _devInfo?.Battery is { } pct
-            ? Math.Clamp(pct, 0, 4) : -1;
+        _battery.Level = conn && _devInfo?.Battery is { } level
+            ? Math.Clamp(level, 0, 4) : -1;
         if (_battery.Level >= 0)
             _tip.SetToolTip(_battery, Loc.T("dev.battery.tip", _battery.Level * 25));
         UpdatePrinterSettingsUi();
@@ -382,13 +380,13 @@ internal sealed partial class MainForm : Form
         _loadingPrinterSettings = true;
         try
         {
-            int combo = -1;   // niets gekozen
+            int shutdownIndex = -1;   // niets gekozen
             // Only 15, 30, 45 or 60 minutes match the combo, at index m / 15 - 1, so 45 becomes
             // index 2. Any other value, or no connection, leaves nothing selected.
             if (conn && _devInfo?.ShutdownMinutes is { } m && m % 15 == 0 && m is >= 15 and <= 60)
-                combo = m / 15 - 1;
-            if (_cbShutdown.Items.Count > 0 && _cbShutdown.SelectedIndex != combo)
-                _cbShutdown.SelectedIndex = combo;
+                shutdownIndex = m / 15 - 1;
+            if (_cbShutdown.Items.Count > 0 && _cbShutdown.SelectedIndex != shutdownIndex)
+                _cbShutdown.SelectedIndex = shutdownIndex;
             _chkSndPower.Checked = conn && _sndPower == true;
             _chkSndConnect.Checked = conn && _sndConnect == true;
         }
@@ -545,8 +543,7 @@ internal sealed partial class MainForm : Form
             // For example, 95 modules at 8 dots/mm gives 11.875, which becomes 11.9 mm. The width
             // is capped at the label width, and X is moved back so the code stays on the label.
             double need = Math.Ceiling(modules / dpmm * 10.0) / 10.0;
-            double maxW = _doc.WidthMm;
-            if (b.Width < need) b.Width = Math.Min(need, maxW);
+            if (b.Width < need) b.Width = Math.Min(need, _doc.WidthMm);
             if (b.X + b.Width > _doc.WidthMm) b.X = Math.Max(0, _doc.WidthMm - b.Width);
         }
     }
@@ -582,7 +579,7 @@ internal sealed partial class MainForm : Form
                         if (_txtContent.Text != val) _txtContent.Text = val;
                     }
                     break;
-                case ImageElement i:
+                case ImageElement:
                     _contentPanel.Visible = true;
                     _lblContent.Text = Loc.T("lbl.image");
                     _txtContent.Visible = false; _btnPickImage.Visible = true;
@@ -598,7 +595,7 @@ internal sealed partial class MainForm : Form
 
     // ---- Printen ----
 
-    async Task Guard(Func<Task> action, string whatKey, bool reentrant = false)
+    async Task Guard(Func<Task> action, string actionKey, bool reentrant = false)
     {
         // Met `reentrant` mag de actie ook draaien terwijl er al iets
         // bezig is (zoals de stille achtergrond-controle).
@@ -618,13 +615,13 @@ internal sealed partial class MainForm : Form
                 }
                 catch (PrinterErrorException pe)
                 {
-                    DebugLog.Error(whatKey.ToUpperInvariant(), pe);
+                    DebugLog.Error(actionKey.ToUpperInvariant(), pe);
                     _clearTimer.Stop();
                     SetProgress(0, "");
-                    SetStatus(Loc.T("status.failed", Loc.T(whatKey), pe.Message));
+                    SetStatus(Loc.T("status.failed", Loc.T(actionKey), pe.Message));
                     // Only printing gets a Retry button, and only while a transport is still
                     // there. Every other action shows a plain OK box and stops.
-                    bool canRetry = whatKey == "act.print" && _transport != null;
+                    bool canRetry = actionKey == "act.print" && _transport != null;
                     var r = MessageBox.Show(this, pe.Message, "RollSmith",
                         canRetry ? MessageBoxButtons.RetryCancel : MessageBoxButtons.OK,
                         MessageBoxIcon.Warning);
@@ -634,7 +631,7 @@ internal sealed partial class MainForm : Form
                     if (pe.PagesDone > 0 && pe.Copies > pe.PagesDone)
                         _copiesOverride = pe.Copies - pe.PagesDone;
                     DebugLog.Info("PRINT", $"Opnieuw proberen na printerfout {pe.Code}"
-                        + (_copiesOverride is int r0 ? $" ({r0} label(s) over)" : ""));
+                        + (_copiesOverride is int left ? $" ({left} label(s) over)" : ""));
                     // The short pause gives the printer time to settle before the same action runs
                     // again. The loop ends only on success or when the user does not choose Retry.
                     await Task.Delay(1500);
@@ -643,8 +640,8 @@ internal sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            DebugLog.Error(whatKey.ToUpperInvariant(), ex);
-            SetStatus(Loc.T("status.failed", Loc.T(whatKey), ex.Message));
+            DebugLog.Error(actionKey.ToUpperInvariant(), ex);
+            SetStatus(Loc.T("status.failed", Loc.T(actionKey), ex.Message));
         }
         finally { if (!nested) { _busy = false; UpdateUi(); } }
     }

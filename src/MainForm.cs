@@ -177,14 +177,13 @@ internal sealed partial class MainForm : Form
 		RollCatalog.Load(_s.KnownRolls);          // merge user rolls.json over the bundled catalog
 		// The catalog has already absorbed any rolls kept in settings, so a non-empty list is
 		// emptied and saved once; later loads then find nothing to merge and skip the save.
-		var legacy = _s.KnownRolls;
-		if (legacy is { Count: > 0 }) { _s.KnownRolls = new(); _s.Save(); }
+		if (_s.KnownRolls is { Count: > 0 }) { _s.KnownRolls = new(); _s.Save(); }
 		// Load may leave the list null when the settings file lacks it; later code can then add to
 		// it without a null check.
 		_s.KnownRolls ??= new();
 		// --lang= wins over the remembered choice, but only when "auto" — never
 		// override an explicit in-app choice.
-		if (Program.LangArg is { } arg && string.Equals(_s.Language, "auto", StringComparison.OrdinalIgnoreCase)
+		if (Program.LangArg is { } arg && string.Equals(_s.Language, Loc.Auto, StringComparison.OrdinalIgnoreCase)
 			&& Loc.Available().Any(l => string.Equals(l.Code, arg, StringComparison.OrdinalIgnoreCase)))
 		{ _s.Language = arg; _s.Save(); }
 		Loc.SetLanguage(_s.Language);
@@ -210,7 +209,7 @@ internal sealed partial class MainForm : Form
 		_canvas.ShowCenterV = _s.ShowCenterV;
 		// Runs before the buffered lines are copied and before new lines are written, so trimming
 		// by count and age never drops output from this session.
-		DebugLog.Cleanup(_s.LogKeepCount, _s.LogKeepDays);          // age+size bound, before any new lines are appended
+		DebugLog.Cleanup(_s.LogKeepCount, _s.LogKeepDays);
 		_chkAuto.Checked = _s.AutoConnect;
 		_chkUnnamed.Checked = _s.ShowUnnamedDevices;
 		// Settings can hold any integer; setting NumericUpDown.Value outside 1..99 throws, so the
@@ -223,7 +222,7 @@ internal sealed partial class MainForm : Form
 		if (_openPath != null) OpenPath(_openPath);
 		// Zero means no printer was remembered. Otherwise a single entry with no extra data is
 		// listed so Connect works before any scan.
-		if (_s.LastAddress != 0)                 // pre-select so a one-click Connect is possible pre-scan
+		if (_s.LastAddress != 0)
 			_allDevices = new() { new(_s.LastName, _s.LastAddress, null) };
 		FillDevices();
 		foreach (var line in DebugLog.Buffered()) _txtLog.AppendText(line + Environment.NewLine);
@@ -269,7 +268,7 @@ internal sealed partial class MainForm : Form
 		float f = DeviceDpi / 96f;
 		Rectangle wa = Screen.FromControl(this).WorkingArea;
 		// Base size is 1180x760 at 96 DPI, scaled by the device factor and capped 40 px inside the
-		// working area. At 150% on a 1920x1040 working area: 1770 wide becomes 1880, 1140 high
+		// working area. At 150% on a 1920x1040 working area: 1770 wide stays 1770, 1140 high
 		// becomes 1000.
 		int w = Math.Min((int)(1180 * f), wa.Width - 40);
 		int h = Math.Min((int)(760 * f), wa.Height - 40);
@@ -304,17 +303,16 @@ internal sealed partial class MainForm : Form
 	/// </summary>
 	void ApplyIcons()
 	{
-		// sm = toolbar glyph size; mn = menu / submenu-header glyph size.
 		float f = DeviceDpi / 96f;
-		int sm = (int)Math.Round(20 * f), mn = (int)Math.Round(16 * f);
-		_tool.ImageScalingSize = new Size(sm, sm);
-		_layerTool.ImageScalingSize = new Size(sm, sm);
-		_menu.ImageScalingSize = new Size(mn, mn);
+		int toolPx = (int)Math.Round(20 * f), menuPx = (int)Math.Round(16 * f);
+		_tool.ImageScalingSize = new Size(toolPx, toolPx);
+		_layerTool.ImageScalingSize = new Size(toolPx, toolPx);
+		_menu.ImageScalingSize = new Size(menuPx, menuPx);
 		// Drop-down menus keep their own scaling size, so each level is set here; the menu strip's
 		// own size does not reach them.
-		foreach (ToolStripItem top in _menu.Items) SetDropDownIconSize(top, mn);
-		_ctx.ImageScalingSize = new Size(mn, mn);
-		foreach (ToolStripItem item in _ctx.Items) SetDropDownIconSize(item, mn);
+		foreach (ToolStripItem top in _menu.Items) SetDropDownIconSize(top, menuPx);
+		_ctx.ImageScalingSize = new Size(menuPx, menuPx);
+		foreach (ToolStripItem item in _ctx.Items) SetDropDownIconSize(item, menuPx);
 		// Rebuild every glyph at the target pixel size.
 		foreach (var e in _icons)
 		{
@@ -327,16 +325,15 @@ internal sealed partial class MainForm : Form
 				e.Item.DisplayStyle = ToolStripItemDisplayStyle.Text;
 		}
 		// Print buttons — Fluent glyphs.
-		int glyph = (int)Math.Round(18 * f);                      // matches toolbar-glyph size
-		_btnPrint.Image = Icons.Glyph("\uE749", glyph);         // Print
+		_btnPrint.Image = Icons.Glyph("\uE749", (int)Math.Round(18 * f));  // Print
 		_btnPrint.TextImageRelation = TextImageRelation.ImageBeforeText;
 		_btnPrintMore.Image = Icons.Glyph("\uE70E", (int)Math.Round(14 * f));  // ChevronDown
 		_btnLabelProps.Image = Icons.Glyph("\uE713", (int)Math.Round(16 * f)); // Settings
-		_btnScan.Image = Icons.Glyph("\uE721", mn);             // Search
+		_btnScan.Image = Icons.Glyph("\uE721", menuPx);             // Search
 		_btnScan.TextImageRelation = TextImageRelation.ImageBeforeText;
-		_btnRollRefresh.Image = Icons.Glyph("\uE72C", mn);      // Refresh
+		_btnRollRefresh.Image = Icons.Glyph("\uE72C", menuPx);      // Refresh
 		_btnRollRefresh.TextImageRelation = TextImageRelation.ImageBeforeText;
-		_btnPickImage.Image = Icons.Glyph("\uE91B", mn);        // Pictures
+		_btnPickImage.Image = Icons.Glyph("\uE91B", menuPx);        // Pictures
 		_btnPickImage.TextImageRelation = TextImageRelation.ImageBeforeText;
 		_layers.Invalidate();
 	}
