@@ -200,7 +200,7 @@ internal sealed class BleAddressWatcher : IDisposable
         {
             var watcher = new BluetoothLEAdvertisementWatcher
             {
-                ScanningMode = Windows.Devices.Bluetooth.Advertisement.BluetoothLEScanningMode.Passive
+                ScanningMode = BluetoothLEScanningMode.Passive
             };
             watcher.Received += (_, e) =>
             {

@@ -100,7 +100,7 @@ internal static class Loc
         Load();
         // Blanking the code makes the comparison in SetLanguage see a change even when the
         // resolved code is the same, so windows refresh with the reloaded texts.
-        CurrentCode = "";      // so SetLanguage notices the change and fires LanguageChanged
+        CurrentCode = "";
         SetLanguage(setting);
     }
 
@@ -169,7 +169,7 @@ internal static class Loc
             CultureInfo.CurrentUICulture = ci;
             CultureInfo.DefaultThreadCurrentUICulture = ci;
         }
-        catch { /* codes that are no valid culture keep the current UI culture */ }
+        catch { }
 
         DebugLog.Info("LANG", $"Language: {code} (setting '{setting}')");
         // Fires only on an actual code change, so re-applying the same setting does not redraw
@@ -282,7 +282,7 @@ internal sealed class LCatAttribute : CategoryAttribute
     protected override string GetLocalizedString(string value) => Loc.T(value);
 }
 
-/// <summary>Localized enum dropdown: key "enum.Topping.dots" in the language file, automatic fallback to the raw names.</summary>
+/// <summary>Localized enum dropdown: key "enum.BarcodeKind.Code128" in the language file, automatic fallback to the raw names.</summary>
 internal sealed class LocEnumConverter : EnumConverter
 {
     private readonly Type _type;

@@ -221,7 +221,7 @@ internal sealed class NiimbotPrinter : IDisposable
                                  && v.All(x => x >= 0x20 && x < 0x7F);
 
         string? model = null, sw = null, hw = null, serial = null;
-        int? batt = null, shutSec = null;
+        int? batt = null, shutdownMin = null;
 
         if (raw.TryGetValue(0x08, out var m) && m.Length == 2)
             model = ModelShortName((m[0] << 8) | m[1]) ?? $"({(m[0] << 8) | m[1]})";
@@ -240,9 +240,9 @@ internal sealed class NiimbotPrinter : IDisposable
         {
             int v = (int)BigEndian(sh);
             // Values 1-4 are steps of 15 (3 becomes 45); any other value is kept unchanged.
-            shutSec = v is >= 1 and <= 4 ? v * 15 : v; // schaal 1-4 = ×15 min
+            shutdownMin = v is >= 1 and <= 4 ? v * 15 : v; // schaal 1-4 = ×15 min
         }
-        return new DeviceInfo(model, sw, hw, serial, batt, shutSec);
+        return new DeviceInfo(model, sw, hw, serial, batt, shutdownMin);
     }
 
     public async Task<bool> SetAutoShutdownAsync(int minutes)
@@ -257,7 +257,7 @@ internal sealed class NiimbotPrinter : IDisposable
         return r.Data.Length == 0 || r.Data[0] != 0x00;
     }
 
-    /// <summary>Sounds: 1 = synthesized, 2 = button. Null when there is no reply.</summary>
+    /// <summary>Sounds: 1 = on connecting, 2 = on switching on or off. Null when there is no reply.</summary>
     public async Task<bool?> GetSoundAsync(int item)
     {
         var r = await SendAsync(0x58, new byte[] { 0x02, (byte)item, 0x01 }, 0x68);
@@ -278,18 +278,18 @@ internal sealed class NiimbotPrinter : IDisposable
         return r.Data.Length == 0 || r.Data[^1] != 0x00;
     }
 
-    public async Task<(bool? Synth, bool? Button)> QuerySoundsAsync()
+    public async Task<(bool? Connect, bool? Power)> QuerySoundsAsync()
     {
-        bool? synth = null, button = null;
+        bool? connect = null, power = null;
         // Per sound only an IOException (for example a lost connection) is passed on; any other
         // failure leaves that value null so the other can still be read.
-        try { synth = await GetSoundAsync(1); }
-        catch (System.IO.IOException) { throw; }
+        try { connect = await GetSoundAsync(1); }
+        catch (IOException) { throw; }
         catch { }
-        try { button = await GetSoundAsync(2); }
-        catch (System.IO.IOException) { throw; }
+        try { power = await GetSoundAsync(2); }
+        catch (IOException) { throw; }
         catch { }
-        return (synth, button);
+        return (connect, power);
     }
 
     /// <summary>Reads label roll data; null if no RFID/roll is present.</summary>

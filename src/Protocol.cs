@@ -19,7 +19,7 @@ internal sealed record DeviceInfo(string Model, string Software, string Hardware
 /// One monochrome page to print, as rows of pixel bytes, with its print settings.
 /// </summary>
 internal sealed record PrintJob(
-    byte[][] Rows,   // byte[heightPx][widthPx]
+    byte[][] Rows,   // byte[heightPx][(widthPx + 7) / 8], 1 bit per pixel
     int WidthPx,
     int Density,
     int LabelType,
@@ -32,7 +32,7 @@ internal sealed record PrintJob(
 /// </summary>
 internal sealed class PrinterErrorException : IOException {
     public int Code { get; }
-    /// Pages still printed when the job was refused (0 when it never started).
+    /// Pages still printed when the job was refused (-1 when it never started).
     public int PagesDone { get; }
     /// The job's total page count, for the same message ("3 of 10 copies printed").
     public int Copies { get; }

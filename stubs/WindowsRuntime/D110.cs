@@ -31,7 +31,7 @@ internal sealed class D110
     private Task _outbox = Task.CompletedTask;
     private int _used = 23, _density = 3, _labelType = 1, _autoOff = 2;
     private int _copies = 1, _rows, _printed;
-    // Indexed by sound item: 1 = synthesized voice, 2 = button beep.
+    // Indexed by sound item: 1 = on connecting, 2 = on switching on or off.
     private readonly byte[] _sounds = [0, 1, 1];
 
     private D110()
