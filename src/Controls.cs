@@ -100,7 +100,7 @@ internal sealed class BatteryIcon : Control
 internal static class NumberBox
 {
     /// <summary>The number the box shows, committed as its value.</summary>
-    public static decimal Shown(this NumericUpDown n)
+    public static decimal ShownValue(this NumericUpDown n)
     {
         if (decimal.TryParse(n.Text, out var v)) n.Value = Math.Max(n.Minimum, Math.Min(n.Maximum, v));
         return n.Value;

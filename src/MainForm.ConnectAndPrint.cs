@@ -251,7 +251,7 @@ namespace RollSmith
 
             // A one-off copies override wins over the number field and is cleared right away so it
             // affects only this job.
-            var job = new PrintJob(r.Rows, r.WidthPx, _doc.Density, _s.Protocol.LabelType, _copiesOverride ?? (int)_numCopies.Shown());
+            var job = new PrintJob(r.Rows, r.WidthPx, _doc.Density, _s.Protocol.LabelType, _copiesOverride ?? (int)_numCopies.ShownValue());
             _copiesOverride = null;
             _clearTimer.Stop();
             SetProgress(0, Loc.T("prog.prepare"));

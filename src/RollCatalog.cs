@@ -27,7 +27,7 @@ internal static class RollCatalog
 
     public static string UserFile => Path.Combine(AppInfo.DataDir, "rolls.json");
 
-    private static string Bundled()
+    private static string BundledJson()
     {
         using var s = typeof(RollCatalog).Assembly.GetManifestResourceStream(Resource);
         if (s == null) return "{}";
@@ -41,7 +41,7 @@ internal static class RollCatalog
         lock (Gate)
         {
             _bundled = new(StringComparer.Ordinal);
-            try { Fill(_bundled, Bundled()); }
+            try { Fill(_bundled, BundledJson()); }
             catch (Exception ex) { DebugLog.Info("ROLLS", "Bundled catalogue not readable: " + ex.Message); }
 
             _user = new(StringComparer.Ordinal);

@@ -51,8 +51,7 @@ internal sealed class SettingsForm : Form
             _assoc);
 
         // 1 printer: the protocol settings of the copy, in the localised grid
-        var grid = new PropertyGrid { Dock = DockStyle.Fill, ToolbarVisible = false, SelectedObject = LocWrapper.Wrap(s.Protocol) };
-        Tab("set.tab.printer", grid);
+        Tab("set.tab.printer", new PropertyGrid { Dock = DockStyle.Fill, ToolbarVisible = false, SelectedObject = LocWrapper.Wrap(s.Protocol) });
 
         // 2 rolls
         Tab("set.tab.rolls", new RollList(currentRollKey) { Dock = DockStyle.Fill });
@@ -86,7 +85,7 @@ internal sealed class SettingsForm : Form
         _tabs.SelectedIndex = Math.Clamp(startTab, 0, _tabs.TabCount - 1);
         Controls.Add(_tabs);
         // OK saves the numbers the boxes show (NumberBox).
-        Controls.Add(DialogButtons.Row(this, () => { _numbers.ForEach(n => n.Shown()); DialogResult = DialogResult.OK; }, cancel: true));
+        Controls.Add(DialogButtons.Row(this, () => { _numbers.ForEach(n => n.ShownValue()); DialogResult = DialogResult.OK; }, cancel: true));
     }
 
     /// <summary>Checks with the channels as chosen here, not yet saved.</summary>

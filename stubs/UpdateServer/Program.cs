@@ -11,9 +11,9 @@ internal static class Program
             Console.WriteLine("Stand-in update server: UpdateServer.exe <port> [data file]. Started without a port, as the stand-in installer, it does nothing.");
             return 0;
         }
-        string data = args.Length > 1 ? Path.GetFullPath(args[1]) : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates.json");
-        using var server = new StandInServer(port, data);
-        Console.WriteLine($"Stand-in update server on http://localhost:{port}/ with {data}; Ctrl+C stops it.");
+        string dataFile = args.Length > 1 ? Path.GetFullPath(args[1]) : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "updates.json");
+        using var server = new StandInServer(port, dataFile);
+        Console.WriteLine($"Stand-in update server on http://localhost:{port}/ with {dataFile}; Ctrl+C stops it.");
         Thread.Sleep(Timeout.Infinite);
         return 0;
     }

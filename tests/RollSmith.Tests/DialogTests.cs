@@ -1,15 +1,13 @@
 using System.Drawing;
 using System.Windows.Forms;
 using Xunit;
+using static RollSmith.Tests.WindowDriver;
 
 namespace RollSmith.Tests;
 
 /// <summary>The dialogs and small controls; forms are shown non-modally and "OK" is clicked in code.</summary>
 public class DialogTests
 {
-    private static IEnumerable<Control> All(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
     [Fact]
     public void SettingsDialogReturnsAnEditedCopyAndLeavesTheGivenSettingsAlone()
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace RollSmith.Tests;
 
-/// <summary>The update jobs against the stand-in update script (stubs/UpdateServer), run in-process on a free port.</summary>
+/// <summary>Update checks and downloads against the stand-in update script (stubs/UpdateServer), run in-process on a free port.</summary>
 public sealed class UpdateTests : IClassFixture<UpdateTests.StandIn>
 {
     // Program id as in src/App.config and the stand-in's shipped updates.json.

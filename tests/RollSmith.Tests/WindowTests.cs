@@ -7,12 +7,12 @@ using static RollSmith.Tests.WindowDriver;
 
 namespace RollSmith.Tests;
 
-/// <summary>The user jobs of /work/shared/JOBS.md, run in the real main window under Xvfb (job numbers in brackets).</summary>
+/// <summary>What a user does in the real main window, run under Xvfb.</summary>
 public class WindowTests
 {
     // The simulated D110's roll (stubs/WindowsRuntime/D110.cs); its size as the catalogue gives it.
     private const string RollCode = "6972842743589";
-    private static readonly Lazy<ulong> Printer = new(() =>
+    private static readonly Lazy<ulong> PrinterAddress = new(() =>
         Task.Run(() => BtDiscovery.ScanBleAsync(1)).Result.First(d => d.Name.Contains("D110")).Address);
 
     private static string ScratchFile(string name) => Path.Combine(Scratch.Dir, name);
@@ -30,7 +30,7 @@ public class WindowTests
         File.WriteAllText(RollCatalog.UserFile, $$"""{ "{{RollCode}}": { "WidthMm": 40, "HeightMm": 12 } }""");
     }
 
-    private static void KnowThePrinter(AppSettings s) => (s.LastAddress, s.LastName) = (Printer.Value, "D110");
+    private static void KnowThePrinter(AppSettings s) => (s.LastAddress, s.LastName) = (PrinterAddress.Value, "D110");
 
     /// <summary>A window that knows the printer and its roll, after a click on Connect.</summary>
     private static WindowDriver Connected(Action<AppSettings> more)
@@ -44,7 +44,7 @@ public class WindowTests
     /// <summary>Connected, the roll read and the connecting done (so the window is no longer busy).</summary>
     private static bool ConnectedWithRoll(WindowDriver w) => w.Get<RollInfo?>("_roll") != null && !w.Get<bool>("_busy");
 
-    [Fact] // [1]
+    [Fact]
     public void StartsWithARelativeDesignFileAndKeepsItsFullPath()
     {
         var design = LabelDocument.CreateDefault();
@@ -78,7 +78,7 @@ public class WindowTests
         Assert.Equal(Path.Combine(Scratch.Dir, "designs", "alpha.rslbl"), seen?.Recent);
     }
 
-    [Fact] // [2]
+    [Fact]
     public void NewOpenRecentSaveAndSaveAs()
     {
         string path = ScratchFile("shelf.rslbl");
@@ -124,7 +124,7 @@ public class WindowTests
         return Accept(f);
     }
 
-    [Fact] // [3]
+    [Fact]
     public void AddsEachElementKind()
     {
         string png = Png(40, 20);
@@ -143,7 +143,7 @@ public class WindowTests
         Assert.Equal(6, w.Get<List<string>>("_undo").Count);
     }
 
-    [Fact] // [4]
+    [Fact]
     public void CanvasSelectsMovesResizesEditsDeletesAndUndoes()
     {
         using var w = new WindowDriver();
@@ -168,8 +168,8 @@ public class WindowTests
         Assert.Same(text, w.Canvas.Selected);
         w.Key(Keys.F2);
         Call(w.Canvas, "OnKeyPress", new KeyPressEventArgs('!'));
-        var enter = new Message();
-        Call(w.Canvas, "ProcessCmdKey", enter, Keys.Enter);
+        var msg = new Message();
+        Call(w.Canvas, "ProcessCmdKey", msg, Keys.Enter);
         Assert.Equal(Loc.T("default.text") + "!", text.Text);
         // Undo while typing undoes just the typing.
         w.Key(Keys.F2);
@@ -185,8 +185,8 @@ public class WindowTests
         // AltGr (Ctrl+Alt) chords type characters such as @ and { on European layouts: not swallowed; Ctrl+Shift+V
         // stays in the box (the form would centre the code).
         foreach (var chord in new[] { Keys.Control | Keys.Alt | Keys.Q, Keys.Control | Keys.Shift | Keys.V })
-            Assert.False((bool)Call(box, "ProcessCmdKey", enter, chord)!);
-        Call(box, "ProcessCmdKey", enter, Keys.Enter);
+            Assert.False((bool)Call(box, "ProcessCmdKey", msg, chord)!);
+        Call(box, "ProcessCmdKey", msg, Keys.Enter);
         Assert.Equal("12345", code.Content);
 
         w.Key(Keys.Control | Keys.A, w.Canvas);
@@ -201,7 +201,7 @@ public class WindowTests
         Assert.Equal(3, w.Doc.Elements.Count);
     }
 
-    [Fact] // [5]
+    [Fact]
     public void ArrangesLayerOrderRotationFlipAndCentre()
     {
         using var w = new WindowDriver();
@@ -252,7 +252,7 @@ public class WindowTests
         return Enumerable.Range(a.X, b.X - a.X).Any(x => Enumerable.Range(a.Y, b.Y - a.Y).Any(y => bmp.GetPixel(x, y).GetBrightness() < 0.3f));
     }
 
-    [Fact] // [6]
+    [Fact]
     public void PropertiesGridAndContentBoxEditTheElementAndTheLabel()
     {
         using var w = new WindowDriver();
@@ -307,7 +307,7 @@ public class WindowTests
     private static void ChangeInGrid(PropertyGrid grid, string name, object value) =>
         Assert.True((bool)Call(GridItem(grid, name), "SetValue", value, null!)!);
 
-    [Fact] // [7]
+    [Fact]
     public void LayersPanelSelectsDragsRenamesAndOffersTheMenu()
     {
         using var w = new WindowDriver();
@@ -340,7 +340,7 @@ public class WindowTests
         Assert.Same(text, w.Doc.Elements[0]);
     }
 
-    [Fact] // [8]
+    [Fact]
     public void ViewZoomsTogglesGuidesAndMovesTabs()
     {
         using var w = new WindowDriver();
@@ -376,7 +376,7 @@ public class WindowTests
         Assert.Null(log.Parent);
     }
 
-    [Fact] // [9]
+    [Fact]
     public void TemplatesSaveRenameOpenShowAllAndDelete()
     {
         foreach (var e in TemplateLibrary.Own()) File.Delete(e.Path);
@@ -409,7 +409,7 @@ public class WindowTests
         Assert.False(TemplateLibrary.Exists("Bin"));
     }
 
-    [Fact] // [10]
+    [Fact]
     public void PreviewShowsThePrintBitmap()
     {
         using var w = new WindowDriver();
@@ -424,7 +424,7 @@ public class WindowTests
         Assert.Equal(r.Sent.Size, shown!.Size);
     }
 
-    [Fact] // [11]
+    [Fact]
     public void ScansConnectsDisconnectsAndAutoConnects()
     {
         KnowTheRoll();
@@ -444,7 +444,7 @@ public class WindowTests
         Assert.True(Pump(() => ConnectedWithRoll(auto)));
     }
 
-    [Fact] // [12]
+    [Fact]
     public void PrintsTwoCopiesAndTheRollCountDrops_DryPrintWritesTwoFiles()
     {
         using var w = Connected(s => s.Protocol!.ShowAdvancedMenu = true);
@@ -469,7 +469,7 @@ public class WindowTests
         Assert.Contains(made, f => f!.StartsWith("dry-") && new FileInfo(Path.Combine(AppInfo.LogDir, f)).Length > 0);
     }
 
-    [Fact] // [13]
+    [Fact]
     public void ANewRollIsAskedItsSizeWhichTheDesignTakes()
     {
         static Func<Form, bool> Size(int width, int height) => f =>
@@ -503,7 +503,7 @@ public class WindowTests
         w.Click("menu.rollManage");
     }
 
-    [Fact] // [14]
+    [Fact]
     public void DeviceInfoPowerOffSoundHeartbeatAndRawCommand()
     {
         using var w = Connected(s => s.Protocol!.ShowAdvancedMenu = true);
@@ -541,7 +541,7 @@ public class WindowTests
         Assert.False(battery.Visible);
     }
 
-    [Fact] // [15]
+    [Fact]
     public void SettingsDialogChangesReachTheWindow()
     {
         using var w = new WindowDriver();
@@ -563,7 +563,7 @@ public class WindowTests
         Assert.Equal(1, tab);
     }
 
-    [Fact] // [16]
+    [Fact]
     public void LanguageFileDroppedInTheLangFolderAppearsInTheMenuAndRelabelsTheWindow()
     {
         string file = Path.Combine(Directory.CreateDirectory(Path.Combine(AppInfo.DataDir, "lang")).FullName, "xx.json");
@@ -592,7 +592,7 @@ public class WindowTests
         }
     }
 
-    [Fact] // [17]
+    [Fact]
     public void LogPanelShowsLinesCopiesClearsClosesAndOldLogsGo()
     {
         Directory.CreateDirectory(AppInfo.LogDir);
@@ -620,7 +620,7 @@ public class WindowTests
         Assert.False(w.Get<Panel>("_logPanel").Visible);
     }
 
-    [Fact] // [18]
+    [Fact]
     public void HelpShowsAboutAndF1OpensTheTopicOfTheFocusedTab()
     {
         using var w = new WindowDriver();
@@ -647,7 +647,7 @@ public class WindowTests
         finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
-    [Fact] // [20]
+    [Fact]
     public void FileAssociationIsAskedOnceAndClearedInSettings()
     {
         FileAssoc.Unregister();

@@ -14,24 +14,24 @@ namespace RollSmith.Tests;
 [AttributeUsage(AttributeTargets.Assembly)]
 internal sealed class OnThisThreadAttribute : Xunit.Sdk.BeforeAfterTestAttribute
 {
-    [ThreadStatic] private static Control? _target;
-    private static readonly FieldInfo? Target = typeof(WindowsFormsSynchronizationContext)
+    [ThreadStatic] private static Control? _threadControl;
+    private static readonly FieldInfo? InvokeControlField = typeof(WindowsFormsSynchronizationContext)
         .GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
 
     public override void Before(MethodInfo methodUnderTest) => Bind();
 
     public static void Bind()
     {
-        if (Target == null) return;
-        if (_target == null)
+        if (InvokeControlField == null) return;
+        if (_threadControl == null)
         {
             // Making a control installs Mono's context on this thread; a test that is no window's keeps its own.
             var keep = SynchronizationContext.Current;
-            _target = new Control();
-            _target.CreateControl();
+            _threadControl = new Control();
+            _threadControl.CreateControl();
             SynchronizationContext.SetSynchronizationContext(keep);
         }
-        Target.SetValue(null, _target);
+        InvokeControlField.SetValue(null, _threadControl);
     }
 }
 
@@ -46,7 +46,7 @@ internal sealed class WindowDriver : IDisposable
     private readonly SynchronizationContext? _oldContext = SynchronizationContext.Current;
     private readonly List<Exception> _crashes = new();
     private readonly Queue<Func<Form, bool>> _answers = new();
-    private readonly System.Windows.Forms.Timer _dialogs = new() { Interval = 50 };
+    private readonly System.Windows.Forms.Timer _dialogTimer = new() { Interval = 50 };
     private readonly List<string> _unexpected = new();
 
     /// <param name="settings">Changes to the settings the window starts with.</param>
@@ -62,8 +62,8 @@ internal sealed class WindowDriver : IDisposable
         settings?.Invoke(s);
         s.Save();
         if (answerFirst != null) _answers.Enqueue(answerFirst);
-        _dialogs.Tick += (_, _) => AnswerDialogs();
-        _dialogs.Start();
+        _dialogTimer.Tick += (_, _) => AnswerDialogs();
+        _dialogTimer.Start();
         Form = new MainForm();
         Form.Show();
         Pump(() => Form.Visible, 2000);
@@ -80,7 +80,7 @@ internal sealed class WindowDriver : IDisposable
 
     private void AnswerDialogs()
     {
-        foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+        foreach (var f in Application.OpenForms.Cast<Form>().ToList())
         {
             if (f == Form || !f.Visible || f.IsDisposed) continue;
             if (_answers.Count > 0)
@@ -111,7 +111,7 @@ internal sealed class WindowDriver : IDisposable
     /// <summary>Presses a dialog's OK (its accept button).</summary>
     public static bool Accept(Form f)
     {
-        ((Button)f.AcceptButton).PerformClick();
+        f.AcceptButton.PerformClick();
         return true;
     }
 
@@ -240,7 +240,7 @@ internal sealed class WindowDriver : IDisposable
         }
         finally
         {
-            _dialogs.Dispose();
+            _dialogTimer.Dispose();
             Form.Dispose();
             Application.ThreadException -= OnCrash;
             SynchronizationContext.SetSynchronizationContext(_oldContext);
